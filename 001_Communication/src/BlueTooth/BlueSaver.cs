@@ -1,0 +1,54 @@
+using System;
+using System.IO;
+
+namespace Communication.BlueTooth
+{
+    /// <summary>
+    /// Appends received blocks to a file and reports percent done as blocks written over the
+    /// expected total.
+    /// </summary>
+    public class BlueSaver
+    {
+        public event Action<double> OnPercenChanged;
+        string file;
+        byte[] buffer = new byte[512];
+        public const int MAX = 512;
+        int maxblock = 1;
+        int nblock;
+
+        FileStream fswriter;
+        public BlueSaver(string file, int maxblock)
+        {
+            this.file = file;
+            this.maxblock = maxblock;
+        }
+        public void WriteBlock(byte[] bs)
+        {
+            if (fswriter == null)
+            {
+                // OpenOrCreate does not truncate, so writing a shorter file over a longer existing
+                // one leaves the old tail in place.
+                fswriter = File.Open(file, FileMode.OpenOrCreate);
+            }
+            fswriter.Write(bs, 0, bs.Length);
+            nblock += 1;
+            // Example: block 3 of maxblock 8 reports 37.5.
+            var p = 100.0 * nblock / maxblock;
+            OnPercenChanged?.Invoke(p);
+        }
+
+        public void Close()
+        {
+            if (fswriter != null)
+            {
+                fswriter.Close();
+            }
+        }
+
+        public int CurrentBlock
+        {
+            get { return nblock; }
+        }
+
+    }
+}

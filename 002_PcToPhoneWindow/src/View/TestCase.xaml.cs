@@ -1,0 +1,97 @@
+using Communication;
+using Communication.Model;
+using PcToPhoneWindow.View;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+
+namespace PcToPhoneWindow.View
+{
+    /// <summary>
+    /// TestCase.xaml 的交互逻辑
+    /// </summary>
+    public partial class TestCase : UserControl
+    {
+        private TransferInfo lastInfo;
+        public TestCase()
+        {
+            InitializeComponent();
+
+            this.Loaded += TestCase_Loaded;
+        }
+
+        private void TestCase_Loaded(object sender, RoutedEventArgs e)
+        {
+            // Subscribes on every Loaded, so reloading the control adds another handler to the
+            // shared instance.
+            CommunicationLayer.Instance.OnReceiveTransInfo += Instance_OnReceiveTransInfo;
+        }
+
+        private void Instance_OnReceiveTransInfo(TransferInfo obj)
+        {
+            // Only the latest request is kept, so a newer one replaces an earlier one that was
+            // never accepted.
+            lastInfo = obj;
+            MessageBox.Show("收到文件请求");
+        }
+
+        private void Button_Click(object sender, RoutedEventArgs e)
+        {
+            // StaysOpen keeps the popup open when focus moves away, so only this button or the
+            // close button shuts it.
+            pop1.StaysOpen = true;
+            pop1.IsOpen = !pop1.IsOpen;
+        }
+
+        private void Test1_Click(object sender, RoutedEventArgs e)
+        {
+            // Passes whatever request arrived last; it stays null until the receive event has
+            // fired once.
+            CommunicationLayer.Instance.DoAcceptTrans(lastInfo);
+        }
+
+        private void BtnTestBlueConn_Click(object sender, RoutedEventArgs e)
+        {
+            // One handler serves both test buttons and branches on the button's x:Name.
+            if ((sender as Button).Name == "btnTestBlueConn")
+            {
+                CommunicationLayer.Instance.GetDeviceList();
+
+                var det = this.lsDevices.SelectEndUser;
+                if (det == null)
+                    return;
+                // Only a device that is currently disconnected is connected; any other state
+                // leaves it alone.
+                if (det.UserState != EmUserUIState.Disconnected)
+                    return;
+                CommunicationLayer.Instance.Connect(det, false);
+            }
+            else if ((sender as Button).Name == "btnTestTrans")
+            {
+                System.Windows.Forms.OpenFileDialog openFileDialog = new System.Windows.Forms.OpenFileDialog();
+                // Cancelling the dialog sends nothing.
+                if (openFileDialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+                {
+                    return;
+                }
+                var fn = openFileDialog.FileName;
+
+                var pkg = CommunicationLayer.Instance.CreatePackageFrom(fn);
+
+                var det = this.lsDevices.SelectEndUser;
+
+
+                CommunicationLayer.Instance.SendFile(det, pkg);
+
+
+            }
+
+
+        }
+
+        private void Btnclose_Click(object sender, RoutedEventArgs e)
+        {
+            this.pop1.IsOpen = false;
+        }
+    }
+}
