@@ -10,7 +10,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using static Communication.Wifi.WifiDirectServer;
+using static Communication.WifiDirectServer;
 
 namespace Communication
 {
@@ -114,7 +114,7 @@ namespace Communication
         /// </summary>
         public void ResetDevice()
         {
-            BlueToothDevice.GetInstance().StartWorking();
+            BlueToothDevice.GetInstance().StartWorking(true);
             if (!BlueToothDevice.GetInstance().IsAvailable())
             {
                 _logger.Error("蓝牙设备未开启");

@@ -205,7 +205,7 @@ namespace Communication.BlueTooth
        /// </summary>
        public void RegisterRemoteClient(wclBluetooth.wclRfCommServerClientConnection Client,string remoteName)
         {
-            ulong addr = Client.Address;
+            ulong addr = (ulong)Client.Address;
             var exuser = Find(addr);
             if (exuser == null)
             {
@@ -237,7 +237,7 @@ namespace Communication.BlueTooth
         /// </summary>
         public void UnRegisterRemoteClient(wclBluetooth.wclRfCommServerClientConnection Client)
         {
-            ulong addr = Client.Address;
+            ulong addr = (ulong)Client.Address;
             var exuser = Find(addr);
             if (exuser!=null)
             {
@@ -317,7 +317,7 @@ namespace Communication.BlueTooth
 
         public void UnRegisterLocateClient(wclBluetooth.wclRfCommClient Client)
         {
-            ulong addr = Client.Address;
+            ulong addr = (ulong)Client.Address;
             var exuser = Find(addr);
             if (exuser != null)
             {

@@ -8,7 +8,6 @@ using Newtonsoft.Json.Linq;
 using Communication.Model;
 using System.IO;
 using Communication.Wifi;
-using System.Management.Instrumentation;
 using Communication.BlueTooth;
 using System.Runtime.CompilerServices;
 using NLog;
@@ -66,7 +65,7 @@ namespace Communication.Common
 
             WifiWraper.GetInstance().OnRevCommandData += new Action<ShareEndUser, string>(TransManager_OnRevCommandData);
 
-            if (EvritraBusiness.AppModel == EMApplicationMode.QuickPost)
+            if (EvritraBusiness.AppModel == EMApplicationMode.QuickTrans)
             {
                 transContext = new TransMngQuickPost();
             }

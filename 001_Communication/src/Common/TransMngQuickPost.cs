@@ -59,7 +59,7 @@ namespace Communication.Common
             {
                 PacketFile pf = trInfo.Package as PacketFile;
 
-                job["type"] = (int)EmBlueMsgType.SendFileRequest;
+                job["type"] = (int)EmBlueMsgType.Request;
                 job["name"] = EvritraBusiness.GetDeviceName();
                 job["addr"] = EvritraBusiness.LocalWifiAddr;
                 job["ip"] = EvritraBusiness.LocalWifiIP;
@@ -77,7 +77,7 @@ namespace Communication.Common
             else if (trInfo.Package is PacketMultiFile)
             {
                 PacketMultiFile mpf = trInfo.Package as PacketMultiFile;
-                job["type"] = (int)EmBlueMsgType.SendFileRequest;
+                job["type"] = (int)EmBlueMsgType.Request;
                 job["name"] = EvritraBusiness.GetDeviceName();
                 job["addr"] = EvritraBusiness.LocalWifiAddr;
                 job["ip"] = EvritraBusiness.LocalWifiIP;
@@ -257,7 +257,7 @@ namespace Communication.Common
             var snd = trinfo.TempCreateBlueSender(pf.FileFullPath);
             JObject job = new JObject();
             int bdatacurrentIndex = 0;
-            job["type"] = (int)EmBlueMsgType.BDataRequest;
+            job["type"] = (int)EmBlueMsgType.trans_file_data;
             job["uuid"] = trinfo.TransId;
             job["filename"] = Path.GetFileName(pf.FileFullPath);
             job["fileindex"] = bdatacurrentIndex;

@@ -161,9 +161,9 @@ namespace Communication.Common
                 if (ti.TranState == EmTransState.WillTransmit)
                 {
 
-                    // Only a waiting item whose direction is still NULL is handed out; a waiting
-                    // item with a set direction blocks the rest of the queue.
-                    if (ti.TransDir == EmTransDir.NULL)
+                    // Only a waiting outgoing item is handed out; a waiting incoming item
+                    // blocks the rest of the queue.
+                    if (ti.TransDir == EmTransDir.Send)
                     {
                         _logger.Info(string.Format("找到下一个要传输的 {0}", ti));
                         return ti;
@@ -232,12 +232,10 @@ namespace Communication.Common
             TransferInfo transInfo = null;
             foreach (var item in backuplist)
             {
-                // All conditions but the identity and md5 checks test the argument, not the loop
-                // item, so they either pass or fail for the whole scan.
+                // A finished received file with the same md5.
                 if (item != trans
-                        && trans.TranState == EmTransState.Finish
-                        && trans.TransDir != EmTransDir.NULL
-                        && trans.TransAction != EmTransAction.Notice
+                        && item.TranState == EmTransState.Finish
+                        && item.TransDir == EmTransDir.Revice
                         && item.PackageMd5 == trans.PackageMd5)
                 {
                     //找到了，showmesg( 已经存了这个文件)。

@@ -39,6 +39,10 @@ namespace Communication.Model
         /// wifi连接发生异常
         /// </summary>
         Wifi_ConnectError,
+        /// <summary>
+        /// 不可用
+        /// </summary>
+        Disable,
     }
 
     public enum EmEndType
@@ -58,7 +62,7 @@ namespace Communication.Model
         WifiAvailable = 2,
     }
 
-    public enum EmGesture { Drag, Paiyipai,TripleFinger}
+    public enum EmGesture { Drag, Paiyipai,TripleFinger, PullOut}
 
     /// <summary>
     /// Values are 0..3 with no single-bit flags, so they must be compared as whole values, not

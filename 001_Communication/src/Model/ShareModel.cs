@@ -45,6 +45,10 @@ namespace Communication.Model
         ConnectConfirmed, //接收方，同意后通知发送方
         ConnectAuthorizing, //接收方权限认证中
         ConnectAuthFailed, //接收方权限认证失败
+
+        SyncData, //数据同步中，界面显示同连接中
+        Recover, //恢复连接中，界面显示同连接中
+        UsbConnect, //通过USB连接中
     }
     public enum EmWifiWay
     {

@@ -159,8 +159,8 @@ namespace Communication.Model
 
         private void GBluesender_OnPercenChanged(double process)
         {
-            // The first progress report moves the state from WaitingForPC to Transmitting.
-            if (TranState == EmTransState.WaitingForPC)
+            // The first progress report moves the state from WillTransmit to Transmitting.
+            if (TranState == EmTransState.WillTransmit)
             {
                 TranState = EmTransState.Transmitting;
             }
@@ -185,7 +185,7 @@ namespace Communication.Model
         private void GBlueSaver_OnPercenChanged(double process)
         {
             _logger.Debug("debug revice percent ${0}", process);
-            if (TranState == EmTransState.WaitingForPC)
+            if (TranState == EmTransState.WillTransmit)
             {
                 TranState = EmTransState.Transmitting;
             }

@@ -199,14 +199,19 @@ namespace Communication.Wifi
             {
                 if (!bRunFileServer)
                 {
-                    wifiNettyFileServer = CNettyFileServer.GetInstance();
-                    wifiNettyFileServer.OnTransRequest += WifiNettyFileServer_OnTransRequest;
-                    wifiNettyFileServer.OnChannelChange += WifiNettyFileServer_OnChannelChange;
-                    wifiNettyFileServer.OnProcessChange += WifiFileServer_OnProcessChange;
-                    wifiNettyFileServer.OnClientSendProcessChange += WifiNettyFileServer_OnClientSendProcessChange;
-                    wifiNettyFileServer.OnClientSendProcessResult += WifiNettyFileServer_OnClientSendProcessResult;
-                    wifiNettyFileServer.OnResult += WifiFileServer_OnResult;
-                    wifiNettyFileServer.OnPort += WifiNettyFileServer_OnPort;
+                    // The handlers are attached on the first start only, so a restart does not
+                    // handle each event twice.
+                    if (wifiNettyFileServer == null)
+                    {
+                        wifiNettyFileServer = CNettyFileServer.GetInstance();
+                        wifiNettyFileServer.OnTransRequest += WifiNettyFileServer_OnTransRequest;
+                        wifiNettyFileServer.OnChannelChange += WifiNettyFileServer_OnChannelChange;
+                        wifiNettyFileServer.OnProcessChange += WifiFileServer_OnProcessChange;
+                        wifiNettyFileServer.OnClientSendProcessChange += WifiNettyFileServer_OnClientSendProcessChange;
+                        wifiNettyFileServer.OnClientSendProcessResult += WifiNettyFileServer_OnClientSendProcessResult;
+                        wifiNettyFileServer.OnResult += WifiFileServer_OnResult;
+                        wifiNettyFileServer.OnPort += WifiNettyFileServer_OnPort;
+                    }
                     // Port 0 lets the server choose a port. The chosen value arrives later through
                     // OnPort, and FileServerPort reads -1 until then.
                     wifiNettyFileServer.StartFileServer(0);

@@ -1,0 +1,2 @@
+// Imported by WifiDirectServer.cs; holds no types.
+namespace Communication.Wcl.Network { }
