@@ -37,7 +37,7 @@ namespace PcToPhoneWindow
 
         private static Logger _logger = LogManager.GetCurrentClassLogger();
         private System.Windows.Forms.NotifyIcon trayIcon;
-        private System.Windows.Forms.MenuItem BreakLinkMenu;
+        private System.Windows.Forms.ToolStripMenuItem BreakLinkMenu;
 
         public static App Instance = null;
 
@@ -47,7 +47,7 @@ namespace PcToPhoneWindow
         public App(string[] args)
             : base()
         {
-
+            InitializeComponent();
             var isShow = true;
 
             //0.添加未处理的异常的拦截
@@ -382,16 +382,16 @@ namespace PcToPhoneWindow
                     trayIcon.Visible = true;
                     trayIcon.MouseClick -= TrayIcon_MouseClick;
                     trayIcon.MouseClick += TrayIcon_MouseClick;
-                    System.Windows.Forms.ContextMenu contextMenu = new System.Windows.Forms.ContextMenu();
-                    System.Windows.Forms.MenuItem ExItem = new System.Windows.Forms.MenuItem();
+                    System.Windows.Forms.ContextMenuStrip contextMenu = new System.Windows.Forms.ContextMenuStrip();
+                    System.Windows.Forms.ToolStripMenuItem ExItem = new System.Windows.Forms.ToolStripMenuItem();
                     ExItem.Text = Multilanguage.GlobalClass.GetString("App.Exit");
                     ExItem.Click += CloseWindow;
-                    contextMenu.MenuItems.Add(ExItem);
+                    contextMenu.Items.Add(ExItem);
 
-                    BreakLinkMenu = new System.Windows.Forms.MenuItem();
+                    BreakLinkMenu = new System.Windows.Forms.ToolStripMenuItem();
                     BreakLinkMenu.Text = Multilanguage.GlobalClass.GetString("App.Disconnect");
                     BreakLinkMenu.Click += BreakLinkClick;
-                    trayIcon.ContextMenu = contextMenu;
+                    trayIcon.ContextMenuStrip = contextMenu;
                 }
             }
         }
@@ -441,14 +441,14 @@ namespace PcToPhoneWindow
                 {
                     if (isConnect)
                     {
-                        if (trayIcon.ContextMenu.MenuItems.Contains(BreakLinkMenu))
+                        if (trayIcon.ContextMenuStrip.Items.Contains(BreakLinkMenu))
                         {
                             _logger.Info($"has BreakLinkMenu return————————1");
                             return;
                         }
                         else
                         {
-                            trayIcon.ContextMenu.MenuItems.Add(0, BreakLinkMenu);
+                            trayIcon.ContextMenuStrip.Items.Insert(0, BreakLinkMenu);
                             _logger.Info($"has BreakLinkMenu return————————2");
                             return;
                         }
@@ -456,14 +456,14 @@ namespace PcToPhoneWindow
                     else
                     {
 
-                        if (!trayIcon.ContextMenu.MenuItems.Contains(BreakLinkMenu))
+                        if (!trayIcon.ContextMenuStrip.Items.Contains(BreakLinkMenu))
                         {
                             _logger.Info($"no has BreakLinkMenu return————————3");
                             return;
                         }
                         else
                         {
-                            trayIcon.ContextMenu.MenuItems.Remove(BreakLinkMenu);
+                            trayIcon.ContextMenuStrip.Items.Remove(BreakLinkMenu);
                             _logger.Info($"remove BreakLinkMenu————————4");
                         }
                     }

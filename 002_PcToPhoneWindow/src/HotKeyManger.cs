@@ -1,4 +1,5 @@
 using NLog;
+using PcToPhoneWindow.Common;
 using System;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;

@@ -190,7 +190,7 @@ namespace PcToPhoneWindow.Common
         {
             // Tests only the hotspot bit, so other flags in the value do not matter. IsWiFiStart
             // is only ever set to true here, never back to false.
-            if ((wifistate & EmDeviceState.WifiHotSpotEnabled) != 0)
+            if ((wifistate & EmDeviceState.WifiAvailable) != 0)
             {
                 this.MainViewModel.LoginVM.IsWiFiStart = true;
             }
@@ -212,7 +212,7 @@ namespace PcToPhoneWindow.Common
         {
             // When the Bluetooth bit is set, the search control is shown. When it is clear, the
             // discovered list is emptied.
-            if ((devicestate & EmDeviceState.Bluetooth) == EmDeviceState.Bluetooth)
+            if ((devicestate & EmDeviceState.BlueAvailable) == EmDeviceState.BlueAvailable)
             {
                 if (!MainViewModel.LoginVM.ShowSearchControl)
                 {
@@ -607,7 +607,7 @@ namespace PcToPhoneWindow.Common
             get
             {
                 // Recomputed from comlayer on every read. The field only caches the last answer.
-                var tmp = ((comlayer.DeviceState & EmDeviceState.Bluetooth) != 0);
+                var tmp = ((comlayer.DeviceState & EmDeviceState.BlueAvailable) != 0);
                 bluetoothIsActive = tmp;
                 return bluetoothIsActive;
             }
@@ -679,7 +679,7 @@ namespace PcToPhoneWindow.Common
             
             // An explicit open request or a pull-out or down-to-up gesture is accepted straight
             // into the configured save folder, and the window then opens the file.
-            if (trInfo.TransAction == EmTransAction.SaveAndOpen || trInfo.TransGesture == EmGesture.PullOut || trInfo.TransGesture == EmGesture.DownToUp)
+            if (trInfo.TransAction == EmTransAction.SaveAndOpen || trInfo.TransGesture == EmGesture.PullOut || trInfo.TransGesture == EmGesture.TripleFinger)
             {
                 messageWindow.OpenFile = true;
                 messageWindow.SetCurrentTransferInfo(trInfo);
@@ -687,7 +687,7 @@ namespace PcToPhoneWindow.Common
                 _logger.Info(string.Format("SaveAndOpen path = {0} ", trInfo.SavePath));
                 comlayer.DoAcceptTrans(trInfo);
             }
-            else if (trInfo.TransAction ==EmTransAction.OnlySave)
+            else if (trInfo.TransAction ==EmTransAction.Save)
             {
                 //start drag into local windows,change mouse icon
                 MainView.SetCursor();
@@ -716,13 +716,13 @@ namespace PcToPhoneWindow.Common
                         dorecv = false;
                         _logger.Info("no access right");
                         comlayer.DoRejectTrans(trInfo);
-                        trInfo.TranState = EmTransState.CancelByReceiverOnFinishWindows;
+                        trInfo.TranState = EmTransState.DiskAccessError;
                     }
                 }
                 else
                 {
                     _logger.Info("Drag into unknown place..");
-                    trInfo.TranState = EmTransState.CancelByReceiverIntoUnknownPosition;
+                    trInfo.TranState = EmTransState.Refuse;
                     comlayer.DoRejectTrans(trInfo);
                     CommunicationLayer.Instance.GetTransferList().Remove(trInfo);
                     dorecv = false;
@@ -747,7 +747,7 @@ namespace PcToPhoneWindow.Common
             else {
                 // After a rejection, the window closes only when no transfer is still Prepared or
                 // Running.
-                var reveTrans = MainViewModel.TransferInfoList.Where(s => { return s.TranState == EmTransState.Prepared || s.TranState == EmTransState.Running; });
+                var reveTrans = MainViewModel.TransferInfoList.Where(s => { return s.TranState == EmTransState.WillTransmit || s.TranState == EmTransState.Transmitting; });
                 if (reveTrans == null || reveTrans.Count() <= 0)
                 {
                     messageWindow.Close();
@@ -784,7 +784,7 @@ namespace PcToPhoneWindow.Common
             // Marks the device that was last connected so the list can highlight it.
             if (arg1.UserName.Equals(MainViewModel.AToWLastBlue))
             {
-                arg1.UserState = EmUserUIState.SearchResulShowt_LastBlue;
+                arg1.UserState = EmUserUIState.LastBlueConnect;
                 _logger.Info("—————————LastBlueConnect—————————");
             }
             arg1.IsVisibaly = MainViewModel.BlueListVisibaly;
@@ -823,14 +823,14 @@ namespace PcToPhoneWindow.Common
                 // follows can still override this.
                 if (AppManager.Instance.MainViewModel.TestStatus.TestBlue.Contains(arg1.UserName))
                 {
-                    arg1.UserState = EmUserUIState.SearchResulShow_Blue;
+                    arg1.UserState = EmUserUIState.TestBlue;
                     _logger.Info("—————————测试状态蓝牙—————————");
                 }
                 
             }
             if (arg1.UserName.Equals(MainViewModel.AToWLastBlue))
             {
-                arg1.UserState = EmUserUIState.SearchResulShowt_LastBlue;
+                arg1.UserState = EmUserUIState.LastBlueConnect;
                 _logger.Info("—————————LastBlueConnect—————————");
             }
             arg1.IsVisibaly = MainViewModel.BlueListVisibaly;
@@ -856,13 +856,13 @@ namespace PcToPhoneWindow.Common
         #region comlayer
         private void Comlayer_OnDeviceConnectStatusChanged(string sessionid, Communication.Model.ShareEndUser user, EmUserUIState state)
         {
-            if (state == EmUserUIState.BlueReceiveOperationConn)
+            if (state == EmUserUIState.Connected)
             {
                 MainViewModel.LoginVM.Reconnection = false;
                 // Host and port are read here, before the connection thread starts.
                 var ip = user.Equipment.SDLHostIP;
                 var port = user.Equipment.SDLVideoPort;
-                user.UserState = EmUserUIState.BlueReceiveOperationConn;
+                user.UserState = EmUserUIState.Connected;
                 _logger.Info(string.Format("({0}) 响应连接事件connected", AppManager.Instance.SessionId));
                 
                 // Connecting runs on a separate STA thread. The apartment state must be set before
@@ -892,9 +892,9 @@ namespace PcToPhoneWindow.Common
                 thread.Start();
 
             }
-            else if (state == EmUserUIState.ScanBrokenByPhone)  //10
+            else if (state == EmUserUIState.DisConnectRemote || state == EmUserUIState.ConnectCancel)  //10
             {
-                if (state == EmUserUIState.BlueConnFailed)
+                if (state == EmUserUIState.ConnectCancel)
                 {
                     if (this.IsReconn)
                     {
@@ -913,12 +913,12 @@ namespace PcToPhoneWindow.Common
                 }));
                 _logger.Info(string.Format("receive blue state {0}, scr_do_action = 100, breaklink", state));
             }
-            else if (state == EmUserUIState.BlueReceiveRejectConn
-                || state == EmUserUIState.BlueConnFailed
-                || state == EmUserUIState.ScanNotReceiveResponse
-                || state == EmUserUIState.BlueMissingResp)
+            else if (state == EmUserUIState.ConnectRefuse
+                || state == EmUserUIState.ConnectFailed
+                || state == EmUserUIState.NoSignal
+                || state == EmUserUIState.ConnectInUsed)
             {
-                if (state == EmUserUIState.BlueConnFailed)
+                if (state == EmUserUIState.ConnectFailed)
                 {
                     if (this.IsReconn)
                     {
@@ -929,7 +929,7 @@ namespace PcToPhoneWindow.Common
                         BigDataMethod.reportEvent("AW1007", "fail", "reject");
                     }
                 }
-                else if (state == EmUserUIState.ScanNotReceiveResponse)
+                else if (state == EmUserUIState.NoSignal)
                 {
                     if (this.IsReconn)
                     {

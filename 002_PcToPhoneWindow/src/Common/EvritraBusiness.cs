@@ -35,7 +35,7 @@ namespace PcToPhoneWindow.Common
                 _logger.Info(string.Format("打开文件 {0}", savePath));
                 // Runs the path through the shell, which opens it with its associated program.
                 // Errors are logged and not thrown.
-                Process.Start(savePath);
+                Process.Start(new ProcessStartInfo(savePath) { UseShellExecute = true });
             }
             catch (Exception ex)
             {

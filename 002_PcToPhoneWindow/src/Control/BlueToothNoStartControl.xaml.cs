@@ -32,7 +32,7 @@ namespace PcToPhoneWindow.Control
             Common.BigDataMethod.clickEvent("AW1004");
             // Opens the Windows connected-devices settings page through its URI so the user can
             // turn Bluetooth on.
-            System.Diagnostics.Process.Start("ms-settings:connecteddevices");
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ms-settings:connecteddevices") { UseShellExecute = true });
         }
     }
 }

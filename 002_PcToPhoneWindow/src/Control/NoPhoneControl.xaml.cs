@@ -35,7 +35,7 @@ namespace PcToPhoneWindow.Control
             string localConfigUrl = Convert.ToString(RegeditReadHelper.GetCurrentUserRegValue(AppManager.Instance.MainViewModel.KeyPath, "AToWLearnMoreURL", url, Microsoft.Win32.RegistryValueKind.String));
             // An empty or whitespace registry value falls back to the built-in address.
             url = string.IsNullOrWhiteSpace(localConfigUrl) ? url : localConfigUrl;
-            Process.Start(url);
+            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
         }
     }
 }

@@ -147,7 +147,7 @@ namespace PcToPhoneWindow.Control
             Seconds--;
             // Both branches use 55, so the WifiWay check does not change the threshold.
             int maxSecond = 55;
-            if (AppManager.Instance.MainViewModel.SelectEndUser != null && AppManager.Instance.MainViewModel.SelectEndUser.WifiWay == Communication.Model.EmWifiWay.Normal)
+            if (AppManager.Instance.MainViewModel.SelectEndUser != null && AppManager.Instance.MainViewModel.SelectEndUser.WifiWay == Communication.Model.EmWifiWay.Default)
             {
                 maxSecond = 55;
             }

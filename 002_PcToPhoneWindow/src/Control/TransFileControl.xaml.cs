@@ -218,7 +218,7 @@ namespace PcToPhoneWindow.Control
         }
         private bool FilterByReceive(object item)
         {
-            return (item as TransferInfo).TransDir == EmTransDir.Receive;
+            return (item as TransferInfo).TransDir == EmTransDir.Revice;
         }
     }
 }

@@ -20,7 +20,7 @@ namespace PcToPhoneWindow.Converter
                 case EmUserUIState.ConnectAuthorizing:
                     return "../Images/A2W_icon_loading.png";
                 case EmUserUIState.ConnectCancel:
-                case EmUserUIState.ConnectRemote:
+                case EmUserUIState.DisConnectRemote:
                 case EmUserUIState.ConnectCancelByMySelf:
                 case EmUserUIState.ConnectRefuse:
                 case EmUserUIState.ConnectFailed:

@@ -26,7 +26,7 @@ namespace PcToPhoneWindow.Converter
                     return GlobalClass.GetString("emUserUIState.ConnectCancel");
                 case EmUserUIState.ConnectCancelByMySelf:
                     return GlobalClass.GetString("emUserUIState.ConnectCancelByMySelf");
-                case EmUserUIState.ConnectRemote:
+                case EmUserUIState.DisConnectRemote:
                     // This state uses the "DisConnectRemote" text key, not a key named after
                     // itself.
                     return GlobalClass.GetString("emUserUIState.DisConnectRemote");
@@ -40,7 +40,7 @@ namespace PcToPhoneWindow.Converter
                     return GlobalClass.GetString("emUserUIState.ConnectAuthorizing");
                 case EmUserUIState.ConnectAuthFailed:
                     return GlobalClass.GetString("emUserUIState.ConnectAuthFailed");
-                case EmUserUIState.ConnectAllow:
+                case EmUserUIState.ConnectConfirmed:
                     // Null means no text is shown for this state.
                     return null;
                 default:

@@ -22,10 +22,10 @@ namespace PcToPhoneWindow.Converter
                 case EmUserUIState.Recover:
                 case EmUserUIState.ConnectAuthorizing:
                     return parameter == null ? Visibility.Visible : Visibility.Collapsed;
-                case EmUserUIState.ConnectAllow: //点开菜单时候，保证点开菜单显示断开，不显示连接中的动画
+                case EmUserUIState.ConnectConfirmed: //点开菜单时候，保证点开菜单显示断开，不显示连接中的动画
                 case EmUserUIState.LastBlueConnect:
                 case EmUserUIState.ConnectCancel:
-                case EmUserUIState.ConnectRemote:
+                case EmUserUIState.DisConnectRemote:
                 case EmUserUIState.ConnectCancelByMySelf:
                 case EmUserUIState.ConnectRefuse:
                 case EmUserUIState.ConnectFailed:

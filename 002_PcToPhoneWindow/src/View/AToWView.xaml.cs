@@ -254,7 +254,7 @@ namespace PcToPhoneWindow.View
                 return;
             }
 
-            if (AppManager.Instance.DropMode == EmDropMode.NONE)
+            if (AppManager.Instance.DropMode == EmDropMode.None)
             {
                 AppManager.Instance.DropMode = EmDropMode.DropToPhone;
             }
@@ -337,7 +337,7 @@ namespace PcToPhoneWindow.View
         /// <returns></returns>
         private int GetTransCount()
         {
-            return AppManager.Instance.MainViewModel.TransferInfoList.Count(s => s.TranState == EmTransState.transfering || s.TranState == EmTransState.none);
+            return AppManager.Instance.MainViewModel.TransferInfoList.Count(s => s.TranState == EmTransState.Transmitting || s.TranState == EmTransState.WillTransmit);
         }
 
         private async void Window_Drop(object sender, DragEventArgs e)
@@ -362,7 +362,7 @@ namespace PcToPhoneWindow.View
                 return;
             }
 
-            if (AppManager.Instance.DropMode == EmDropMode.NONE)
+            if (AppManager.Instance.DropMode == EmDropMode.None)
             {
                 AppManager.Instance.DropMode = EmDropMode.DropToPhone;
             }
@@ -810,7 +810,7 @@ namespace PcToPhoneWindow.View
                 }
                 //Set the mobile window to the parent window
                 WndHelper.SetParent_GWL(aToWVM.PhoneHandle, mHandle);
-                if (AppManager.Instance.MainViewModel.ConnedLayout == EmLayoutMode.Normal)
+                if (AppManager.Instance.MainViewModel.ConnedLayout == EmConnedLayout.Normal)
                 {
                     WindowsHelper.BringWindowToTop(aToWVM.PhoneHandle);
                 }

@@ -136,12 +136,12 @@ namespace PcToPhoneWindow.View
             }
             if (e.PropertyName == "TranState")
             {
-                if (_CurrentTransferInfo.TranState == EmTransState.TransComplete)
+                if (_CurrentTransferInfo.TranState == EmTransState.Finish)
                 {
                     _logger.Info("_CurrentTransferInfo_PropertyChanged -->传输完成取消显示");
                     // Only a completed BeatBeat transfer closes the popup at once; other completed
                     // transfers leave closing to the timer.
-                    if (_CurrentTransferInfo.TransGesture == EmGesture.BeatBeat)
+                    if (_CurrentTransferInfo.TransGesture == EmGesture.Paiyipai)
                     {
                         AppManager.Instance.MainViewModel.TransFileCount = 0;
                         AppManager.Instance.MainViewModel.ShowRedDot = false;
@@ -151,7 +151,7 @@ namespace PcToPhoneWindow.View
                     }
                     BigDataMethod.reportEvent("AW3008", "result", "success");
                 }
-                else if (_CurrentTransferInfo.TranState == EmTransState.TransCancel)
+                else if (_CurrentTransferInfo.TranState == EmTransState.Cancel)
                 {
                     // The text is queued but the window closes on the following line, so it may
                     // never be seen.
@@ -165,12 +165,12 @@ namespace PcToPhoneWindow.View
                 }
 
                 //网络断开链接
-                else if (_CurrentTransferInfo.TranState == EmTransState.TransWifiDisconnect)
+                else if (_CurrentTransferInfo.TranState == EmTransState.NetError)
                 {
                     BigDataMethod.reportEvent("AW3008", "result", "fail", "fail", "no WiFi");
                 }
                 //没有足够的存储空间
-                else if (_CurrentTransferInfo.TranState == EmTransState.TransNoMemory)
+                else if (_CurrentTransferInfo.TranState == EmTransState.DiskFullError)
                 {
                     BigDataMethod.reportEvent("AW3008", "result", "fail", "fail", "no space");
                 }
@@ -219,8 +219,8 @@ namespace PcToPhoneWindow.View
 
             // Only files that are ready or in progress are counted; finished, cancelled or failed
             // ones are left out.
-            pcCount = AppManager.Instance.MainViewModel.TransferInfoList.Count(s => s.TransDir == EmTransDir.HostToClient && (s.TranState == EmTransState.TransReady || s.TranState == EmTransState.TransOk));
-            phoneCount = AppManager.Instance.MainViewModel.TransferInfoList.Count(s => s.TransDir == EmTransDir.ClientToHost && (s.TranState == EmTransState.TransReady || s.TranState == EmTransState.TransOk));
+            pcCount = AppManager.Instance.MainViewModel.TransferInfoList.Count(s => s.TransDir == EmTransDir.Revice && (s.TranState == EmTransState.WillTransmit || s.TranState == EmTransState.Transmitting));
+            phoneCount = AppManager.Instance.MainViewModel.TransferInfoList.Count(s => s.TransDir == EmTransDir.Send && (s.TranState == EmTransState.WillTransmit || s.TranState == EmTransState.Transmitting));
 
             string message = "";
             int sum = phoneCount + pcCount;

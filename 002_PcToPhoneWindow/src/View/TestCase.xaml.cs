@@ -62,7 +62,7 @@ namespace PcToPhoneWindow.View
                     return;
                 // Only a device that is currently disconnected is connected; any other state
                 // leaves it alone.
-                if (det.UserState != EmUserUIState.Disconnected)
+                if (det.UserState != EmUserUIState.None)
                     return;
                 CommunicationLayer.Instance.Connect(det, false);
             }

@@ -109,7 +109,7 @@ namespace PcToPhoneWindow.View
                 return;
 
             // The full-screen check only applies in the EdgeHide and None layouts.
-            if (AppManager.Instance.LayoutMode == EmLayoutMode.EdgeHide || AppManager.Instance.LayoutMode == EmLayoutMode.None)
+            if (AppManager.Instance.LayoutMode == EmLayoutMode.EdgeHide || AppManager.Instance.LayoutMode == EmLayoutMode.Normal)
             {
                 if (IsFullScreen())
                     return;

@@ -527,18 +527,18 @@ namespace PcToPhoneWindow.ViewModel
                 {
                     if (item.UserName == _AToWLastBlue)//匹配到上次蓝牙列表
                     {
-                        if (item.UserState != EmUserUIState.CheckingCodec)
+                        if (item.UserState != EmUserUIState.Connecting)
                         {
-                            item.UserState = EmUserUIState.IsConnected;
+                            item.UserState = EmUserUIState.LastBlueConnect;
                         }
                         idex = LoginVM.ShareEndUsers.IndexOf(item);
 
                     }
                     else
                     {
-                        if (item.UserState != EmUserUIState.SyncDriver && item.UserState != EmUserUIState.UsbConnect && item.UserState != EmUserUIState.CheckingCodec)
+                        if (item.UserState != EmUserUIState.Connecting && item.UserState != EmUserUIState.UsbConnect && item.UserState != EmUserUIState.Connecting)
                         {
-                            item.UserState = EmUserUIState.Normal;  //其他手机重置为可连接
+                            item.UserState = EmUserUIState.None;  //其他手机重置为可连接
                         }
                     }
                 }
@@ -777,7 +777,7 @@ namespace PcToPhoneWindow.ViewModel
         internal int RefreshTransFileCount()
         {
             int ret = AppManager.Instance.MainViewModel.TransferInfoList
-                .Count(s => s.TranState == EmTransState.Ready || s.TranState == EmTransState.Transing);
+                .Count(s => s.TranState == EmTransState.WillTransmit || s.TranState == EmTransState.Transmitting);
 
             return ret;
         }
@@ -1392,14 +1392,14 @@ namespace PcToPhoneWindow.ViewModel
                 {
                     // This state is set from a worker thread, while the failure state below is set
                     // on the dispatcher.
-                    shareEndUser.UserState = EmUserUIState.CheckingCodec;
+                    shareEndUser.UserState = EmUserUIState.Connecting;
 
                     //------尝试自动下载codec----------
                     if (!CodecHelper.Instance.SynDownloadAndRegistDll())
                     {
                         System.Windows.Application.Current.Dispatcher.BeginInvoke((Action)(() =>
                         {
-                            shareEndUser.UserState = EmUserUIState.NotConnected;
+                            shareEndUser.UserState = EmUserUIState.ConnectFailed;
                             AppManager.Instance.MainViewModel.LoginVM.NetErrorTips = true;
                         }));
                         return;
@@ -1439,7 +1439,7 @@ namespace PcToPhoneWindow.ViewModel
             }));
 
             CreateDiffNetTimer();
-            shareEndUser.UserState = EmUserUIState.SyncDriver;
+            shareEndUser.UserState = EmUserUIState.Connecting;
 
             AppManager.Instance.Connect(shareEndUser, isRetry);
         }
@@ -1451,7 +1451,7 @@ namespace PcToPhoneWindow.ViewModel
         /// </summary>
         private void CreateDiffNetTimer()
         {
-            if (SelectEndUser.WifiWay != EmWifiWay.Lan)//非局域网
+            if (SelectEndUser.WifiWay != EmWifiWay.LocalNetWork)//非局域网
             {
                 this.diffNetTimer = new DispatcherTimer();
                 diffNetTimer.Interval = TimeSpan.FromSeconds(15);
@@ -1468,7 +1468,7 @@ namespace PcToPhoneWindow.ViewModel
         /// </summary>
         private void DiffNetTimer_Tick(object sender, EventArgs e)
         {
-            bool hadLan = this.SelectEndUser.WifiWay == EmWifiWay.Lan;
+            bool hadLan = this.SelectEndUser.WifiWay == EmWifiWay.LocalNetWork;
             StopDiffNetTimer(hadLan);
         }
 
@@ -1530,7 +1530,7 @@ namespace PcToPhoneWindow.ViewModel
                 // The selected user is marked AWConnect before BreakLink clears the selection.
                 if (SelectEndUser != null)
                 {
-                    SelectEndUser.UserState = EmUserUIState.AWConnect;
+                    SelectEndUser.UserState = EmUserUIState.ConnectCancelByMySelf;
                 }
                 BreakLink(false);
             }
@@ -1620,12 +1620,12 @@ namespace PcToPhoneWindow.ViewModel
                 if (item.ToString() == _AToWLastBlue)//匹配到上次蓝牙列表
                 {
                     //设置状态
-                    item.UserState = EmUserUIState.IsConnected;
+                    item.UserState = EmUserUIState.Connected;
                     index = idex;
                 }
                 else//设置后续状态
                 {
-                    item.UserState = EmUserUIState.Normal;
+                    item.UserState = EmUserUIState.None;
                 }
                 idex++;
             }
@@ -1719,7 +1719,7 @@ namespace PcToPhoneWindow.ViewModel
                             BigDataMethod.reportEvent("AW1007", "result", "success");
                         }
                         _logger.Info($"界面连接成功后 设置状态");
-                        SelectEndUser.UserState = EmUserUIState.IsConnected;
+                        SelectEndUser.UserState = EmUserUIState.Connected;
                         SaveLastBlueID();
                         _ReconnectionBlueID = SelectEndUser.DeviceId;
                         // The phone handle comes from the native callback and is stored only here.
