@@ -1,0 +1,79 @@
+using System.Collections.Generic;
+using System.Linq;
+using Communication.Common;
+using Communication.Model;
+using Communication.Wifi;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Communication.Tests
+{
+    [Collection("phone")]
+    public class CommandChannelTests
+    {
+        [Fact]
+        public void CommandChannelCarriesThePhoneCommandsAndThePhoneSettings()
+        {
+            var seen = new List<EmUserUIState>();
+            CommunicationLayer.Instance.OnDeviceConnectStatusChanged += (s, u, state) => { lock (seen) seen.Add(state); };
+            using var phone = Phone.Connected(0x1001);
+            Phone.WaitFor(() => { lock (seen) return seen.Contains(EmUserUIState.Connected); });
+
+            CommunicationLayer.Instance.SendKeyChar(phone.User, 'x');
+            Assert.Equal("{\"type\":7,\"key\":\"x\"}", phone.Read().ToString(Newtonsoft.Json.Formatting.None));
+            CommunicationLayer.Instance.SendSettings(phone.User, new Dictionary<string, string> { ["lockscreen"] = "1", ["media"] = "0", ["office"] = null });
+            Assert.Equal("{\"type\":6,\"lockscreen\":1,\"media\":\"0\"}", phone.Read().ToString(Newtonsoft.Json.Formatting.None));
+            CommunicationLayer.Instance.PhoneOpenAsyncScreen(phone.User, true);
+            Assert.Equal("{\"type\":9,\"status\":1}", phone.Read().ToString(Newtonsoft.Json.Formatting.None));
+            CommunicationLayer.Instance.SetVideoStreamMode(phone.User, true, false);
+            Assert.Equal("{\"type\":8,\"status\":2}", phone.Read().ToString(Newtonsoft.Json.Formatting.None));
+
+            Dictionary<string, string> applied = null;
+            CommunicationLayer.Instance.OnSettingConfigChanged += cfg => applied = cfg;
+            phone.Send("{\"type\":6,\"lockscreen\":0}");
+            Phone.WaitFor(() => applied != null);
+            Assert.Equal("0", applied["lockscreen"]);
+            Assert.False(applied.ContainsKey("type"));
+        }
+
+        [Fact]
+        public void DroppedChannelIsReportedAndTheLinkMarkedBroken()
+        {
+            var reported = new List<ShareEndUser>();
+            using var phone = Phone.Connected(0x1002);
+            CommunicationLayer.Instance.OnDeviceConnectStatusChanged += (s, u, state) => { lock (reported) reported.Add(u); };
+
+            phone.Cmd.Close();
+            Phone.WaitFor(() => { lock (reported) return reported.Contains(phone.User); });
+            Assert.Equal(EmConnState.Wifi_ConnectError, phone.User.ConntionState);
+        }
+
+        [Fact]
+        public void HelloReplyGivesTheDeviceItsAddressPortsAndCodecThenItsCommandChannel()
+        {
+            using var phone = Phone.Connected(0x1003);
+            using var next = Phone.Listening();
+
+            phone.Send(new JObject
+            {
+                ["type"] = (int)HsProtoFileOp.sdl_hello_request,
+                ["status"] = (int)EmBlueStateType.ACCEPTED,
+                ["ip"] = "127.0.0.1",
+                ["port"] = "5555",
+                ["commandport"] = next.Port.ToString(),
+                ["fileport"] = 7001,
+                ["nettype"] = (int)EmWifiWay.LocalNetWork,
+                ["codec"] = 28,
+            }.ToString());
+
+            next.Cmd = next.Accept();
+            Assert.Equal("127.0.0.1", phone.User.Equipment.SDLHostIP);
+            Assert.Equal("5555", phone.User.Equipment.SDLVideoPort);
+            Assert.Equal(next.Port, phone.User.Equipment.CommandPort);
+            Assert.Equal(7001, phone.User.Equipment.TransFilePort);
+            Assert.Equal(28, phone.User.Equipment.VideoCodec);
+            Assert.Equal(EmWifiWay.LocalNetWork, phone.User.WifiWay);
+            Phone.WaitFor(() => phone.User.ConntionState == EmConnState.Wifi_Connected);
+        }
+    }
+}
