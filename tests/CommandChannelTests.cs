@@ -75,5 +75,27 @@ namespace Communication.Tests
             Assert.Equal(EmWifiWay.LocalNetWork, phone.User.WifiWay);
             Phone.WaitFor(() => phone.User.ConntionState == EmConnState.Wifi_Connected);
         }
+        [Fact]
+        public void DisconnectByTheUserTellsThePhoneAndByThePhoneIsShownAsRemote()
+        {
+            using var mine = Phone.Connected(0x1004);
+            CommunicationLayer.Instance.DisConnect(mine.User);
+            var bye = mine.Read();
+            Assert.Equal((int)HsProtoFileOp.sdl_disconnect_request, (int)bye["type"]);
+            Assert.Equal(EmConnState.DisConnecting, mine.User.ConntionState);
+            Assert.Equal(0, mine.Cmd.GetStream().Read(new byte[1], 0, 1));
+
+            var seen = new List<EmUserUIState>();
+            using var theirs = Phone.Connected(0x1005);
+            CommunicationLayer.Instance.OnDeviceConnectStatusChanged += (s, u, state) => { if (u == theirs.User) lock (seen) seen.Add(state); };
+            theirs.Send(new JObject { ["type"] = (int)HsProtoFileOp.sdl_disconnect_request, ["status"] = 3 }.ToString());
+            Phone.WaitFor(() => { lock (seen) return seen.Contains(EmUserUIState.DisConnectRemote); });
+            Assert.Equal(0, theirs.Cmd.GetStream().Read(new byte[1], 0, 1));
+
+            // Both disconnects stop the file server, as the program does; the next connect starts it.
+            int port = WifiWraper.GetInstance().FileServerPort;
+            WifiWraper.GetInstance().StartFileTransServer();
+            Phone.WaitFor(() => WifiWraper.GetInstance().FileServerPort != port);
+        }
     }
 }

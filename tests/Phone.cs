@@ -59,6 +59,7 @@ namespace Communication.Tests
             phone.User.Equipment.CommandPort = phone.Port;
             WifiWraper.GetInstance().ConnectAdapter(phone.User);
             phone.Cmd = phone.Accept();
+            phone.Cmd.GetStream().ReadTimeout = 5000;
             WaitFor(() => phone.User.ConntionState == EmConnState.Wifi_Connected);
             return phone;
         }

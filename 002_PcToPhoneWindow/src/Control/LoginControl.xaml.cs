@@ -279,7 +279,7 @@ namespace PcToPhoneWindow.Control
             AppManager.Instance.IsReconn = true;
 
             // Unlike connect, this calls at once with no 300 ms delay.
-            AppManager.Instance.MainViewModel.ConnectingClick(enduser, false);
+            AppManager.Instance.MainViewModel.ConnectingClick(enduser, true);
         }
     }
 }

@@ -1514,10 +1514,8 @@ namespace PcToPhoneWindow.ViewModel
                     return false;
                 }
 
-                // The lookup matches the stored ID against DeviceId, while the startup value is
-                // read from the AToWLastBlue key, which SaveLastBlueID fills with UserName. A
-                // match at startup depends on those two values being the same.
-                ShareEndUser user = LoginVM.ShareEndUsers.FirstOrDefault(s => s.DeviceId.Equals(_ReconnectionBlueID));
+                // The stored ID is the user name, as SaveLastBlueID writes it to the AToWLastBlue key.
+                ShareEndUser user = LoginVM.ShareEndUsers.FirstOrDefault(s => s.UserName.Equals(_ReconnectionBlueID));
                 if (user == null)
                 {
                     _logger.Debug($"Have no found  user:{_ReconnectionBlueID}");
@@ -1616,8 +1614,7 @@ namespace PcToPhoneWindow.ViewModel
             int idex = 0;
             foreach (var item in LoginVM.ShareEndUsers)
             {
-                // The match here uses ToString(), while Timer_resetState_Tick matches on UserName.
-                if (item.ToString() == _AToWLastBlue)//匹配到上次蓝牙列表
+                if (item.UserName == _AToWLastBlue)//匹配到上次蓝牙列表
                 {
                     //设置状态
                     item.UserState = EmUserUIState.Connected;
@@ -1721,7 +1718,7 @@ namespace PcToPhoneWindow.ViewModel
                         _logger.Info($"界面连接成功后 设置状态");
                         SelectEndUser.UserState = EmUserUIState.Connected;
                         SaveLastBlueID();
-                        _ReconnectionBlueID = SelectEndUser.DeviceId;
+                        _ReconnectionBlueID = SelectEndUser.UserName;
                         // The phone handle comes from the native callback and is stored only here.
                         // Until then every key action and every ShowWindow call that uses
                         // _PhoneHandle works on IntPtr.Zero or returns early.
