@@ -50,7 +50,9 @@ namespace Communication.BlueTooth
 
 
 
-        public void SendMessage(byte[] msg)
+        void ISendMessage.SendMessage(byte[] msg) => SendMessage(msg);
+
+        public int SendMessage(byte[] msg)
         {
             int res = -1;
             uint dwWritten;
@@ -80,6 +82,7 @@ namespace Communication.BlueTooth
             }
             if(res !=0)
             _logger.Warn(string.Format("send failed : {0}", res.ToString("X")));
+            return res;
         }
 
         public void SendText(string txt)

@@ -280,15 +280,15 @@ namespace Communication.BlueTooth
         public int TurnOff()
         {
             _logger.Info("bluetooth turn off");
-            // CloseAll sets the manager to null, and GetRadio returns null without a manager. The
-            // result is -1 whenever no radio is returned.
-            CloseAll();
+            // The radio is turned off before CloseAll, which sets the manager to null. The result
+            // is -1 when no radio is found.
             int rect = -1;
             wclBluetoothRadio radio = GetRadio();
             if (radio != null)
             {
                 rect = radio.TurnOff();
             }
+            CloseAll();
             return rect;
         }
 
@@ -891,7 +891,7 @@ namespace Communication.BlueTooth
 
         /// <summary>
         /// Messages go out only through the endpoint's own BlueClient. Null endpoints and
-        /// unconnected clients are logged and return -1.
+        /// unconnected clients are logged and return -1; otherwise the write's result, 0 on success.
         /// </summary>
         private int SendMessage(ShareEndUser bendpoint, byte[] msg, int client1server2 = 0) {
             int rect = -1;
@@ -904,7 +904,7 @@ namespace Communication.BlueTooth
                 _logger.Info(bendpoint.BlueClient.DetailInfo());
                 return rect;
             }
-            bendpoint.BlueClient.SendMessage(msg);
+            rect = bendpoint.BlueClient.SendMessage(msg);
             return rect;
         }
         #endregion

@@ -225,8 +225,20 @@ namespace Communication.Common
             TransManager.Queue.UnRegister(trInfo.TransId);
         }
 
+        /// <summary>
+        /// Once the Bluetooth link is up, asks the peer for its name and Wi-Fi (getinfo); the peer
+        /// answers with its own, and that answer lets a waiting transfer go on
+        /// (TransManager.OnMessageGetInfoResponse).
+        /// </summary>
         public void SendHelloWhenConntected(ShareEndUser trans, bool isretry)
-        { }
+        {
+            JObject job = new JObject();
+            job["type"] = (int)HsProtoFileOp.sdl_getinfo_request;
+            job["devicename"] = EvritraBusiness.GetDeviceName();
+            job["ico"] = "1.jpg";
+            job["wifiserver"] = EvritraBusiness.LocalWifiAddr;
+            BlueToothDevice.GetInstance().SendMessage(trans, job.ToString(Newtonsoft.Json.Formatting.None), (int)EmRetryType.None);
+        }
 
         /// <summary>
         /// Once the peer accepts, the file goes over Wi-Fi. Only in Bluetooth demo mode is it sent
