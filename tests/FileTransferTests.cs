@@ -98,6 +98,7 @@ namespace Communication.Tests
             Assert.Equal(body, Phone.ReadFrame(file, out type));
             Assert.Equal(2, type);
             Phone.WaitFor(() => trans.TranState == EmTransState.Finish);
+            Directory.Delete(Path.GetDirectoryName(source), true);
         }
 
         [Fact]
@@ -128,6 +129,7 @@ namespace Communication.Tests
             Assert.Equal(3, (int)answer["status"]);
             Phone.WaitFor(() => outgoing.TranState == EmTransState.Cancel);
             Assert.Equal("keep me", File.ReadAllText(source));
+            Directory.Delete(Path.GetDirectoryName(source), true);
         }
     }
 }

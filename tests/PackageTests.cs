@@ -22,6 +22,7 @@ namespace Communication.Tests
             var many = Assert.IsType<PacketMultiFile>(CommunicationLayer.Instance.CreatePackageFrom(new[] { a, b }));
             Assert.Equal(new[] { a, b }, many.InnerFiles.ConvertAll(f => f.FileFullPath));
             Assert.Equal(12, many.Size);
+            Directory.Delete(dir, true);
         }
     }
 }

@@ -178,6 +178,10 @@ namespace PcToPhoneWindow.Common
             DeviceState = comlayer.DeviceState;
 
             SystemEvents.SessionSwitch += SystemEvents_SessionSwitch;
+            // Display off for LongOffTime ends the link; 10 minutes as the lock-screen setting's default.
+            displaylistener = new DisplayListener() { LongOffTime = TimeSpan.FromMinutes(10) };
+            displaylistener.LongOffIdead += SCDelaylistener_Changed;
+            displaylistener.Register();
 
             uint taskIndex1 = 0;
             // Registers the thread that calls Initialize with the "Pro Audio" multimedia task. The

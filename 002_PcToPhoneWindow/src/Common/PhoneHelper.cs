@@ -10,14 +10,16 @@ namespace PcToPhoneWindow.Common
     {
         /// <summary>
         /// Builds the mirror request for a USB (adb) connection and passes it to the bridge with no
-        /// owner window. The serial selects the device; the ip and port sent alongside it are fixed
-        /// values here.
+        /// owner window. The serial selects the device; the ip sent alongside it is adbip of
+        /// C:\config.ini [config] (this machine, 127.0.0.1, by default) and the port is fixed.
         /// </summary>
         public static void CreatePhoneConectByADB(string deviceName)
         {
             JObject serverinfo = new JObject();
             serverinfo["connway"] = 0;
-            serverinfo["ip"] = "192.168.50.58";
+            string adbip = "127.0.0.1";
+            WndHelper.LocalConfigTryGet("adbip", ref adbip);
+            serverinfo["ip"] = adbip;
             serverinfo["port"] = 5555;
             serverinfo["recoder"] = false;
             serverinfo["serial"] = deviceName;
