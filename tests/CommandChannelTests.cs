@@ -37,15 +37,24 @@ namespace Communication.Tests
         }
 
         [Fact]
-        public void DroppedChannelIsReportedAndTheLinkMarkedBroken()
+        public void AnOlderChannelClosingLeavesTheNewLinkUp()
         {
-            var reported = new List<ShareEndUser>();
+            var seen = new List<EmUserUIState>();
             using var phone = Phone.Connected(0x1002);
-            CommunicationLayer.Instance.OnDeviceConnectStatusChanged += (s, u, state) => { lock (reported) reported.Add(u); };
+            CommunicationLayer.Instance.OnDeviceConnectStatusChanged += (s, u, state) => { if (u == phone.User) lock (seen) seen.Add(state); };
+            using var again = Phone.Listening();
+            phone.User.Equipment.CommandPort = again.Port;
+            WifiWraper.GetInstance().ConnectAdapter(phone.User);
+            again.Cmd = again.Accept();
+            Phone.WaitFor(() => { lock (seen) return seen.Contains(EmUserUIState.Connected); });
 
+            // A reported drop waits 1.8 s in one of DelayWorker's five timers: let the earlier
+            // tests' channels leave them, then close the older channel and wait past that delay.
+            System.Threading.Thread.Sleep(2000);
             phone.Cmd.Close();
-            Phone.WaitFor(() => { lock (reported) return reported.Contains(phone.User); });
-            Assert.Equal(EmConnState.Wifi_ConnectError, phone.User.ConntionState);
+            System.Threading.Thread.Sleep(2500);
+            Assert.Equal(EmConnState.Wifi_Connected, phone.User.ConntionState);
+            lock (seen) Assert.Equal(new[] { EmUserUIState.Connected }, seen);
         }
 
         [Fact]

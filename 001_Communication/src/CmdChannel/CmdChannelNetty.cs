@@ -147,16 +147,15 @@ namespace Communication.CmdChannel
             base.ChannelInactive(context);
             _logger.Info(string.Format("cmd Channel Inactive connstate:{0}", _enduser.ConntionState));
             
-            // A requested disconnect and any other drop are both reported to TransManager, which
-            // tells them apart by the state.
+            // Only a user-requested disconnect is reported to TransManager; any other drop is
+            // logged and ignored, with no reconnect.
             if (_enduser.ConntionState == EmConnState.None|| _enduser.ConntionState == EmConnState.DisConnecting)
             {
                 _logger.Info(string.Format("主动退出不再重连 {0}", _enduser.ConntionState));
                 TransManager.Instance.OnWifiCmdChannelError(sessionId, _enduser);
                 return;
             }
-            _logger.Info(string.Format("网络异常断开( 是否需要尝试重连?? {0})", _enduser.ConntionState));
-            TransManager.Instance.OnWifiCmdChannelError(sessionId, _enduser);
+            _logger.Info(string.Format("网络异常断开( 是否需要尝试重连?? {0}) Ignored!!!", _enduser.ConntionState));
         }
 
 

@@ -7,8 +7,8 @@ namespace Communication.Common
     /// TransMngScreenCopy), 5 file answer (SDLRespPostFile, status 1/2/3), 6 settings, 999 ping;
     /// quick-post PC to PC uses EmBlueMsgType's numbers: 0 request, 1 response, 100 getinfo, 101
     /// getinfo answer (sent as sdl_getinfo_respone, read as s_get_info_response), 102 file data,
-    /// 103 next block. Disconnect takes 11: EmBlueMsgType says 7, but 7 is the key message
-    /// (CommunicationLayer.SendKeyChar) on the same command channel, so it must not be reused.
+    /// 103 next block, and 7 disconnect (SDLRequestDisconnect). The PC also sends 7 as the key
+    /// message (CommunicationLayer.SendKeyChar); that one only goes to the phone.
     /// </summary>
     public enum HsProtoFileOp
     {
@@ -18,7 +18,7 @@ namespace Communication.Common
         sdl_fileop_request = 4,
         sdl_fileop_response = 5,
         sdl_setting = 6,
-        sdl_disconnect_request = 11,
+        sdl_disconnect_request = 7,
         sdl_getinfo_request = 100,
         sdl_getinfo_respone = 101,
         s_get_info_response = 101,
