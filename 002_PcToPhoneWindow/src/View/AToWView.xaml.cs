@@ -48,6 +48,13 @@ namespace PcToPhoneWindow.View
 
             aToWVM = AppManager.Instance.MainViewModel;
             this.DataContext = this.aToWVM;
+            // The debug test panel exists only in the test mode (config bluelist).
+            if (aToWVM.TestStatus.ShowTestBlueList)
+            {
+                var testCase = new TestCase { HorizontalAlignment = HorizontalAlignment.Left };
+                Grid.SetRow(testCase, 2);
+                grid_Win.Children.Add(testCase);
+            }
 
             this.Loaded -= AToWView_Loaded;
             this.Loaded += AToWView_Loaded;
