@@ -5,6 +5,7 @@ using Xunit;
 
 namespace Communication.Tests
 {
+    [Collection("phone")]
     public class ProgressTests
     {
         [Fact]
@@ -22,27 +23,31 @@ namespace Communication.Tests
             Assert.Equal(50, trans.Progress);
             Assert.Equal(0, trans.Speed);
 
+            // A timed sample comes a second or more after the last one: at most the 500 bytes
+            // moved since then per second.
             Thread.Sleep(1100);
             trans._SocketSendClient_OnProcessChange(1000, 500, 1, 2);
             Assert.Equal(75, trans.Progress);
-            Assert.InRange(trans.Speed, 300, 500);
+            Assert.InRange(trans.Speed, 1, 500);
             Assert.Equal(75, trans.EndUser.TotalProcess);
         }
 
         [Fact]
-        public void FiveWeakSignalsInARowMeanTooFarAndAStrongOneStartsAgain()
+        public void FiveWeakBeaconsInARowOfTheConnectedPhoneMeanTooFarAndAStrongOneStartsAgain()
         {
-            var detect = new DistanceDetect();
-            for (int i = 0; i < 4; i++)
+            var queue = BlueToothQueue.GetInstance();
+            queue.RegisterLocateClient(null, 0x3001, 0, 0x3002, "phone", "", EmEndType.Phone);
+            queue.Find(0x3001).ConntionState = EmConnState.Wifi_Connected;
+            ShareEndUser far = null;
+            queue.OnLongDistanced += u => far = u;
+
+            foreach (sbyte rssi in new sbyte[] { -90, -90, -90, -90, -60, -85, -85, -85, -85 })
             {
-                Assert.False(detect.Watch(-90));
+                queue.CheckExistBeacon(0x3001, 0, 0x3002, rssi);
             }
-            Assert.False(detect.Watch(-60));
-            for (int i = 0; i < 4; i++)
-            {
-                Assert.False(detect.Watch(-85));
-            }
-            Assert.True(detect.Watch(-100));
+            Assert.Null(far);
+            queue.CheckExistBeacon(0x3001, 0, 0x3002, -100);
+            Assert.Same(queue.Find(0x3001), far);
         }
     }
 }

@@ -190,12 +190,6 @@ namespace wclBluetooth
     /// </summary>
     public class wclRfCommServerClientConnection
     {
-        internal wclRfCommServerClientConnection(wclRfCommServer Server, long Address)
-        {
-            this.Server = Server;
-            this.Address = Address;
-        }
-
         public long Address { get; private set; }
         public wclRfCommServer Server { get; private set; }
 

@@ -1,8 +1,7 @@
 // Stand-in for the third-party wcl Bluetooth/Wi-Fi library, namespace wclWiFi. It drives no
 // radio; only the members the project calls are here. The Wi-Fi client finds no interface and no
 // network on this machine (empty arrays); a wclWiFiInterface, whatever its Id, answers
-// WCL_E_DEVICE_NOT_FOUND. The soft AP starts and stops (raising OnStarted/OnStopped) but nothing
-// goes on air, so no device ever joins it.
+// WCL_E_DEVICE_NOT_FOUND, and so does the soft AP: it never starts and no device joins it.
 using System;
 using wclCommon;
 
@@ -43,8 +42,7 @@ namespace wclWiFi
         auSharedKey,
         auWpa,
         auWpaPsk,
-        auRsna,
-        auRsnaPsk
+        auRsna
     }
 
     public enum wclWiFiCipherAlgorithm
@@ -52,7 +50,6 @@ namespace wclWiFi
         caNone,
         caWep40,
         caTkip,
-        caCcmp,
         caWep104,
         caWep
     }
@@ -60,7 +57,6 @@ namespace wclWiFi
     [Flags]
     public enum wclWiFiAvailableNetworkFlags
     {
-        nfNone = 0,
         nfConnected = 1
     }
 
@@ -195,72 +191,38 @@ namespace wclWiFi
     public delegate void wclWiFiDirectSoftAPDisconnectedEvent(object Sender, wclWiFiDirectDevice Device);
 
     /// <summary>
-    /// A Wi-Fi hotspot. Start keeps the SSID and passphrase and raises OnStarted; GetSsid and
-    /// GetPassphrase give them back while it is started.
+    /// A Wi-Fi hotspot. This machine has no Wi-Fi interface, so, as wclWiFiInterface, every call
+    /// answers WCL_E_DEVICE_NOT_FOUND and no event is raised.
     /// </summary>
     public class wclWiFiSoftAP
     {
-        private bool FActive;
-        private string FSsid;
-        private string FPassphrase;
-
+#pragma warning disable CS0067 // raised when the hotspot starts or stops or a device joins; none does here
         public event EventHandler OnStarted;
         public event EventHandler OnStopped;
-#pragma warning disable CS0067 // raised when a device joins or leaves; none does here
         public event wclWiFiDirectSoftAPConnectedEvent OnDeviceConnected;
         public event wclWiFiDirectSoftAPDisconnectedEvent OnDeviceDisconnected;
 #pragma warning restore CS0067
 
         public int Start(string Ssid, string Passphrase)
         {
-            if (FActive)
-            {
-                return wclErrors.WCL_E_ALREADY_ACTIVE;
-            }
-            FActive = true;
-            FSsid = Ssid;
-            FPassphrase = Passphrase;
-            if (OnStarted != null)
-            {
-                OnStarted(this, EventArgs.Empty);
-            }
-            return wclErrors.WCL_E_SUCCESS;
+            return wclErrors.WCL_E_DEVICE_NOT_FOUND;
         }
 
         public int Stop()
         {
-            if (!FActive)
-            {
-                return wclErrors.WCL_E_NOT_ACTIVE;
-            }
-            FActive = false;
-            if (OnStopped != null)
-            {
-                OnStopped(this, EventArgs.Empty);
-            }
-            return wclErrors.WCL_E_SUCCESS;
+            return wclErrors.WCL_E_DEVICE_NOT_FOUND;
         }
 
         public int GetSsid(out string Ssid)
         {
-            if (!FActive)
-            {
-                Ssid = string.Empty;
-                return wclErrors.WCL_E_NOT_ACTIVE;
-            }
-            Ssid = FSsid;
-            return wclErrors.WCL_E_SUCCESS;
+            Ssid = string.Empty;
+            return wclErrors.WCL_E_DEVICE_NOT_FOUND;
         }
 
         public int GetPassphrase(out string Passphrase)
         {
-            if (!FActive)
-            {
-                Passphrase = string.Empty;
-                return wclErrors.WCL_E_NOT_ACTIVE;
-            }
-            Passphrase = FPassphrase;
-            return wclErrors.WCL_E_SUCCESS;
+            Passphrase = string.Empty;
+            return wclErrors.WCL_E_DEVICE_NOT_FOUND;
         }
     }
 }

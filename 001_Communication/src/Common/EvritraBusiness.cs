@@ -24,7 +24,7 @@ namespace Communication.Common
     /// </summary>
     public static class EvritraBusiness
     {
-        private static Logger logger = LogManager.GetCurrentClassLogger();
+        private static Logger _logger = LogManager.GetCurrentClassLogger();
 
         private const string LocalConfigPath = @"C:\config.ini";
         private const string LocalConfigSection = "config";
@@ -117,7 +117,7 @@ namespace Communication.Common
             }
             catch (Exception ex)
             {
-                logger.Error(ex);
+                _logger.Error(ex);
             }
         }
 
@@ -154,7 +154,7 @@ namespace Communication.Common
             }
             catch (Exception ex)
             {
-                logger.Error(ex);
+                _logger.Error(ex);
             }
             return false;
         }
@@ -206,7 +206,7 @@ namespace Communication.Common
             }
             catch (Exception ex)
             {
-                logger.Error(ex);
+                _logger.Error(ex);
             }
             return string.Empty;
         }
@@ -250,7 +250,7 @@ namespace Communication.Common
             }
             catch (Exception ex)
             {
-                logger.Error(ex);
+                _logger.Error(ex);
             }
             return string.Empty;
         }
@@ -325,7 +325,7 @@ namespace Communication.Common
             }
             catch (Exception ex)
             {
-                logger.Error(ex, path);
+                _logger.Error(ex, path);
             }
             return string.Empty;
         }
@@ -357,7 +357,7 @@ namespace Communication.Common
             }
             catch (Exception ex)
             {
-                logger.Error(ex);
+                _logger.Error(ex);
             }
             return string.Empty;
         }
@@ -419,7 +419,7 @@ namespace Communication.Common
             }
             catch (Exception ex)
             {
-                logger.Error(ex, dir);
+                _logger.Error(ex, dir);
             }
             return dir;
         }
@@ -436,7 +436,7 @@ namespace Communication.Common
             }
             catch (Exception ex)
             {
-                logger.Error(ex, dir);
+                _logger.Error(ex, dir);
             }
             return GetFreeName(Path.Combine(dir, name));
         }
@@ -472,7 +472,7 @@ namespace Communication.Common
             }
             catch (Exception ex)
             {
-                logger.Error(ex, tempPath);
+                _logger.Error(ex, tempPath);
             }
             return string.Empty;
         }
@@ -491,7 +491,7 @@ namespace Communication.Common
             }
             catch (Exception ex)
             {
-                logger.Error(ex);
+                _logger.Error(ex);
             }
             return string.Empty;
         }
@@ -512,7 +512,7 @@ namespace Communication.Common
             }
             catch (FormatException ex)
             {
-                logger.Error(ex);
+                _logger.Error(ex);
             }
             return string.Empty;
         }
@@ -532,7 +532,7 @@ namespace Communication.Common
             }
             catch (Exception ex)
             {
-                logger.Error(ex, path);
+                _logger.Error(ex, path);
             }
         }
 
@@ -543,12 +543,12 @@ namespace Communication.Common
         {
             try
             {
-                logger.Info(string.Format("打开文件 {0}", path));
+                _logger.Info(string.Format("打开文件 {0}", path));
                 Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
-                logger.Error(ex);
+                _logger.Error(ex);
             }
         }
 

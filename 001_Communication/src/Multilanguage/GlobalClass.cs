@@ -15,7 +15,7 @@ namespace Multilanguage
     /// </summary>
     public static class GlobalClass
     {
-        private static Logger logger = LogManager.GetCurrentClassLogger();
+        private static Logger _logger = LogManager.GetCurrentClassLogger();
 
         private static string cultureName = CultureInfo.CurrentUICulture.Name.StartsWith("zh", StringComparison.OrdinalIgnoreCase) ? "zh-cn" : "en-us";
         private static Dictionary<string, string> strings;
@@ -35,7 +35,7 @@ namespace Multilanguage
             var loaded = Load(lower);
             if (loaded == null)
             {
-                logger.Warn(string.Format("language not supported {0}", name));
+                _logger.Warn(string.Format("language not supported {0}", name));
                 return;
             }
             cultureName = lower;

@@ -12,7 +12,7 @@ namespace Communication.Msg
     /// </summary>
     public static class NativeWifi
     {
-        private static Logger logger = LogManager.GetCurrentClassLogger();
+        private static Logger _logger = LogManager.GetCurrentClassLogger();
 
         private const uint WLAN_CLIENT_VERSION = 2;
         private const int wlan_intf_opcode_current_connection = 7;
@@ -169,7 +169,7 @@ namespace Communication.Msg
             }
             catch (DllNotFoundException ex)
             {
-                logger.Info($"wlanapi not available: {ex.Message}");
+                _logger.Info($"wlanapi not available: {ex.Message}");
             }
             finally
             {

@@ -192,7 +192,7 @@ namespace PcToPhoneWindow.Common
 
         private void Comlayer_OnWifiDeviceOpend(EmDeviceState wifistate)
         {
-            // Tests only the hotspot bit, so other flags in the value do not matter. IsWiFiStart
+            // Tests only the Wi-Fi bit, so other flags in the value do not matter. IsWiFiStart
             // is only ever set to true here, never back to false.
             if ((wifistate & EmDeviceState.WifiAvailable) != 0)
             {
@@ -681,7 +681,7 @@ namespace PcToPhoneWindow.Common
                 messageWindow.Closed += MessageWindow_Closed;
             }
             
-            // An explicit open request or a pull-out or down-to-up gesture is accepted straight
+            // An explicit open request or a pull-out or triple-finger gesture is accepted straight
             // into the configured save folder, and the window then opens the file.
             if (trInfo.TransAction == EmTransAction.SaveAndOpen || trInfo.TransGesture == EmGesture.PullOut || trInfo.TransGesture == EmGesture.TripleFinger)
             {

@@ -1,9 +1,2 @@
-namespace Communication.Helpers
-{
-    /// <summary>
-    /// Holds the Communication.Helpers namespace that AToWViewModel imports; it has no members.
-    /// </summary>
-    internal static class HelpersNamespace
-    {
-    }
-}
+// Imported by AToWViewModel.cs; holds no types.
+namespace Communication.Helpers { }

@@ -27,8 +27,6 @@ namespace PcToPhoneWindow.Converter
                 case EmUserUIState.ConnectCancelByMySelf:
                     return GlobalClass.GetString("emUserUIState.ConnectCancelByMySelf");
                 case EmUserUIState.DisConnectRemote:
-                    // This state uses the "DisConnectRemote" text key, not a key named after
-                    // itself.
                     return GlobalClass.GetString("emUserUIState.DisConnectRemote");
                 case EmUserUIState.ConnectFailed:
                     return GlobalClass.GetString("emUserUIState.ConnectFailed");

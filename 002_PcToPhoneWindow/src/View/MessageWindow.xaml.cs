@@ -139,7 +139,7 @@ namespace PcToPhoneWindow.View
                 if (_CurrentTransferInfo.TranState == EmTransState.Finish)
                 {
                     _logger.Info("_CurrentTransferInfo_PropertyChanged -->传输完成取消显示");
-                    // Only a completed BeatBeat transfer closes the popup at once; other completed
+                    // Only a completed Paiyipai transfer closes the popup at once; other completed
                     // transfers leave closing to the timer.
                     if (_CurrentTransferInfo.TransGesture == EmGesture.Paiyipai)
                     {

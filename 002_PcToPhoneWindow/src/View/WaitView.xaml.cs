@@ -108,7 +108,7 @@ namespace PcToPhoneWindow.View
             if (AppManager.Instance.IsLayoutChanging)
                 return;
 
-            // The full-screen check only applies in the EdgeHide and None layouts.
+            // The full-screen check only applies in the EdgeHide and Normal layouts.
             if (AppManager.Instance.LayoutMode == EmLayoutMode.EdgeHide || AppManager.Instance.LayoutMode == EmLayoutMode.Normal)
             {
                 if (IsFullScreen())

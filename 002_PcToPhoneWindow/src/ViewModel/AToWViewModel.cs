@@ -510,9 +510,9 @@ namespace PcToPhoneWindow.ViewModel
 
         /// <summary>
         /// This runs once, 10 seconds after state_startcheck. It applies only when no phone is
-        /// selected. The last-used phone is shown as connected unless its codec is still being
-        /// checked, and the other phones return to Normal unless a driver sync, a USB connection or
-        /// a codec check is in progress.
+        /// selected. The last-used phone is shown as LastBlueConnect unless its codec is still
+        /// being checked, and the other phones return to None unless a driver sync, a USB
+        /// connection or a codec check is in progress.
         /// </summary>
         private void Timer_resetState_Tick(object sender, EventArgs e)
         {
@@ -536,7 +536,7 @@ namespace PcToPhoneWindow.ViewModel
                     }
                     else
                     {
-                        if (item.UserState != EmUserUIState.Connecting && item.UserState != EmUserUIState.UsbConnect && item.UserState != EmUserUIState.Connecting)
+                        if (item.UserState != EmUserUIState.SyncData && item.UserState != EmUserUIState.UsbConnect && item.UserState != EmUserUIState.Connecting)
                         {
                             item.UserState = EmUserUIState.None;  //其他手机重置为可连接
                         }
@@ -1439,7 +1439,7 @@ namespace PcToPhoneWindow.ViewModel
             }));
 
             CreateDiffNetTimer();
-            shareEndUser.UserState = EmUserUIState.Connecting;
+            shareEndUser.UserState = EmUserUIState.SyncData;
 
             AppManager.Instance.Connect(shareEndUser, isRetry);
         }
@@ -1525,7 +1525,8 @@ namespace PcToPhoneWindow.ViewModel
             }
             else
             {
-                // The selected user is marked AWConnect before BreakLink clears the selection.
+                // The selected user is marked ConnectCancelByMySelf before BreakLink clears the
+                // selection.
                 if (SelectEndUser != null)
                 {
                     SelectEndUser.UserState = EmUserUIState.ConnectCancelByMySelf;
