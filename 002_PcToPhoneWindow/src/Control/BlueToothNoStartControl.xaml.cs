@@ -21,7 +21,7 @@ namespace PcToPhoneWindow.Control
         /// </summary>
         private void BlueToothNoStartControl_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            if (this.Visibility == Visibility.Visible && !AppManager.Instance.MainViewModel.LoginVM.BlueToothStart)
+            if ((bool)e.NewValue && !AppManager.Instance.MainViewModel.LoginVM.BlueToothStart)
             {
                 Common.BigDataMethod.clickEvent("AW1002", "status", "bluetooth");
             }

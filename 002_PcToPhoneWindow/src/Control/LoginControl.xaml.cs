@@ -198,6 +198,12 @@ namespace PcToPhoneWindow.Control
         {
             BigDataMethod.clickEvent("AW1008");
             ShareEndUser enduser = (sender as Button).DataContext as ShareEndUser;
+            // While a download is running, the disconnect click is ignored before the throttle
+            // stamp is set.
+            if (CodecHelper.Instance.IsDownloading)
+            {
+                return;
+            }
             // Throttling is only checked when the button has a device; without one the disconnect
             // still goes ahead.
             if (enduser != null)
@@ -212,20 +218,13 @@ namespace PcToPhoneWindow.Control
                 }
                 dtLastDis = DateTime.Now;
             }
-            // While a download is running, the disconnect click is ignored after the throttle
-            // stamp has already been set.
-            if (CodecHelper.Instance.IsDownloading)
-            {
-                return;
-            }
 
             AppManager.Instance.MainViewModel.BreakLink(false);
         }
         private void LBX_DeviceList_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            // Checks the control's Visibility property, not the new value in e, so the event is
-            // also sent when the list hides while the control stays visible.
-            if (this.Visibility == Visibility.Visible)
+            // Only showing the list reports; hiding it sends nothing.
+            if ((bool)e.NewValue)
             {
                 // The "exist" status is only reported when at least one device is listed; a null
                 // list counts as none.

@@ -20,7 +20,7 @@ namespace PcToPhoneWindow.Control
         private void NoPhoneControl_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             // "none" is only reported when the search view is not showing.
-            if (this.Visibility == Visibility.Visible && !AppManager.Instance.MainViewModel.LoginVM.ShowSearchControl)
+            if ((bool)e.NewValue && !AppManager.Instance.MainViewModel.LoginVM.ShowSearchControl)
             {
                 BigDataMethod.clickEvent("AW1002", "status", "none");
             }

@@ -116,9 +116,7 @@ namespace PcToPhoneWindow.Control
         /// <param name="e"></param>
         private void ReconnectionControl_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            // The code reads Visibility rather than e.NewValue. A control hidden because its
-            // parent collapsed keeps Visibility Visible and would restart here.
-            if (Visibility == System.Windows.Visibility.Visible)//可见
+            if ((bool)e.NewValue)//可见
             {
                 // Resetting before the timer starts makes the first tick show 60.
                 Seconds = 61;

@@ -67,7 +67,7 @@ namespace PcToPhoneWindow.Control
         //不可见时停掉动画
         private void SearchPhoneControl_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            if (Visibility == System.Windows.Visibility.Visible)//可见
+            if ((bool)e.NewValue)//可见
             {
                 // The storyboard and timer are created lazily on the first show and reused on
                 // later shows.

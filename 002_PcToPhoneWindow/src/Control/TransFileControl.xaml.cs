@@ -36,7 +36,7 @@ namespace PcToPhoneWindow.Control
         /// <param name="e"></param>
         private void TransFileControl_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            if (Visibility == System.Windows.Visibility.Visible)
+            if ((bool)e.NewValue)
             {
                 SetCurrentSelect();
                 // Setting the background is queued on the dispatcher so it runs after the
