@@ -20,6 +20,7 @@ namespace PcToPhoneWindow.View
         {
             InitializeComponent();
             this.Loaded += AToWTips_Loaded;
+            this.Closed += AToWTips_Closed;
             //设置窗口属性
             Rect rect = SystemParameters.WorkArea;
             // Bottom-right corner of the work area, 30 px from the right edge and 60 px from the
@@ -56,6 +57,11 @@ namespace PcToPhoneWindow.View
         private void AToWTips_Loaded(object sender, RoutedEventArgs e)
         {
             BigDataMethod.clickEvent("AW1012");
+        }
+
+        private void AToWTips_Closed(object sender, EventArgs e)
+        {
+            timer.Stop();
         }
 
         /// <summary>

@@ -77,6 +77,10 @@ namespace PcToPhoneWindow.View
 
         private void AToWView_Closed(object sender, EventArgs e)
         {
+            SystemEvents.DisplaySettingsChanged -= SystemEvents_DisplaySettingsChanged;
+            SystemEvents.UserPreferenceChanged -= userPreferenceChanged;
+            aToWVM.VMSizeChangeWindow -= AToWVM_VMSizeChangeWindow;
+            timeScreen.Stop();
             if (aToWVM.TestStatus.CanDragWin)
             {
                 App.SendMsgToMainForm(1259, "AToWWindow47");
@@ -1072,20 +1076,6 @@ namespace PcToPhoneWindow.View
                 bool show = ((winrect.Top <= deskrect.Top) && (winrect.Left <= deskrect.Left)
                      && (winrect.Right >= deskrect.Right) && (winrect.Bottom >= deskrect.Bottom));
 
-                // The window is switched only when its visibility disagrees with the full-screen
-                // state. A visible window with no full-screen foreground, or a hidden window with
-                // one, returns here without further work.
-                if (this.Visibility == Visibility.Visible)
-                {
-                    if (!show)
-                        return;
-                }
-                else
-                {
-                    if (show)
-                        return;
-                }
-
                 StringBuilder titlebuilder = new StringBuilder(1024);
                 StringBuilder classbuilder = new StringBuilder(1024);
 
@@ -1103,6 +1093,21 @@ namespace PcToPhoneWindow.View
                     wndTitle == "LVA")
                 {
                     isdesktop = true;
+                }
+
+                // The window is switched only when its visibility disagrees with the full-screen
+                // state. A visible window with no full-screen foreground, or a hidden window with
+                // a full-screen foreground other than the desktop shell, returns here without
+                // further work.
+                if (this.Visibility == Visibility.Visible)
+                {
+                    if (!show)
+                        return;
+                }
+                else
+                {
+                    if (show && !isdesktop)
+                        return;
                 }
 
                 this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new ThreadStart(() =>

@@ -18,13 +18,19 @@ namespace PcToPhoneWindow.View
             InitializeComponent();
 
             this.Loaded += TestCase_Loaded;
+            this.Unloaded += TestCase_Unloaded;
         }
 
         private void TestCase_Loaded(object sender, RoutedEventArgs e)
         {
-            // Subscribes on every Loaded, so reloading the control adds another handler to the
-            // shared instance.
+            // Subscribes on every Loaded; Unloaded removes the handler again, so the shared
+            // instance holds one at a time.
             CommunicationLayer.Instance.OnReceiveTransInfo += Instance_OnReceiveTransInfo;
+        }
+
+        private void TestCase_Unloaded(object sender, RoutedEventArgs e)
+        {
+            CommunicationLayer.Instance.OnReceiveTransInfo -= Instance_OnReceiveTransInfo;
         }
 
         private void Instance_OnReceiveTransInfo(TransferInfo obj)
