@@ -309,6 +309,7 @@ namespace PcToPhoneWindow
             }
             catch (Exception e)
             {
+                _logger.Error(e);
             }
         }
 

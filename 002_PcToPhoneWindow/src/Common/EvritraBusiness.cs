@@ -95,7 +95,7 @@ namespace PcToPhoneWindow.Common
             {
                 // Parents are created first, by recursion. Returns true only when the folder was
                 // created here; an existing folder and a failure both return false.
-                if (!System.IO.Directory.Exists(dir))
+                if (!string.IsNullOrEmpty(dir) && !System.IO.Directory.Exists(dir))
                 {
                     MakeSurePath(System.IO.Path.GetDirectoryName(dir));
                     System.IO.Directory.CreateDirectory(dir);

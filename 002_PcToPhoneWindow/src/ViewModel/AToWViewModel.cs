@@ -1462,14 +1462,14 @@ namespace PcToPhoneWindow.ViewModel
         }
 
         /// <summary>
-        /// When the 15 seconds have passed, the different-network tip is shown only if the user has
-        /// since switched to the LAN. The timer is then disposed either way, so this fires at most
+        /// When the 15 seconds have passed, the different-network tip is shown only if the user is
+        /// still not on the LAN. The timer is then disposed either way, so this fires at most
         /// once.
         /// </summary>
         private void DiffNetTimer_Tick(object sender, EventArgs e)
         {
             bool hadLan = this.SelectEndUser.WifiWay == EmWifiWay.LocalNetWork;
-            StopDiffNetTimer(hadLan);
+            StopDiffNetTimer(!hadLan);
         }
 
         /// <summary>

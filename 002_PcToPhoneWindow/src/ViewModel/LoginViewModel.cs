@@ -136,9 +136,8 @@ namespace PcToPhoneWindow.ViewModel
         /// <param name="isSupport5G"></param>
         public void SetIsSupport5G(bool isSupport5G)
         {
-            // Raises no change notice, so a bound view only sees the new value when it next reads
-            // the property.
             _IsSupport5G = isSupport5G;
+            RaisePropertyChanged(() => IsSupport5G);
 
         }
 
