@@ -135,7 +135,7 @@ namespace Communication.Wifi
                 }
                 else
                 {
-                    string newnetwork = String.Empty;
+                    string newnetwork = GetCurrNetWorkName();
                     if (oldnetwork == String.Empty)
                     {
                         oldnetwork = newnetwork;
@@ -677,6 +677,7 @@ namespace Communication.Wifi
                     _logger.Info($"Retry conn with {ssid}");
                 }
                 wifiDev = new WifiConnState();
+                wifiDev.WifiAddress = trInfo.EndUser.WifiDirectAddr;
                 wifiDev.ApClient = client;
                 lsConn.Add(wifiDev);
             }
@@ -828,7 +829,7 @@ namespace Communication.Wifi
             {
                 try
                 {
-                    TcpClient client = new TcpClient();
+                    using TcpClient client = new TcpClient();
                     client.Connect(IPAddress.Parse(strIP), Convert.ToInt32(strServerPort));
                     if (client != null)
                     {
@@ -942,7 +943,7 @@ public static int GetCurrConnFreq()
         /// </summary>
         public static bool SetSSID_Pwd(string ssid, string pwd)
         {
-            if (ssid.Length < 1 || ssid.Length > 63 || pwd.Length < 1 || pwd.Length > 96)
+            if (ssid.Length < 1 || ssid.Length > 32 || pwd.Length < 1 || pwd.Length > 63)
                 return false;
             // The fixed-size zeroed buffers overwrite the whole old field, so a shorter new value
             // leaves no tail of the previous one. The zeros also act as the terminator the reader
@@ -952,7 +953,7 @@ public static int GetCurrConnFreq()
             var pwdbyte = new byte[126];
             System.Text.Encoding.Unicode.GetBytes(pwd).CopyTo(pwdbyte, 0);
 
-            var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\icssvc\Settings", true);
+            using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\icssvc\Settings", true);
             byte[] bytes = (byte[])key.GetValue("PrivateConnectionSettings");
             // The offsets 4 and 70 must match the ones used when reading. Both copies go into the
             // existing blob, so every other byte of it is kept as it was.
@@ -995,7 +996,10 @@ public static int GetCurrConnFreq()
             wclWiFiInterfaceData[] interfaces = null;
             res = client.EnumInterfaces(out interfaces);
             if (res != 0)
+            {
+                client.Close();
                 return ret;
+            }
             for (int i = 0; i < interfaces.Length; i++)
             {
                 wclWiFiInterface firstInterface = new wclWiFiInterface(new Guid(interfaces[i].Id.ToString()));
