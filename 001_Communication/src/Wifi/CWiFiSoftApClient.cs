@@ -89,6 +89,7 @@ namespace Communication.Wifi
             _logger.Info("OpenWifiSoftApClient  "+ssid);
             strSSID = ssid;
             strPWD = pwd;
+            Client?.Close();
             Client = new wclWiFiClient();
 
             Client.Open();
@@ -108,6 +109,7 @@ namespace Communication.Wifi
         /// </summary>
         public bool bConWifi()
         {
+            Client?.Close();
             Client = new wclWiFiClient();
 
             Client.Open();
@@ -176,6 +178,7 @@ namespace Communication.Wifi
             Filter |= wclWiFiAvailableNetworkFilter.dfIncludeAllAdhocProfiles;
             Filter |= wclWiFiAvailableNetworkFilter.dfIncludeHiddenNetworks;
             wclWiFiAvailableNetwork[] items = null;
+            this.item = null;
 
             var res = Client.EnumAvailableNetworks(Id, Filter, out items);
             if ( !this.ShowResult(res))
@@ -203,10 +206,10 @@ namespace Communication.Wifi
                         bFind = true;
                     }
 
-                    // An exact, case-sensitive SSID match stores the network for connecting. The
-                    // loop then breaks, so networks listed after it are never checked for the
-                    // connected flag.
-                    if (strSSID == items[i].Ssid)
+                    // The first exact, case-sensitive SSID match stores the network for
+                    // connecting. The loop goes on, so every network is checked for the connected
+                    // flag.
+                    if (this.item == null && strSSID == items[i].Ssid)
                     {
                         this.item = new NetworkItem
                         {
@@ -224,7 +227,6 @@ namespace Communication.Wifi
                             CypherAlg = items[i].DefaultCipherAlgorithm.ToString(),
                             Flags = items[i].Flags.ToString()
                         };
-                        break;
                     }
                 }
             }
@@ -240,10 +242,10 @@ namespace Communication.Wifi
 
         private void ClientConenctUsingTemporaryProfile( System.Guid Id)
         {
-            // Nothing happens when the scan did not find the SSID, and bSoftClientCon keeps its
-            // previous value.
+            // Nothing is connected when the scan did not find the SSID.
             if (null == item)
             {
+                bSoftClientCon = false;
                 return;
             }
 
