@@ -229,13 +229,16 @@ namespace Communication
                     startInfo.UseShellExecute = false;
                     startInfo.CreateNoWindow = true;
                     startInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                    Process process = new Process();
+                    using Process process = new Process();
                     process.StartInfo = startInfo;
                     process.EnableRaisingEvents = true;
                     try
                     {
                         process.Start();
-                        process.WaitForExit(2000);
+                        // ExitCode exists only once the helper has exited; one still running after
+                        // two seconds counts as no 5G support.
+                        if (!process.WaitForExit(2000))
+                            return false;
                         var ret = process.ExitCode;
                         _logger.Info($"Get support 5G ret:{ret}");
                         if (ret == 1)
@@ -274,13 +277,14 @@ namespace Communication
                     startInfo.UseShellExecute = false;
                     startInfo.CreateNoWindow = true;
                     startInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                    Process process = new Process();
+                    using Process process = new Process();
                     process.StartInfo = startInfo;
                     process.EnableRaisingEvents = true;
                     try
                     {
                         process.Start();
-                        process.WaitForExit(2000);
+                        if (!process.WaitForExit(2000))
+                            return;
                         var ret = process.ExitCode;
                         _logger.Info($"设置5G ret:{ret}");
                     }

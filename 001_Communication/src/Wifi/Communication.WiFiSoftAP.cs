@@ -77,13 +77,14 @@ namespace Communication.Wifi
            
         }
 
-        public void apStart_WiFi(string ssid, string pwd)
+        public bool apStart_WiFi(string ssid, string pwd)
         {
             _logger.Info("apStart_WiFi");
-            // The return code is only logged; a failed start is not raised to the caller.
+            // The return code is logged, and false tells the caller that the hotspot did not start.
             int iRetCode = wclSoftAP.Start(ssid, pwd); // WiFi hot spot 名
 
             _logger.Info(string.Format("apStart_WiFi = {0}",iRetCode));
+            return iRetCode == wclErrors.WCL_E_SUCCESS;
         }
 
         public void apStop_WiFi()
