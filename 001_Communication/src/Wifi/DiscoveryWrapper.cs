@@ -24,6 +24,7 @@ namespace Communication.Wifi
         public delegate void DeviceClearHandler();
 
         private DeviceWatcher _deviceWatcher;
+        private string _deviceSelector;
 
         private static NLog.Logger _logger = LogManager.GetCurrentClassLogger();
 
@@ -140,7 +141,7 @@ namespace Communication.Wifi
                 }
                 Thread.Sleep(1000);
             }
-            return true;
+            return wfdDevice != null;
         }
 
         private void OnDeviceAdded(DeviceWatcher deviceWatcher, DeviceInformation deviceInfo)
@@ -175,9 +176,8 @@ namespace Communication.Wifi
                     && wfdDevice.ConnectionStatus == WiFiDirectConnectionStatus.Connected)
                 {
                     //there is L2 Link exist, close it first, to avoid L2 link exist but L3 link broken
-                    DisConnectP2P();
-                    // Gives the close started by DisConnectP2P time to take effect before the new
-                    // target is connected, since DisConnectP2P is not awaited.
+                    await DisConnectP2P();
+                    // Gives the closed link time to go down before the new target is connected.
                     Thread.Sleep(3000);
                 }
                 _discoveredDevice = new DiscoveredDevice(deviceInfo);
@@ -234,16 +234,10 @@ namespace Communication.Wifi
                 var ipv4Address = endpointPairs[0].RemoteHostName;
                 var local_ip_Addr = endpointPairs[0].LocalHostName;
                 _logger.Info($"NewDeviceFound connected on L2 layer name:{local_ip_Addr.DisplayName}, status:{wfdDevice.ConnectionStatus}");
-                // For a new target that is already linked, ConnectToNewDevice runs and the target
-                // is then recorded. ConnectToNewDevice is not awaited, so it runs alongside the
-                // lines below.
+                // A new target that is already linked is recorded here and handed over once below,
+                // without a second connect through ConnectToNewDevice.
                 if (_discoveredDevice == null || !_discoveredDevice.DeviceInfo.Id.Equals(deviceInfo.Id))
                 {
-                    if (wfdDevice.ConnectionStatus == WiFiDirectConnectionStatus.Connected)
-                    {
-                        ConnectToNewDevice(deviceInfo);
-                    }
-
                     if (wfdDevice.ConnectionStatus == WiFiDirectConnectionStatus.Connected)
                     {
                         _discoveredDevice = new DiscoveredDevice(deviceInfo);
@@ -335,10 +329,14 @@ namespace Communication.Wifi
                 _deviceWatcher.Stop();
             }
 
-            // The watcher and its handlers are created only once, so repeated calls never attach
-            // the handlers twice. Later calls reuse the existing watcher.
-            if (_deviceWatcher == null)
+            // The watcher and its handlers are created once per selector, so repeated calls never
+            // attach the handlers twice. Later calls with the same selector reuse the watcher.
+            if (_deviceWatcher == null || _deviceSelector != deviceSelector)
             {
+                // A replaced watcher that has finished enumerating would still report devices.
+                if (_deviceWatcher != null && _deviceWatcher.Status == DeviceWatcherStatus.EnumerationCompleted)
+                    _deviceWatcher.Stop();
+                _deviceSelector = deviceSelector;
                 // Each discovered device also carries its Wi-Fi Direct information elements.
                 _deviceWatcher = DeviceInformation.CreateWatcher(
                 deviceSelector,
@@ -415,7 +413,7 @@ namespace Communication.Wifi
         /// <summary>
         /// The stored target is always cleared, even when closing the link fails.
         /// </summary>
-        async public void DisConnectP2P()
+        async public Task DisConnectP2P()
         {
             _logger.Debug($"DisConnectP2P _discoveredDevice: {_discoveredDevice}.");
             if (_discoveredDevice != null)
@@ -424,7 +422,7 @@ namespace Communication.Wifi
                 {
                     // A null or missing target makes Close throw, and the catch logs it.
                     WiFiDirectDevice device = await Close(_discoveredDevice);
-                    _logger.Debug($"DisConnectP2P device {device} {device.ConnectionStatus}");
+                    _logger.Debug($"DisConnectP2P device {device}");
                 }
                 catch (Exception e)
                 {
@@ -461,7 +459,7 @@ namespace Communication.Wifi
 
             // A result other than Paired is reported through NotificationEvent and returned as
             // Paired = false.
-            DevicePairingResult result = await pairing.PairAsync();
+            DevicePairingResult result = await pairing.PairAsync(DevicePairingProtectionLevel.Default, connectionParams);
 
             _logger.Info($">>>====RequestPairDeviceAsync Status: {result.Status}");
             if (result.Status != DevicePairingResultStatus.Paired)
@@ -507,15 +505,16 @@ namespace Communication.Wifi
             await RequestPairDeviceAsync(discoveredDevice.DeviceInfo.Pairing);
 
             // connect this device, and process in the wfdDevice.OnConnectionStatusChanged
+            WiFiDirectDevice wfdDevice = null;
             try
             {
-                WiFiDirectDevice wfdDevice = await WiFiDirectDevice.FromIdAsync(discoveredDevice.DeviceInfo.Id);
+                wfdDevice = await WiFiDirectDevice.FromIdAsync(discoveredDevice.DeviceInfo.Id);
                 // Status changes on this link are reported through NotificationEvent by
                 // OnConnectionStatusChanged.
                 wfdDevice.ConnectionStatusChanged += OnConnectionStatusChanged;
                 var endpointPairs = wfdDevice.GetConnectionEndpointPairs();
-                // If no endpoint pair is available, this throws and the method returns null, which
-                // ConnectDevice treats as a failed attempt and retries.
+                // If no endpoint pair is available, this throws, the device is released and the
+                // method returns null, which ConnectDevice treats as a failed attempt and retries.
                 HostName remoteIp = endpointPairs[0].RemoteHostName;
                 HostName localIp = endpointPairs[0].LocalHostName;
                 _logger.Info($"Devices connected on L2 layer, connecting to IP Address: {remoteIp}, local IP Address:{localIp}");
@@ -535,6 +534,7 @@ namespace Communication.Wifi
             {
                 NotificationEvent?.Invoke($"L2 layer connect operation threw an exception: {ex.Message}");
                 _logger.Info($"L2 layer connect operation threw an exception: {ex.Message}");
+                wfdDevice?.Dispose();
                 return null;
             }
         }
@@ -545,10 +545,12 @@ namespace Communication.Wifi
 
             // device is the Discovered device, may be around 5 seconds, for findAll, after removed, the device still exist
             WiFiDirectDevice wfdDevice = await WiFiDirectDevice.FromIdAsync(device.DeviceInfo.Id);
+            // The status is taken before Dispose, since a disposed device can no longer be read,
+            // and is logged for diagnosis only.
+            var status = wfdDevice.ConnectionStatus;
             wfdDevice.Dispose();
             NotificationEvent?.Invoke($"Devices disconnected");
-            // The status is read after Dispose and is logged for diagnosis only.
-            _logger.Info($"=============>>>Devices disconnected<<<====== {wfdDevice.ConnectionStatus}");
+            _logger.Info($"=============>>>Devices disconnected<<<====== {status}");
             return wfdDevice;
         }
 
