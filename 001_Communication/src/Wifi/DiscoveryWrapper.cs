@@ -234,10 +234,16 @@ namespace Communication.Wifi
                 var ipv4Address = endpointPairs[0].RemoteHostName;
                 var local_ip_Addr = endpointPairs[0].LocalHostName;
                 _logger.Info($"NewDeviceFound connected on L2 layer name:{local_ip_Addr.DisplayName}, status:{wfdDevice.ConnectionStatus}");
-                // A new target that is already linked is recorded here and handed over once below,
-                // without a second connect through ConnectToNewDevice.
+                // For a new target that is already linked, ConnectToNewDevice runs and the target
+                // is then recorded. ConnectToNewDevice is not awaited, so it runs alongside the
+                // lines below.
                 if (_discoveredDevice == null || !_discoveredDevice.DeviceInfo.Id.Equals(deviceInfo.Id))
                 {
+                    if (wfdDevice.ConnectionStatus == WiFiDirectConnectionStatus.Connected)
+                    {
+                        ConnectToNewDevice(deviceInfo);
+                    }
+
                     if (wfdDevice.ConnectionStatus == WiFiDirectConnectionStatus.Connected)
                     {
                         _discoveredDevice = new DiscoveredDevice(deviceInfo);
