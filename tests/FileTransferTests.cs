@@ -106,6 +106,7 @@ namespace Communication.Tests
         {
             using var phone = Phone.Connected(0x2003);
             var rejected = Offer(phone, "r" + Guid.NewGuid().ToString("N"), "r.txt", 3);
+            Assert.Same(rejected, TransManager.Queue.Find(rejected.EndUser.UserName, "r.txt"));
             CommunicationLayer.Instance.DoRejectTrans(rejected);
             CommunicationLayer.Instance.GetTransferList().Remove(rejected);
             var answer = phone.Read();

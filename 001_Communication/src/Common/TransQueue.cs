@@ -67,12 +67,12 @@ namespace Communication.Common
         public TransferInfo Find(string devicename, string filename)
         {
             TransferInfo result = null;
-            // This key has no TransId suffix, while Register always appends one, so this lookup
-            // matches only when the stored TransId is empty.
+            // Register appends the TransId to this key, so each entry is matched with its own id.
             var name = devicename + "$$$" + Path.GetFileName(filename);
-            if (dicNameTrans.ContainsKey(name))
+            var item = dicNameTrans.Where(t => t.Key == name + t.Value.TransId).FirstOrDefault();
+            if (item.Key != null)
             {
-                result = dicNameTrans[name];
+                result = item.Value;
             }
             if (result != null)
             {
