@@ -899,7 +899,11 @@ namespace Communication.Common
         void OnMessageBDataResponse(ShareEndUser bendpoint, string guid, string filename, int fileindex, int filecount, string filedata)
         {
             TransferInfo trInfo = this._queue.Find(guid);
-
+            if (trInfo == null)
+            {
+                _logger.Info("Can not find transferInfo " + guid);
+                return;
+            }
 
             string filepath = trInfo.SavePath;
             BlueSaver blueSaver = trInfo.TempCreateBlueSaver(filepath, filecount);
@@ -1257,7 +1261,7 @@ namespace Communication.Common
         {
             _logger.Info(string.Format("取消文件Server cancel file {0}  {1}", trInfo.TranState,
                 trInfo.Package.Name));
-            if (trInfo.TranState != EmTransState.Transmitting && trInfo.TranState == EmTransState.WillTransmit)
+            if (trInfo.TranState != EmTransState.Transmitting && trInfo.TranState != EmTransState.WillTransmit)
             {
                 _logger.Error(string.Format("The cancel item in error state {0}", trInfo.TranState));
             }
@@ -1502,8 +1506,8 @@ namespace Communication.Common
             else
             {
                 _logger.Info("_SocketSendClient_OnResult [接受]传输失败");
-                trinfo.TranState = EmTransState.DiskFullError;
-                Instance.DoSenderFailed(trinfo.TransId, EmTransState.DiskFullError);
+                trinfo.TranState = EmTransState.NetError;
+                Instance.DoSenderFailed(trinfo.TransId, EmTransState.NetError);
                 _logger.Info("_SocketSendClient_OnResult[接受]传输失败over");
             }
         }
