@@ -200,10 +200,11 @@ namespace Communication.Common
                 else
                 {
                     _logger.Info($"取消状态发生改变.已经传输完成.");
+                    return;
                 }
             }
 
-            // The state ends as Cancel on every path, even after a Finish was seen above.
+            // The state ends as Cancel on every path but a Finish seen above.
             trans.TranState = EmTransState.Cancel;
             TransManager.Queue.UnRegister(trans.TransId);
         }
