@@ -199,11 +199,11 @@ namespace Communication.Common
 
         internal void ClearAll()
         {
-            // BeginInvoke queues the clear without waiting, so the lists may still hold items
-            // right after this returns.
+            // The dictionary is cleared at once, so a transfer registered right after this keeps
+            // its entry; BeginInvoke queues the backuplist clear ahead of that transfer's add.
+            dicNameTrans.Clear();
             Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
-                dicNameTrans.Clear();
                 backuplist.Clear();
                 _logger.Debug("全部清空传输列表");
             }));
