@@ -67,12 +67,12 @@ namespace Communication.Common
         public TransferInfo Find(string devicename, string filename)
         {
             TransferInfo result = null;
-            // This key has no TransId suffix, while Register always appends one, so this lookup
-            // matches only when the stored TransId is empty.
+            // Register appends the TransId to this key, so each entry is matched with its own id.
             var name = devicename + "$$$" + Path.GetFileName(filename);
-            if (dicNameTrans.ContainsKey(name))
+            var item = dicNameTrans.Where(t => t.Key == name + t.Value.TransId).FirstOrDefault();
+            if (item.Key != null)
             {
-                result = dicNameTrans[name];
+                result = item.Value;
             }
             if (result != null)
             {
@@ -199,11 +199,11 @@ namespace Communication.Common
 
         internal void ClearAll()
         {
-            // BeginInvoke queues the clear without waiting, so the lists may still hold items
-            // right after this returns.
+            // The dictionary is cleared at once, so a transfer registered right after this keeps
+            // its entry; BeginInvoke queues the backuplist clear ahead of that transfer's add.
+            dicNameTrans.Clear();
             Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
-                dicNameTrans.Clear();
                 backuplist.Clear();
                 _logger.Debug("全部清空传输列表");
             }));
