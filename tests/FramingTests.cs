@@ -25,5 +25,20 @@ namespace Communication.Tests
             Assert.Equal("a", decoder.PopData().GetText());
             Assert.Equal("bc", decoder.PopData().GetText());
         }
+
+        [Fact]
+        public void HeaderSplitAcrossReadsAndAFrameAtAnOffsetAreDecoded()
+        {
+            var frame = MessageEncoder.SerializeText("hello");
+            var decoder = new MessageDecoder();
+            Assert.False(decoder.DecodeData(frame.Take(4).ToArray()));
+            Assert.True(decoder.DecodeData(frame.Skip(4).ToArray()));
+            Assert.Equal("hello", decoder.PopData().GetText());
+
+            var buffer = new byte[] { 0xff, 0xff, 0xff }.Concat(frame).Concat(new byte[] { 0xff }).ToArray();
+            Assert.True(decoder.DecodeData(buffer, 3, frame.Length));
+            Assert.Equal("hello", decoder.PopData().GetText());
+            Assert.False(decoder.CanPop);
+        }
     }
 }

@@ -22,6 +22,10 @@ namespace Communication.Tests
             var many = Assert.IsType<PacketMultiFile>(CommunicationLayer.Instance.CreatePackageFrom(new[] { a, b }));
             Assert.Equal(new[] { a, b }, many.InnerFiles.ConvertAll(f => f.FileFullPath));
             Assert.Equal(12, many.Size);
+
+            var received = new PacketMultiFile(2);
+            received.SetFullPathName(0, a);
+            Assert.StartsWith("a.txt", received.Name);
             Directory.Delete(dir, true);
         }
     }

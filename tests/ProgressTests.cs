@@ -1,3 +1,5 @@
+using System.IO;
+using System.Text;
 using System.Threading;
 using Communication.BlueTooth;
 using Communication.Model;
@@ -48,6 +50,31 @@ namespace Communication.Tests
             Assert.Null(far);
             queue.CheckExistBeacon(0x3001, 0, 0x3002, -100);
             Assert.Same(queue.Find(0x3001), far);
+        }
+
+        [Fact]
+        public void ADeviceWithoutBluetoothAddressIsFoundAgainByItsName()
+        {
+            var queue = BlueToothQueue.GetInstance();
+            queue.RegisterLocateClient(null, 0, 0x3101, 0x3102, "remote", "ssid", EmEndType.Phone);
+            queue.RegisterLocateClient(null, 0, 0x3101, 0x3102, "remote", "ssid", EmEndType.Phone);
+            Assert.Single(queue.UIDeviceList, u => u.WifiAddrUInt == 0x3102);
+        }
+
+        [Fact]
+        public void ReceivedBlocksReplaceAnOlderLongerFile()
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, "an older and longer file");
+            var saver = new BlueSaver(file, 2);
+            double percent = 0;
+            saver.OnPercenChanged += p => percent = p;
+            saver.WriteBlock(Encoding.ASCII.GetBytes("new"));
+            saver.WriteBlock(Encoding.ASCII.GetBytes(" one"));
+            saver.Close();
+            Assert.Equal(100, percent);
+            Assert.Equal("new one", File.ReadAllText(file));
+            File.Delete(file);
         }
     }
 }

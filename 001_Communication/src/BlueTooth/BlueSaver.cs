@@ -26,9 +26,8 @@ namespace Communication.BlueTooth
         {
             if (fswriter == null)
             {
-                // OpenOrCreate does not truncate, so writing a shorter file over a longer existing
-                // one leaves the old tail in place.
-                fswriter = File.Open(file, FileMode.OpenOrCreate);
+                // Create empties an existing file, so no tail of an older, longer one is left.
+                fswriter = File.Open(file, FileMode.Create);
             }
             fswriter.Write(bs, 0, bs.Length);
             nblock += 1;

@@ -257,14 +257,15 @@ namespace Communication.BlueTooth
         {
             ShareEndUser exuser = null;
             bool adduser = false;
-            // Without a Bluetooth address the device can only be matched by SSID name; a random
-            // number then stands in as its key, so this user is not found again by address later.
+            // Without a Bluetooth address the device can only be matched by the name it was stored
+            // under, the remote name or else the SSID name; a random number then stands in as its
+            // key, so this user is not found again by address later.
             if (BlueAddress == 0)
             {
                 if (ActiveAddress != 0 && !string.IsNullOrEmpty(ssidname))
                 {
                     BlueAddress = (ulong)(new Random().Next());
-                   exuser= UIDeviceList.FirstOrDefault(t => t.UserName == ssidname);
+                   exuser= UIDeviceList.FirstOrDefault(t => t.UserName == (string.IsNullOrEmpty(remotename) ? ssidname : remotename));
                     adduser = true;
                 }
                 else

@@ -70,14 +70,25 @@ namespace Communication.Message
             lastUpdate = DateTime.Now;
             if (LastState == 0)
             {
+                // Header bytes kept from a read shorter than the header are put in front of this
+                // chunk.
+                if (ms.Length > 0)
+                {
+                    byte[] joined = new byte[ms.Length + nhasRead];
+                    ms.ToArray().CopyTo(joined, 0);
+                    Array.Copy(bs, start, joined, ms.Length, nhasRead);
+                    bs = joined;
+                    start = 0;
+                    nhasRead = joined.Length;
+                }
                 ms.SetLength(0);
                 if (nhasRead < 9)
                 {
-                    ms.Write(bs, 0, nhasRead);
+                    ms.Write(bs, start, nhasRead);
                     _logger.Warn("异常消息 ..");
                     return false;
                 }
-                var len = IPAddress.NetworkToHostOrder(BitConverter.ToInt64(bs, 0));
+                var len = IPAddress.NetworkToHostOrder(BitConverter.ToInt64(bs, start));
                 // Rejects lengths that would not fit an int once the 9 header bytes are added.
                 if (len < 0 || len > int.MaxValue - 9)
                 {
@@ -85,11 +96,11 @@ namespace Communication.Message
                     return false;
                 }
                 totalSize = (int)len;
-                this.CurrType = (EmNettyMsgType)bs[8];
+                this.CurrType = (EmNettyMsgType)bs[start + 8];
                 // The whole frame is inside this chunk.
                 if (9 + len <= nhasRead)
                 {
-                    ms.Write(bs, 9, (int)len);
+                    ms.Write(bs, start + 9, (int)len);
                     var msdata = new MessageData
                     {
                         Type = this.CurrType,
@@ -103,7 +114,7 @@ namespace Communication.Message
                     {
                         int reamidx = (int)(nhasRead - (len + 9));
                         byte[] reamhead = new byte[reamidx];
-                        Array.Copy(bs, len + 9, reamhead, 0, reamidx);
+                        Array.Copy(bs, start + len + 9, reamhead, 0, reamidx);
                         DecodeData(reamhead);
                     }
                     return true;
@@ -116,7 +127,7 @@ namespace Communication.Message
                     this.LeftLength = (int)len - (nhasRead - 9);
 
                     if (this.LeftLength < 0) return false;
-                    ms.Write(bs, 9, nhasRead - 9);
+                    ms.Write(bs, start + 9, nhasRead - 9);
                 }
             }
             else if (LastState == 1)
@@ -130,7 +141,7 @@ namespace Communication.Message
                 // of a new frame.
                 if (LeftLength <= nhasRead)//结束
                 {
-                    ms.Write(bs, 0, LeftLength);
+                    ms.Write(bs, start, LeftLength);
                     LastState = 0;
                     var msdata = new MessageData
                     {
@@ -143,7 +154,7 @@ namespace Communication.Message
                     if (nhasRead > LeftLength)
                     {
                         byte[] bsremain = new byte[nhasRead - LeftLength];
-                        Array.Copy(bs, LeftLength, bsremain, 0, bsremain.Length);
+                        Array.Copy(bs, start + LeftLength, bsremain, 0, bsremain.Length);
                         DecodeData(bsremain);
                     }
                     return true;
@@ -157,7 +168,7 @@ namespace Communication.Message
                     {
                         return false;
                     }
-                    ms.Write(bs, 0, nhasRead);
+                    ms.Write(bs, start, nhasRead);
                     return false;
                 }
             }

@@ -42,7 +42,7 @@ namespace Communication.Model
             set
             {
                 fileFullPath = value;
-                base.Name = Path.GetFileName(value);
+                Name = Path.GetFileName(value);
             }
         }
 
