@@ -584,7 +584,9 @@ namespace Communication.BlueTooth
             }
             catch (Exception exc)
             {
+                // A frame too short for its layout is dropped, not registered half-parsed.
                 _logger.Error(exc);
+                return;
             }
             
             ///过滤自己
@@ -686,23 +688,25 @@ namespace Communication.BlueTooth
                 return;
             }
             var client = (wclRfCommClient)Sender;
-            // Only one message is popped here for each chunk that completes decoding.
-            var msg = decoder.PopData().GetText();
-            if (TransManager.IsLogDetail) {
-                _logger.Info(String.Format("Client_OnData [{0}] {1}...", client.Address.ToString("X"), msg.Substring(0, Math.Min(15, msg.Length))));
-            }
-            try {
-                if (this.OnClientReviceData != null) {
-                    var r = client.Address;
-                    var endpoint = blueConns.Find((UInt64)r);
-                    if (endpoint != null) {
-                        this.OnClientReviceData.Invoke(endpoint, msg);
-                    } else {
-                        _logger.Error("can not find bluetooth");
-                    }
+            // One chunk can complete several messages, so the queue is drained.
+            while (decoder.CanPop) {
+                var msg = decoder.PopData().GetText();
+                if (TransManager.IsLogDetail) {
+                    _logger.Info(String.Format("Client_OnData [{0}] {1}...", client.Address.ToString("X"), msg.Substring(0, Math.Min(15, msg.Length))));
                 }
-            } catch (Exception e) {
-                _logger.Error(e);
+                try {
+                    if (this.OnClientReviceData != null) {
+                        var r = client.Address;
+                        var endpoint = blueConns.Find((UInt64)r);
+                        if (endpoint != null) {
+                            this.OnClientReviceData.Invoke(endpoint, msg);
+                        } else {
+                            _logger.Error("can not find bluetooth");
+                        }
+                    }
+                } catch (Exception e) {
+                    _logger.Error(e);
+                }
             }
         }
 
@@ -757,7 +761,6 @@ namespace Communication.BlueTooth
             if (Error != wclErrors.WCL_E_SUCCESS) {
                 _logger.Info(string.Format(" NotifyPhoneEnd Error{0}", Error));
             }
-            btep.GattClient.Connect(GetRadio());
         }
 
         private void GattClient_OnConnect(object Sender, int Error) {

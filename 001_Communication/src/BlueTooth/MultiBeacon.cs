@@ -201,8 +201,7 @@ namespace Communication.BlueTooth
 
             if (btype == 3)
             {
-                // BTswitch cycles 0,1,2,3,0 here, so the first part is sent on both 3 and 0 and
-                // gets two turns per round.
+                // BTswitch cycles 0,1,2,0 here, so each part gets one turn per round.
                 switch (BTswitch % 3)
                 {
                     case 1:
@@ -216,7 +215,7 @@ namespace Communication.BlueTooth
                         break;
                 }
                 BTswitch++;
-                if (BTswitch > 3)
+                if (BTswitch > 2)
                     BTswitch = 0;
             }
             else if (btype == 2)
@@ -231,7 +230,7 @@ namespace Communication.BlueTooth
                     res = wclBluetoothLeCustomBeacon.Start(Radio);
                 }
                 BTswitch++;
-                if (BTswitch > 2)
+                if (BTswitch > 1)
                     BTswitch = 0;
             }
             if (res != 0)
@@ -265,12 +264,15 @@ namespace Communication.BlueTooth
         }
 
         /// <summary>
-        /// Only the first beacon is stopped; the rotation timer and the other two beacons are not
-        /// touched here.
+        /// Stops the rotation timer and all three beacons; only the first beacon's result is
+        /// logged.
         /// </summary>
         internal void StopBeacon()
         {
             _logger.Info("Custom  StopBeacon");
+            dispatcherTimer.Stop();
+            wclBluetoothLeCustomBeacon2.Stop();
+            wclBluetoothLeCustomBeacon3.Stop();
             if (wclBluetoothLeCustomBeacon.Advertising)
             {
                 _logger.Info("Custom beacon is Advertising. Stopping...");
