@@ -761,6 +761,7 @@ namespace Communication.BlueTooth
             if (Error != wclErrors.WCL_E_SUCCESS) {
                 _logger.Info(string.Format(" NotifyPhoneEnd Error{0}", Error));
             }
+            btep.GattClient.Connect(GetRadio());
         }
 
         private void GattClient_OnConnect(object Sender, int Error) {
