@@ -41,6 +41,8 @@ namespace Communication.Tests
         {
             var seen = new List<EmUserUIState>();
             using var phone = Phone.Connected(0x1002);
+            // The first connect's Connected event is posted to the dispatcher: let it pass first.
+            System.Windows.Application.Current.Dispatcher.Invoke(() => { });
             CommunicationLayer.Instance.OnDeviceConnectStatusChanged += (s, u, state) => { if (u == phone.User) lock (seen) seen.Add(state); };
             using var again = Phone.Listening();
             phone.User.Equipment.CommandPort = again.Port;
