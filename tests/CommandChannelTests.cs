@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Communication.CmdChannel;
 using Communication.Common;
 using Communication.Model;
 using Communication.Wifi;
@@ -55,6 +56,33 @@ namespace Communication.Tests
             System.Threading.Thread.Sleep(2500);
             Assert.Equal(EmConnState.Wifi_Connected, phone.User.ConntionState);
             lock (seen) Assert.Equal(new[] { EmUserUIState.Connected }, seen);
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task ACommandChannelConnectsAgainAfterAStopOnTheSharedThreadsAndASendOnTheClosedChannelIsOnlyLogged()
+        {
+            using var phone = Phone.Listening();
+            // A connected user: the stop below is then an unrequested drop, which is only logged.
+            var user = new ShareEndUser { ConntionState = EmConnState.Wifi_Connected };
+            var channel = new CmdChannelNetty(user);
+            Assert.True(await channel.ConnectAsync("127.0.0.1", phone.Port));
+            using (var first = phone.Accept())
+            {
+                channel.Stop();
+                first.GetStream().ReadTimeout = 5000;
+                Assert.Equal(0, first.GetStream().Read(new byte[1], 0, 1));
+            }
+            channel.SendMessage(new byte[] { 1 });
+            new CClientDevice(channel.clientChannel).SendMessage(new byte[] { 1 });
+
+            Assert.True(await channel.ConnectAsync("127.0.0.1", phone.Port));
+            phone.Cmd = phone.Accept();
+            var other = new CmdChannelNetty(user);
+            Assert.True(await other.ConnectAsync("127.0.0.1", phone.Port));
+            using var second = phone.Accept();
+            Assert.Same(channel.clientChannel.EventLoop.Parent, other.clientChannel.EventLoop.Parent);
+            channel.Stop();
+            other.Stop();
         }
 
         [Fact]

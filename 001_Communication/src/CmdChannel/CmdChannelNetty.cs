@@ -39,9 +39,17 @@ namespace Communication.CmdChannel
         private MessageDecoder messageD;
         private string sessionId;
         private Timer keeptimer;
+        /// <summary>
+        /// One event loop group serves every command channel and every connect, so connects do not
+        /// leave threads behind.
+        /// </summary>
+        private static MultithreadEventLoopGroup cmd_group = new MultithreadEventLoopGroup();
 
         public event Action<ShareEndUser, string> OnReviceTextData;
         private static NLog.Logger _logger = NLog.LogManager.GetCurrentClassLogger();
+
+        // A connect on this instance adds it to the new channel's pipeline again.
+        public override bool IsSharable => true;
 
         public CmdChannelNetty(ShareEndUser enduser)
         {
@@ -73,9 +81,6 @@ namespace Communication.CmdChannel
         {
             cmdip = ServerIP;
             cmdport = ServerPort;
-            // A new event loop group is made on every connect and is not shut down here, even when
-            // the connect fails.
-            MultithreadEventLoopGroup cmd_group = new MultithreadEventLoopGroup();
             try
             {
                 Bootstrap bootstrap = new Bootstrap();
@@ -87,8 +92,8 @@ namespace Communication.CmdChannel
                     .Option(ChannelOption.SoReuseaddr, true)
                     .Option(ChannelOption.TcpNodelay, true) 
                     .Handler(new ActionChannelInitializer<ISocketChannel>(channel => {
-                        // This handler instance is added to each new pipeline, so reconnects reuse
-                        // the same decoder state and session fields.
+                        // This handler instance is added to each new pipeline (it is sharable), so
+                        // reconnects reuse the same decoder state and session fields.
                         channel.Pipeline.AddLast("NettyClient", this);
                     }));
                 // IPAddress.Parse throws on a malformed address; the catch turns that, and any
@@ -188,10 +193,10 @@ namespace Communication.CmdChannel
         }
         void StopTimer()
         {
-            // The timer is disposed but the field is kept, so StartTimer sees it as non-null and
-            // will not start a new heartbeat after a reconnect.
+            // The field is cleared, so StartTimer starts a new heartbeat after a reconnect.
             if (keeptimer != null)
                 keeptimer.Dispose();
+            keeptimer = null;
         }
 
         void RetryConnect()
@@ -280,16 +285,22 @@ namespace Communication.CmdChannel
         #endregion
 
         /// <summary>
-        /// async void: a write failure cannot be awaited by the caller, and clientChannel must
-        /// already be set.
+        /// async void: a write failure cannot be awaited by the caller, so it is logged here as in
+        /// SendText.
         /// </summary>
         public async void SendMessage(byte[] bs)
         {
+            try
+            {
+                _logger.Debug(string.Format("cmd channel send bs {0}",bs.Length));
+                var buffer = Unpooled.WrappedBuffer(bs);
 
-            _logger.Debug(string.Format("cmd channel send bs {0}",bs.Length));
-            var buffer = Unpooled.WrappedBuffer(bs);
-           
-            await clientChannel.WriteAndFlushAsync(buffer);
+                await clientChannel.WriteAndFlushAsync(buffer);
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex);
+            }
         }
 
         public async void  SendText(string txt)

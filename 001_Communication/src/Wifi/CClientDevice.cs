@@ -52,9 +52,16 @@ namespace Communication.Wifi
 	     */
         public async void SendMessage(byte[] sendData)
         {
-            var buffer = Unpooled.WrappedBuffer(sendData);
-           
-            await this.clientChannel.WriteAndFlushAsync(buffer);
+            try
+            {
+                var buffer = Unpooled.WrappedBuffer(sendData);
+
+                await this.clientChannel.WriteAndFlushAsync(buffer);
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex);
+            }
         }
 
         [Obsolete]
@@ -75,7 +82,14 @@ namespace Communication.Wifi
             buf.CopyTo(sendData, type.Length + size.Length);
             _logger.Info($"Unpooled.WrappedBuffe {BitConverter.ToString(sendData)}");
             var buffer = Unpooled.WrappedBuffer(sendData);
-            await this.clientChannel.WriteAndFlushAsync(buffer);
+            try
+            {
+                await this.clientChannel.WriteAndFlushAsync(buffer);
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex);
+            }
         }
 
         public async Task<int> SendFile(string uuid, String path, int index, int total, int flag = 0)
