@@ -70,6 +70,26 @@ namespace Communication.Tests
         }
 
         [Fact]
+        public void AnEmptyFileFromThePhoneCompletesOnAChannelThatNamedItselfTwice()
+        {
+            using var phone = Phone.Connected(0x2004);
+            string uuid = Guid.NewGuid().ToString("N"), name = uuid + ".txt";
+            var trans = Offer(phone, uuid, name, 0);
+            CommunicationLayer.Instance.DoAcceptTrans(trans);
+            Assert.Equal(1, (int)phone.Read()["status"]);
+
+            var file = phone.OpenFileChannel();
+            Phone.WriteFrame(file, 3, Encoding.UTF8.GetBytes(new JObject { ["name"] = "phone", ["uid"] = 0x2004L }.ToString()));
+            Phone.WriteFrame(file, 1, Encoding.UTF8.GetBytes(EvritraBusiness.GetPhoneSpaceName(uuid, name, 0, 0, 1)));
+            Phone.WriteFrame(file, 2, new byte[0]);
+            string saved = Path.Combine(trans.SavePath, name);
+            Phone.WaitFor(() => File.Exists(saved) && trans.TranState == EmTransState.Finish);
+            Assert.Empty(File.ReadAllBytes(saved));
+            Assert.NotNull(CNettyFileServer.GetInstance().GetClientChannel(0x2004));
+            File.Delete(saved);
+        }
+
+        [Fact]
         public void AcceptedFileToThePhoneGoesWholeOverTheChannelThePhoneOpened()
         {
             using var phone = Phone.Connected(0x2002);

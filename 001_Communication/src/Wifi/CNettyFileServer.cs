@@ -98,8 +98,8 @@ namespace Communication.Wifi
 
         /// <summary>
         /// Binds a device id to a channel: any other handler already carrying this id is removed
-        /// first, so at most one entry maps to a given device and a reconnecting device replaces
-        /// its old channel.
+        /// first and its channel closed, so at most one entry maps to a given device and a
+        /// reconnecting device replaces its old channel.
         /// </summary>
         public void SetDeviceId(IChannelId channelID, ulong deviceID)
         {
@@ -108,7 +108,7 @@ namespace Communication.Wifi
             // dictionary is being enumerated.
             foreach (var handlerItem in serverChannelsHandler)
             {
-                if (handlerItem.Value.BlueAddr == deviceID)
+                if (handlerItem.Value.BlueAddr == deviceID && !handlerItem.Key.Equals(channelID))
                 {
                     if (removeIds == null)
                         removeIds = new List<IChannelId>();
@@ -121,9 +121,11 @@ namespace Communication.Wifi
                 foreach (var id in removeIds)
                 {
                     S_ChannelHandler tmp;
-                    // The replaced handlers are taken out of the map without calling Disposed or
-                    // closing their channel.
+                    // The replaced handlers are taken out of the map, disposed and their channel
+                    // closed, as StopServer does.
                     serverChannelsHandler.TryRemove(id, out tmp);
+                    tmp?.GetChannel().CloseAsync();
+                    tmp?.Disposed();
                     _logger.Info($"替换移除nettyclient {tmp}");
                 }
             }
@@ -264,7 +266,7 @@ namespace Communication.Wifi
                 boundChannel = await bootstrap.BindAsync(port);
                 var address = boundChannel.LocalAddress as IPEndPoint;
                 // Invoked without a null check: if no OnPort subscriber exists this throws, and
-                // the catch below only logs it.
+                // the catch below logs it and fails the start.
                 OnPort.Invoke(address.Port);
                 _logger.Info($"server run IP={address.Address} ,PORT={address.Port}");
 
@@ -272,6 +274,7 @@ namespace Communication.Wifi
             catch (Exception ex)
             {
                 _logger.Error(ex);
+                throw;
             }
         }
     }

@@ -149,7 +149,8 @@ namespace Communication.Wifi
 
                 if (_status == StatusByteStream.S_HEAD)
                 {
-                    if (bufferIn.ReadableBytes <= 0)
+                    // An empty body (size 0) is parsed at once, without waiting for more bytes.
+                    if (bufferIn.ReadableBytes <= 0 && head.size != 0)
                     {
                         _logger.Info("===Nothing to read for body parsing, return it===");
                         return;
@@ -278,7 +279,7 @@ namespace Communication.Wifi
             if (head.type == (int) DataType.T_TEXT)
             {
                 long need = (head.size - pos);
-                if ((canRead <= 0) || (need <= 0))
+                if (head.size != 0 && ((canRead <= 0) || (need <= 0)))
                 {
                     _logger.Info($"Parse body failed, type is {head.type} size is {head.size}, pos is {pos}, need is {need}, canRead is {canRead}");
                     pos = 0;
@@ -339,7 +340,7 @@ namespace Communication.Wifi
                 }
 
                 long need = Math.Min(head.size, canRead);
-                if ((need <= 0) || (canRead <= 0))
+                if (head.size != 0 && ((need <= 0) || (canRead <= 0)))
                 {
                     _logger.Info($"Parse body failed, type is {head.type}, need is {need}, canRead is {canRead}");
                     pos = 0;
