@@ -86,6 +86,22 @@ namespace Communication.Tests
         }
 
         [Fact]
+        public async System.Threading.Tasks.Task ATempServerStartedAgainStillAcceptsAndClosesTheClientItReplaces()
+        {
+            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            var server = new TempTargeServer();
+            // Started off the test's context, which would otherwise wait for the accept loop to end.
+            await System.Threading.Tasks.Task.Run(() => { server.StartListen(port); server.StartListen(port); });
+            using var first = new System.Net.Sockets.TcpClient("127.0.0.1", port);
+            using var second = new System.Net.Sockets.TcpClient("127.0.0.1", port);
+            first.GetStream().ReadTimeout = 5000;
+            Assert.Equal(0, first.GetStream().Read(new byte[1], 0, 1));
+        }
+
+        [Fact]
         public void HelloReplyGivesTheDeviceItsAddressPortsAndCodecThenItsCommandChannel()
         {
             using var phone = Phone.Connected(0x1003);

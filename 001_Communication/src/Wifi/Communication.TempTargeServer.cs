@@ -43,6 +43,7 @@ namespace Communication.Wifi
                 // way the accept loop leaves while it waits.
                 if (listener != null)
                     listener.Stop();
+                tcpclient?.Close();
                 innerIsWorking = false;
             }
             catch (Exception e)
@@ -59,6 +60,8 @@ namespace Communication.Wifi
             {
                 listener = new TcpListener(port);
                 listener.Start();
+                // A stop cancelled the previous source, so each listener gets a new one.
+                var cancellation = cancellationTokenSource = new CancellationTokenSource();
                 // Set only after Start succeeds, so a failed bind leaves stopListen with nothing
                 // to do.
                 innerIsWorking = true;
@@ -66,10 +69,12 @@ namespace Communication.Wifi
                 var task = await Task.Run(() =>
                 {
                     // Cancellation is seen only between accepts; each accepted client replaces the
-                    // previous one in tcpclient.
-                    while (!cancellationTokenSource.IsCancellationRequested)
+                    // previous one in tcpclient, and the previous one is closed.
+                    while (!cancellation.IsCancellationRequested)
                     {
-                        tcpclient = listener.AcceptTcpClient();
+                        var accepted = listener.AcceptTcpClient();
+                        tcpclient?.Close();
+                        tcpclient = accepted;
 
 
                     }
