@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Communication.CmdChannel;
 using Communication.Common;
 using Communication.Model;
 using Communication.Wifi;
@@ -57,6 +58,49 @@ namespace Communication.Tests
             System.Threading.Thread.Sleep(2500);
             Assert.Equal(EmConnState.Wifi_Connected, phone.User.ConntionState);
             lock (seen) Assert.Equal(new[] { EmUserUIState.Connected }, seen);
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task ACommandChannelConnectsAgainAfterAStopOnTheSharedThreadsAndASendOnTheClosedChannelIsOnlyLogged()
+        {
+            using var phone = Phone.Listening();
+            // A connected user: the stop below is then an unrequested drop, which is only logged.
+            var user = new ShareEndUser { ConntionState = EmConnState.Wifi_Connected };
+            var channel = new CmdChannelNetty(user);
+            Assert.True(await channel.ConnectAsync("127.0.0.1", phone.Port));
+            using (var first = phone.Accept())
+            {
+                channel.Stop();
+                first.GetStream().ReadTimeout = 5000;
+                Assert.Equal(0, first.GetStream().Read(new byte[1], 0, 1));
+            }
+            channel.SendMessage(new byte[] { 1 });
+            new CClientDevice(channel.clientChannel).SendMessage(new byte[] { 1 });
+
+            Assert.True(await channel.ConnectAsync("127.0.0.1", phone.Port));
+            phone.Cmd = phone.Accept();
+            var other = new CmdChannelNetty(user);
+            Assert.True(await other.ConnectAsync("127.0.0.1", phone.Port));
+            using var second = phone.Accept();
+            Assert.Same(channel.clientChannel.EventLoop.Parent, other.clientChannel.EventLoop.Parent);
+            channel.Stop();
+            other.Stop();
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task ATempServerStartedAgainStillAcceptsAndClosesTheClientItReplaces()
+        {
+            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            var server = new TempTargeServer();
+            // Started off the test's context, which would otherwise wait for the accept loop to end.
+            await System.Threading.Tasks.Task.Run(() => { server.StartListen(port); server.StartListen(port); });
+            using var first = new System.Net.Sockets.TcpClient("127.0.0.1", port);
+            using var second = new System.Net.Sockets.TcpClient("127.0.0.1", port);
+            first.GetStream().ReadTimeout = 5000;
+            Assert.Equal(0, first.GetStream().Read(new byte[1], 0, 1));
         }
 
         [Fact]
