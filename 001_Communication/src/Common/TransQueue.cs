@@ -199,10 +199,10 @@ namespace Communication.Common
 
         internal void ClearAll()
         {
-            // The dictionary is cleared at once, so a transfer registered right after this keeps
-            // its entry; BeginInvoke queues the backuplist clear ahead of that transfer's add.
+            // Both are cleared before this returns, so a transfer registered right after keeps its
+            // entry and its place in backuplist.
             dicNameTrans.Clear();
-            Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+            Application.Current.Dispatcher.Invoke(new Action(() =>
             {
                 backuplist.Clear();
                 _logger.Debug("全部清空传输列表");
