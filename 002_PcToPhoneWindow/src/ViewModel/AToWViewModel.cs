@@ -1,6 +1,5 @@
 using Communication;
 using Communication.Common;
-using Communication.Helpers;
 using Communication.Model;
 using Microsoft.Win32;
 using Newtonsoft.Json;

@@ -1,2 +1,0 @@
-// Imported by WifiDirectServer.cs; holds no types.
-namespace Communication.Wcl.Network { }

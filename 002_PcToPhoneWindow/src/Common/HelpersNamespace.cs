@@ -1,2 +1,0 @@
-// Imported by AToWViewModel.cs; holds no types.
-namespace Communication.Helpers { }
