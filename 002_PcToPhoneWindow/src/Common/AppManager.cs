@@ -65,7 +65,7 @@ namespace PcToPhoneWindow.Common
 
         private bool bluetoothIsActive;
 
-        private View.TransFileIcon tfi;
+        private View.TransFileIcon transFileIcon;
 
         private AppManager()
         {
@@ -183,11 +183,11 @@ namespace PcToPhoneWindow.Common
             displaylistener.LongOffIdead += SCDelaylistener_Changed;
             displaylistener.Register();
 
-            uint taskIndex1 = 0;
+            uint taskIndex = 0;
             // Registers the thread that calls Initialize with the "Pro Audio" multimedia task. The
             // handle is kept so OnApplicationClose can revert it; a zero handle means registration
             // did not happen.
-            AvHandler = AvSetMmThreadCharacteristicsA("Pro Audio", out taskIndex1);
+            AvHandler = AvSetMmThreadCharacteristicsA("Pro Audio", out taskIndex);
         }
 
         private void Comlayer_OnWifiDeviceOpend(EmDeviceState wifistate)
@@ -347,10 +347,10 @@ namespace PcToPhoneWindow.Common
         /// 打开或者关闭蓝牙
         /// 该方法不能单独操作 搜索激活 点击激活 互斥
         /// </summary>
-        /// <param name="b"></param>
-        internal void OpenBlueTooth(bool b)
+        /// <param name="open"></param>
+        internal void OpenBlueTooth(bool open)
         {
-            comlayer.OpenBlueTooth(b);           
+            comlayer.OpenBlueTooth(open);           
         }
 
         /// <summary>
@@ -398,22 +398,22 @@ namespace PcToPhoneWindow.Common
             }
         }
 
-        private void Comlayer_OnLongDistanced(ShareEndUser obj)
+        private void Comlayer_OnLongDistanced(ShareEndUser user)
         {
             _logger.Info("距离太远了，断开连接");
             MainViewModel.BreakLink(false);
             
         }
 
-        private void Comlayer_OnSettingConfigChanged(Dictionary<string, string> obj)
+        private void Comlayer_OnSettingConfigChanged(Dictionary<string, string> settings)
         {
             _logger.Info("三大金刚等消息");
             // Only the "navbar" key is used. "1" shows the touch buttons, any other value hides
             // them, and all other keys are ignored.
-            if (obj.ContainsKey("navbar"))
+            if (settings.ContainsKey("navbar"))
             {
-                _logger.Info(string.Format("key = navbar; value = {0})", obj["navbar"]));
-                MainViewModel.ShowTouchButton = obj["navbar"] == "1";
+                _logger.Info(string.Format("key = navbar; value = {0})", settings["navbar"]));
+                MainViewModel.ShowTouchButton = settings["navbar"] == "1";
             }
 
         }
@@ -611,8 +611,7 @@ namespace PcToPhoneWindow.Common
             get
             {
                 // Recomputed from comlayer on every read. The field only caches the last answer.
-                var tmp = ((comlayer.DeviceState & EmDeviceState.BlueAvailable) != 0);
-                bluetoothIsActive = tmp;
+                bluetoothIsActive = (comlayer.DeviceState & EmDeviceState.BlueAvailable) != 0;
                 return bluetoothIsActive;
             }
         }
@@ -758,7 +757,7 @@ namespace PcToPhoneWindow.Common
                 }
             }
         }
-        public void PhoneOpenAsyncScreen(bool ret)
+        public void PhoneOpenAsyncScreen(bool open)
         {
             // Does nothing while no device is selected.
             if (MainViewModel.SelectEndUser == null)
@@ -766,7 +765,7 @@ namespace PcToPhoneWindow.Common
                 _logger.Info("未连接状态，没有用户");
                 return;
             }
-            comlayer.PhoneOpenAsyncScreen(MainViewModel.SelectEndUser, ret);
+            comlayer.PhoneOpenAsyncScreen(MainViewModel.SelectEndUser, open);
         }
         public View.MessageWindow messageWindow;
         private void MessageWindow_Closed(object sender, EventArgs e)
@@ -774,25 +773,25 @@ namespace PcToPhoneWindow.Common
             this.messageWindow = null;
         }
 
-        private void Comlayer_OnFileTransferStatusChanged(Communication.Model.TransferInfo obj)
+        private void Comlayer_OnFileTransferStatusChanged(Communication.Model.TransferInfo transferInfo)
         {
         }
 
         /// <summary>
         /// 发现设备发生变化
         /// </summary>
-        /// <param name="arg1">发生变化的设备</param>
-        /// <param name="arg2">移除标记</param>
-        private void Comlayer_OnDeviceListChanged(ShareEndUser arg1, bool arg2)
+        /// <param name="user">发生变化的设备</param>
+        /// <param name="isAdd">移除标记</param>
+        private void Comlayer_OnDeviceListChanged(ShareEndUser user, bool isAdd)
         {
             // Marks the device that was last connected so the list can highlight it.
-            if (arg1.UserName.Equals(MainViewModel.AToWLastBlue))
+            if (user.UserName.Equals(MainViewModel.AToWLastBlue))
             {
-                arg1.UserState = EmUserUIState.LastBlueConnect;
+                user.UserState = EmUserUIState.LastBlueConnect;
                 _logger.Info("—————————LastBlueConnect—————————");
             }
-            arg1.IsVisibaly = MainViewModel.BlueListVisibaly;
-            MainViewModel.OnDeviceListChanged(arg1, arg2);
+            user.IsVisibaly = MainViewModel.BlueListVisibaly;
+            MainViewModel.OnDeviceListChanged(user, isAdd);
             // 系统消息 提示
             if (MainView == null && aToWTips == null && MainViewModel.SettingVM.AToWIsShowTips)
             {
@@ -816,29 +815,29 @@ namespace PcToPhoneWindow.Common
         /// <summary>
         /// 发现设备发生变化 for demo
         /// </summary>
-        /// <param name="arg1">发生变化的设备</param>
-        /// <param name="arg2">移除标记</param>
-        private void Comlayer_OnDeviceListChangedDemo(ShareEndUser arg1, bool arg2)
+        /// <param name="user">发生变化的设备</param>
+        /// <param name="isAdd">移除标记</param>
+        private void Comlayer_OnDeviceListChangedDemo(ShareEndUser user, bool isAdd)
         {
             //测试数据 强制蓝牙列表
             if (MainViewModel.TestStatus.ShowTestBlueList)
             {
                 // Test devices are forced into the Bluetooth state. The last-connected check that
                 // follows can still override this.
-                if (AppManager.Instance.MainViewModel.TestStatus.TestBlue.Contains(arg1.UserName))
+                if (AppManager.Instance.MainViewModel.TestStatus.TestBlue.Contains(user.UserName))
                 {
-                    arg1.UserState = EmUserUIState.TestBlue;
+                    user.UserState = EmUserUIState.TestBlue;
                     _logger.Info("—————————测试状态蓝牙—————————");
                 }
                 
             }
-            if (arg1.UserName.Equals(MainViewModel.AToWLastBlue))
+            if (user.UserName.Equals(MainViewModel.AToWLastBlue))
             {
-                arg1.UserState = EmUserUIState.LastBlueConnect;
+                user.UserState = EmUserUIState.LastBlueConnect;
                 _logger.Info("—————————LastBlueConnect—————————");
             }
-            arg1.IsVisibaly = MainViewModel.BlueListVisibaly;
-            MainViewModel.OnDeviceListChanged(arg1, arg2);
+            user.IsVisibaly = MainViewModel.BlueListVisibaly;
+            MainViewModel.OnDeviceListChanged(user, isAdd);
             // 系统消息 提示
             if (MainView ==null && aToWTips == null&&MainViewModel.SettingVM.AToWIsShowTips)
             {
@@ -962,19 +961,19 @@ namespace PcToPhoneWindow.Common
 
         public void KeepScreen( bool on)
         {
-            uint task = 0;
+            uint previousState = 0;
             if (on)
             {
                 // 0x80000003 combines the Win32 ES_CONTINUOUS, ES_SYSTEM_REQUIRED and
                 // ES_DISPLAY_REQUIRED flags. 0x80000000 keeps only ES_CONTINUOUS, which clears the
                 // earlier request.
-                task=SetThreadExecutionState(0x80000003u);
+                previousState=SetThreadExecutionState(0x80000003u);
             }
             else
             {
-                task=SetThreadExecutionState(0x80000000u);
+                previousState=SetThreadExecutionState(0x80000000u);
             }
-            _logger.Info(string.Format("keep screen {0} {1}",on,task.ToString("X")));
+            _logger.Info(string.Format("keep screen {0} {1}",on,previousState.ToString("X")));
         }
         #endregion
 
@@ -1072,9 +1071,9 @@ namespace PcToPhoneWindow.Common
         {
             // Logs the extended window styles of the main view and the phone window in hex so
             // their z-order flags can be compared.
-            int viewex = (int)WindowsStyleAPI.GetWindowLong(MainViewHandle, WindowsStyleAPI.GWL_EXSTYLE);
+            int viewex = WindowsStyleAPI.GetWindowLong(MainViewHandle, WindowsStyleAPI.GWL_EXSTYLE);
             _logger.Debug(string.Format("view_hand [{0}] ex stype  {1}", MainViewHandle.ToString("X"), viewex.ToString("X")));
-            int sdlex = (int)WindowsStyleAPI.GetWindowLong(MainViewModel.PhoneHandle, WindowsStyleAPI.GWL_EXSTYLE);
+            int sdlex = WindowsStyleAPI.GetWindowLong(MainViewModel.PhoneHandle, WindowsStyleAPI.GWL_EXSTYLE);
             _logger.Debug(string.Format("sdl [{0}] ex stype  {1}", MainViewModel.PhoneHandle.ToString("X"), sdlex.ToString("X")));
         }
 
