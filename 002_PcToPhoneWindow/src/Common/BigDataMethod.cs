@@ -119,7 +119,7 @@ namespace PcToPhoneWindow.Common
         /// Passed as the third argument of every LM_TrackEvent call here, after the category and
         /// the event name.
         /// </summary>
-        private const string _dm = "AToW_BigData";
+        private const string _label = "AToW_BigData";
         private const string _appKey = "YOUR_APP_KEY";
 
         /// 初始化BigData
@@ -156,8 +156,8 @@ namespace PcToPhoneWindow.Common
                 {
                     // With no parameters, one empty ParamPair is passed by ref and the pair count
                     // is 0.
-                    ParamPair LMparamPairs = new ParamPair();
-                    Sdk.LM_TrackEvent(BigDataEvritraDriverMgrCategory.Business.ToString(), eventName, _dm, 1, 0, ref LMparamPairs);
+                    ParamPair paramPairs = new ParamPair();
+                    Sdk.LM_TrackEvent(BigDataEvritraDriverMgrCategory.Business.ToString(), eventName, _label, 1, 0, ref paramPairs);
                 }
                 catch (Exception e)
                 {
@@ -181,8 +181,8 @@ namespace PcToPhoneWindow.Common
             {
                 try
                 {
-                    ParamPair LMparamPairs = new ParamPair();
-                    Sdk.LM_TrackEvent(BigDataEvritraDriverMgrCategory.Show.ToString(), eventName, _dm, 1, 0, ref LMparamPairs);
+                    ParamPair paramPairs = new ParamPair();
+                    Sdk.LM_TrackEvent(BigDataEvritraDriverMgrCategory.Show.ToString(), eventName, _label, 1, 0, ref paramPairs);
                 }
                 catch (Exception e)
                 {
@@ -204,8 +204,8 @@ namespace PcToPhoneWindow.Common
             {
                 try
                 {
-                    ParamPair LMparamPairs = new ParamPair();
-                    Sdk.LM_TrackEvent(BigDataEvritraDriverMgrCategory.Report.ToString(), eventName, _dm, 1, 0, ref LMparamPairs);
+                    ParamPair paramPairs = new ParamPair();
+                    Sdk.LM_TrackEvent(BigDataEvritraDriverMgrCategory.Report.ToString(), eventName, _label, 1, 0, ref paramPairs);
                 }
                 catch (Exception e)
                 {
@@ -226,10 +226,10 @@ namespace PcToPhoneWindow.Common
                 {
                     // The fifth argument is the pair count and matches the array length. The array
                     // form is passed without ref.
-                    ParamPair[] LMparamPairs = new ParamPair[1];
-                    LMparamPairs[0].Key = key;
-                    LMparamPairs[0].Value = value;
-                    Sdk.LM_TrackEvent(BigDataEvritraDriverMgrCategory.Report.ToString(), eventName, _dm, 1, 1, LMparamPairs);
+                    ParamPair[] paramPairs = new ParamPair[1];
+                    paramPairs[0].Key = key;
+                    paramPairs[0].Value = value;
+                    Sdk.LM_TrackEvent(BigDataEvritraDriverMgrCategory.Report.ToString(), eventName, _label, 1, 1, paramPairs);
                 }
                 catch (Exception e)
                 {
@@ -248,12 +248,12 @@ namespace PcToPhoneWindow.Common
             {
                 try
                 {
-                    ParamPair[] LMparamPairs = new ParamPair[2];
-                    LMparamPairs[0].Key = key;
-                    LMparamPairs[0].Value = value;
-                    LMparamPairs[1].Key = key2;
-                    LMparamPairs[1].Value = value2;
-                    Sdk.LM_TrackEvent(BigDataEvritraDriverMgrCategory.Report.ToString(), eventName, _dm, 1, 2, LMparamPairs);
+                    ParamPair[] paramPairs = new ParamPair[2];
+                    paramPairs[0].Key = key;
+                    paramPairs[0].Value = value;
+                    paramPairs[1].Key = key2;
+                    paramPairs[1].Value = value2;
+                    Sdk.LM_TrackEvent(BigDataEvritraDriverMgrCategory.Report.ToString(), eventName, _label, 1, 2, paramPairs);
                 }
                 catch (Exception e)
                 {
@@ -275,8 +275,8 @@ namespace PcToPhoneWindow.Common
             {
                 try
                 {
-                    ParamPair LMparamPairs = new ParamPair();
-                    Sdk.LM_TrackEvent(BigDataEvritraDriverMgrCategory.Click.ToString(), eventName, _dm, 1, 0, ref LMparamPairs);
+                    ParamPair paramPairs = new ParamPair();
+                    Sdk.LM_TrackEvent(BigDataEvritraDriverMgrCategory.Click.ToString(), eventName, _label, 1, 0, ref paramPairs);
                 }
                 catch (Exception e)
                 {
@@ -297,10 +297,10 @@ namespace PcToPhoneWindow.Common
                 {
                     // This one-pair overload uses the ref form, while reportEvent's one-pair
                     // overload uses a one-element array. Both pass a count of 1.
-                    ParamPair LMparamPairs = new ParamPair();
-                    LMparamPairs.Key = key;
-                    LMparamPairs.Value = value;
-                    Sdk.LM_TrackEvent(BigDataEvritraDriverMgrCategory.Click.ToString(), eventName, _dm, 1, 1, ref LMparamPairs);
+                    ParamPair paramPairs = new ParamPair();
+                    paramPairs.Key = key;
+                    paramPairs.Value = value;
+                    Sdk.LM_TrackEvent(BigDataEvritraDriverMgrCategory.Click.ToString(), eventName, _label, 1, 1, ref paramPairs);
                 }
                 catch (Exception e)
                 {
@@ -319,12 +319,12 @@ namespace PcToPhoneWindow.Common
             {
                 try
                 {
-                    ParamPair[] LMparamPairs = new ParamPair[2];
-                    LMparamPairs[0].Key = key;
-                    LMparamPairs[0].Value = value;
-                    LMparamPairs[1].Key = key2;
-                    LMparamPairs[1].Value = value2;
-                    Sdk.LM_TrackEvent(BigDataEvritraDriverMgrCategory.Click.ToString(), eventName, _dm, 1, 2, LMparamPairs);
+                    ParamPair[] paramPairs = new ParamPair[2];
+                    paramPairs[0].Key = key;
+                    paramPairs[0].Value = value;
+                    paramPairs[1].Key = key2;
+                    paramPairs[1].Value = value2;
+                    Sdk.LM_TrackEvent(BigDataEvritraDriverMgrCategory.Click.ToString(), eventName, _label, 1, 2, paramPairs);
                 }
                 catch (Exception e)
                 {

@@ -101,10 +101,10 @@ namespace PcToPhoneWindow.Common
         {
             if (eventType == PBT_POWERSETTINGCHANGE)
             {
-                var s = (POWERBROADCAST_SETTING)Marshal.PtrToStructure(setting, typeof(POWERBROADCAST_SETTING));
-                if (s.PowerSetting == GUID_CONSOLE_DISPLAY_STATE)
+                var broadcastSetting = (POWERBROADCAST_SETTING)Marshal.PtrToStructure(setting, typeof(POWERBROADCAST_SETTING));
+                if (broadcastSetting.PowerSetting == GUID_CONSOLE_DISPLAY_STATE)
                 {
-                    switch (s.Data)
+                    switch (broadcastSetting.Data)
                     {
                         case 0:
                             _logger.Info("Display OFF");

@@ -48,10 +48,9 @@ namespace PcToPhoneWindow.Common
             try
             {
                 _logger.Debug(string.Format("Open folder {0}", savePath));
-                string argument = savePath;
                 // /select opens the parent folder with the item highlighted. The quotes keep paths
                 // with spaces intact.
-                Process.Start("explorer.exe", string.Format("/select, \"{0}\"", argument));
+                Process.Start("explorer.exe", string.Format("/select, \"{0}\"", savePath));
             }
             catch (Exception ex)
             {
@@ -61,8 +60,7 @@ namespace PcToPhoneWindow.Common
 
         public static Version GetAppVersion()
         {
-            Version version = Assembly.GetExecutingAssembly().GetName().Version;
-            return version;
+            return Assembly.GetExecutingAssembly().GetName().Version;
         }
 
         public static string GetUtf8String(byte[] buff)
@@ -118,14 +116,14 @@ namespace PcToPhoneWindow.Common
         internal static bool IsFirstWindow(string name= "QuickPostApp")
         {
 
-            bool  ret = false;
+            bool  createdNew = false;
             // The mutex is created once per process and held in a static field. Later calls return
             // false, even in the first instance.
             if (mutex == null)
             {
-               mutex = new Mutex(true, name, out ret);
+               mutex = new Mutex(true, name, out createdNew);
             }
-            return ret;
+            return createdNew;
         }
         #endregion
         /// <summary>

@@ -27,11 +27,11 @@ namespace PcToPhoneWindow.Common
             serverinfo["console"] = true;
             // Serialized as compact JSON, e.g. {"connway":0,"ip":...,"serial":"abc",...}, because
             // the bridge takes the request as one string.
-            string host = serverinfo.ToString(Newtonsoft.Json.Formatting.None);
+            string request = serverinfo.ToString(Newtonsoft.Json.Formatting.None);
             var parmaters = string.Empty;
             // The return value and the reply written into parmaters are ignored, so a failed start
             // is not reported to the caller.
-            WraperAPI.scr_do_action(IntPtr.Zero, (int)ScrAcitonType.SCR_ACTION_CREATE_MIRROR, host, ref parmaters);
+            WraperAPI.scr_do_action(IntPtr.Zero, (int)ScrAcitonType.SCR_ACTION_CREATE_MIRROR, request, ref parmaters);
         }
 
         /// <summary>
@@ -56,9 +56,9 @@ namespace PcToPhoneWindow.Common
             serverinfo["round"] = 0;
             serverinfo["codec"] = codec;
 
-            string host = serverinfo.ToString(Newtonsoft.Json.Formatting.None);
+            string request = serverinfo.ToString(Newtonsoft.Json.Formatting.None);
             var parmaters = string.Empty;
-            WraperAPI.scr_do_action(AppManager.Instance.MainViewHandle, (int)ScrAcitonType.SCR_ACTION_CREATE_MIRROR, host, ref parmaters);
+            WraperAPI.scr_do_action(AppManager.Instance.MainViewHandle, (int)ScrAcitonType.SCR_ACTION_CREATE_MIRROR, request, ref parmaters);
         }
 
         /// <summary>
@@ -68,7 +68,7 @@ namespace PcToPhoneWindow.Common
         public static string GetDeviceName()
         {
             string deviceNames = string.Empty;
-            //Step 1: Get Device List
+            // Get the device list
             WraperAPI.scr_do_action(IntPtr.Zero, (int)ScrAcitonType.SCR_ACTION_GET_DEVICE_LIST, null, ref deviceNames);
             // Any reply containing the text "null" anywhere is treated as "no devices" before
             // parsing.
@@ -76,10 +76,10 @@ namespace PcToPhoneWindow.Common
             if (!string.IsNullOrWhiteSpace(deviceNames))
             {
                 // Throws if the reply is not a JSON array; nothing here catches that.
-                JArray jarry = JArray.Parse(deviceNames);
-                for (int i = 0; i < jarry.Count; i++)
+                JArray devices = JArray.Parse(deviceNames);
+                for (int i = 0; i < devices.Count; i++)
                 {
-                    var jpDevice = JObject.Parse(jarry[i].ToString());
+                    var jpDevice = JObject.Parse(devices[i].ToString());
                     if (jpDevice != null)
                     {
                         // Returns inside the first pass of the loop, so only the first device is
