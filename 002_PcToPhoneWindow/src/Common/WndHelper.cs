@@ -76,21 +76,21 @@ namespace PcToPhoneWindow.Common
         [DllImport("user32.dll", EntryPoint = "GetWindowDC")]
         public static extern IntPtr GetWindowDC(IntPtr hwnd);
         /// <summary>
-        /// Reads Key from the given section of an ini file into testloadUrl. Returns true only when
-        /// the file exists and the value is non-empty. Otherwise testloadUrl is left unchanged.
+        /// Reads Key from the given section of an ini file into value. Returns true only when
+        /// the file exists and the value is non-empty. Otherwise value is left unchanged.
         /// </summary>
-        internal static bool LocalConfigTryGet(string Key, ref string testloadUrl, string iniPath = @"C:\config.ini", string iniNode = "config")
+        internal static bool LocalConfigTryGet(string Key, ref string value, string iniPath = @"C:\config.ini", string iniNode = "config")
         {
             try
             {
                 if (File.Exists(iniPath))
                 {
-                    StringBuilder temp = new StringBuilder(255);
+                    StringBuilder buffer = new StringBuilder(255);
                     // The buffer holds 255 characters, so a longer value comes back truncated.
-                    int i = GetPrivateProfileString(iniNode, Key, "", temp, 255, iniPath);
-                    if (i > 0)
+                    int length = GetPrivateProfileString(iniNode, Key, "", buffer, 255, iniPath);
+                    if (length > 0)
                     {
-                        testloadUrl = temp.ToString();
+                        value = buffer.ToString();
                         return true;
                     }
                 }
@@ -150,8 +150,7 @@ namespace PcToPhoneWindow.Common
         /// </summary>
         public static void InsertToDesktop(IntPtr handle)
         {
-            var handle_work = GetDesktopWindow();
-            SetWindowLong(handle, WndHelper.GWL_HWNDPARENT, handle_work);
+            SetWindowLong(handle, WndHelper.GWL_HWNDPARENT, GetDesktopWindow());
         }
         /// <summary>
         /// 窗口显示到桌面上
@@ -194,13 +193,13 @@ namespace PcToPhoneWindow.Common
         internal static void SetExPopupStyle(Window mainWindow)
         {
             WindowInteropHelper interHelper = new WindowInteropHelper(mainWindow);
-            int styleValue = (int)WindowsStyleAPI.GetWindowLong(interHelper.Handle, WindowsStyleAPI.GWL_STYLE);
+            int styleValue = WindowsStyleAPI.GetWindowLong(interHelper.Handle, WindowsStyleAPI.GWL_STYLE);
             // Clearing the WS_SYSMENU bit removes the caption's system menu.
             styleValue = styleValue & ~0x00080000; // WS_SYSMENU
             styleValue = styleValue | WindowsStyles.WS_POPUP;
             WindowsStyleAPI.SetWindowLong(interHelper.Handle, WindowsStyleAPI.GWL_STYLE, (IntPtr)styleValue);
 
-            int exstyleValue = (int)WindowsStyleAPI.GetWindowLong(interHelper.Handle, WindowsStyleAPI.GWL_EXSTYLE);
+            int exstyleValue = WindowsStyleAPI.GetWindowLong(interHelper.Handle, WindowsStyleAPI.GWL_EXSTYLE);
             // Clearing WS_EX_APPWINDOW and setting WS_EX_TOOLWINDOW keeps the window off the
             // taskbar and out of Alt+Tab.
             exstyleValue = exstyleValue & ~0x00040000; // WS_EX_APPWINDOW
@@ -218,29 +217,29 @@ namespace PcToPhoneWindow.Common
             IntPtr handle = IntPtr.Zero;
             if (handle == IntPtr.Zero)
             {
-                IntPtr hWnd1 = WndHelper.FindWindow("Progman", "Program Manager");
-                IntPtr hWeb = WndHelper.FindWindowEx(hWnd1, IntPtr.Zero, "SHELLDLL_DefView", "");
-                handle = WndHelper.FindWindowEx(hWeb, IntPtr.Zero, "SysListView32", "FolderView");
+                IntPtr progman = WndHelper.FindWindow("Progman", "Program Manager");
+                IntPtr shellView = WndHelper.FindWindowEx(progman, IntPtr.Zero, "SHELLDLL_DefView", "");
+                handle = WndHelper.FindWindowEx(shellView, IntPtr.Zero, "SysListView32", "FolderView");
             }
             if (handle == IntPtr.Zero)
             {
-                IntPtr handle1 = WndHelper.FindWindowEx(IntPtr.Zero, IntPtr.Zero, "WorkerW", string.Empty);
-                var handle2 = WndHelper.FindWindowEx(handle1, IntPtr.Zero, "SHELLDLL_DefView", string.Empty);
+                IntPtr workerW = WndHelper.FindWindowEx(IntPtr.Zero, IntPtr.Zero, "WorkerW", string.Empty);
+                var shellView = WndHelper.FindWindowEx(workerW, IntPtr.Zero, "SHELLDLL_DefView", string.Empty);
                 int result = 0;
                 // Steps through sibling WorkerW windows until one holds SHELLDLL_DefView, or until
                 // there are no more. In that last case the result is zero.
-                while (handle2 == IntPtr.Zero && handle1 != IntPtr.Zero)
+                while (shellView == IntPtr.Zero && workerW != IntPtr.Zero)
                 {
-                    handle1 = WndHelper.FindWindowEx(IntPtr.Zero, handle1, "WorkerW", string.Empty);
-                    Console.WriteLine("handle is {0}", handle1);
-                    handle2 = WndHelper.FindWindowEx(handle1, IntPtr.Zero, "SHELLDLL_DefView", string.Empty);
-                    if (handle2 != IntPtr.Zero)
+                    workerW = WndHelper.FindWindowEx(IntPtr.Zero, workerW, "WorkerW", string.Empty);
+                    Console.WriteLine("handle is {0}", workerW);
+                    shellView = WndHelper.FindWindowEx(workerW, IntPtr.Zero, "SHELLDLL_DefView", string.Empty);
+                    if (shellView != IntPtr.Zero)
                     {
                         result++;
                     }
 
                 }
-                handle = WndHelper.FindWindowEx(handle2, IntPtr.Zero, "SysListView32", null);
+                handle = WndHelper.FindWindowEx(shellView, IntPtr.Zero, "SysListView32", null);
             }
             return handle;
         }
@@ -256,10 +255,10 @@ namespace PcToPhoneWindow.Common
         /// Copies a width-by-height region starting at (offsetX, offsetY) into a new bitmap. The
         /// source is saved to a temp file and reloaded. The temp file is not deleted here.
         /// </summary>
-        public static Bitmap CaptureImage(Bitmap bitmap1, int offsetX, int offsetY, int width, int height)
+        public static Bitmap CaptureImage(Bitmap source, int offsetX, int offsetY, int width, int height)
         {
             string filename = Path.GetTempFileName();
-            bitmap1.Save(filename);
+            source.Save(filename);
 
             System.Drawing.Image initImg = System.Drawing.Image.FromFile(filename);
             Bitmap target = new Bitmap(width, height);

@@ -181,15 +181,14 @@ namespace PcToPhoneWindow.Common
             {
                 return -1;
             }
-            var ret = 0;
             if (AppManager.Instance.RunTimeArch == EmRunTimeArch.PipLineExe)
             {
                 scr_do_action_old_child(hwpd, command, json, ref device);
-                return ret;
+                return 0;
             }
             
             scr_do_action_old(hwpd, command, json, ref device);
-            return ret;
+            return 0;
         }
 
         /// <summary>
