@@ -551,18 +551,18 @@ namespace Communication.Wifi
         }
 
         /// <summary>
-        /// flag 1 means a client connected. Every other value is treated as a disconnect.
+        /// status 1 means a client connected. Every other value is treated as a disconnect.
         /// </summary>
-        private void WifiNettyFileServer_OnChannelChange(ulong BlueAddr, int flag, string info)
+        private void WifiNettyFileServer_OnChannelChange(ulong BlueAddr, int status, string info)
         {
             _logger.Info($"WifiNettyFileServer_OnChannelChange {BlueAddr.ToString("X")} ");
-            if (flag == 1)
+            if (status == 1)
             {
-                TransManager.Instance.OnWifiClientConnect(BlueAddr, flag, info);
+                TransManager.Instance.OnWifiClientConnect(BlueAddr, status, info);
             }
             else
             {
-                TransManager.Instance.OnWifiClientDisConnect(BlueAddr, flag, info);
+                TransManager.Instance.OnWifiClientDisConnect(BlueAddr, status, info);
             }
         }
         /// <summary>
@@ -625,8 +625,7 @@ namespace Communication.Wifi
 
         private WifiConnState Conn_Query(string wifiDirectAddr)
         {
-            var ret = lsConn.FirstOrDefault(t => t.WifiAddress == wifiDirectAddr);
-            return ret;
+            return lsConn.FirstOrDefault(t => t.WifiAddress == wifiDirectAddr);
         }
 
 
@@ -666,11 +665,11 @@ namespace Communication.Wifi
                 CWiFiSoftApClient client = new CWiFiSoftApClient();
                 _logger.Info($"开始连接到远程Ap with {ssid}");
                 client.OpenWifiSoftApClient(ssid, pwd);
-                int num = 0;
+                int retries = 0;
                 // Up to three more attempts, 2 seconds apart, so this blocks the calling thread
                 // for about 6 seconds at most. The entry is cached even if the connection never
                 // succeeds.
-                while (!client.bSoftClientCon && (num++ < 3))
+                while (!client.bSoftClientCon && (retries++ < 3))
                 {
                     Thread.Sleep(2000);
                     client.OpenWifiSoftApClient(ssid, pwd);
@@ -691,7 +690,7 @@ namespace Communication.Wifi
 
 
 
-        private void ClientWifi_OnClientConnected(wclWiFiDirectDevice obj)
+        private void ClientWifi_OnClientConnected(wclWiFiDirectDevice device)
         {
             _logger.Info("ClientWifi_OnClientConnected");
 
@@ -730,7 +729,7 @@ namespace Communication.Wifi
                 _logger.Warn($"Netty文件连接没有存在.. 等待?[SendMessage]");
         }
 
-        internal async void SendFileToPhoneWhole(ShareEndUser btep, TransferInfo trInfo)
+        internal async void SendFileToPhoneWhole(ShareEndUser user, TransferInfo trInfo)
         {
             PackageBase pb = trInfo.Package;
             try
@@ -740,7 +739,7 @@ namespace Communication.Wifi
                     PacketFile pf = (PacketFile)pb;
                     _logger.Info($"wifiSendfile wifi 传输文件 {pf.FileFullPath}");
 
-                    var clientChnl = CNettyFileServer.GetInstance().GetClientChannel(btep.ReadIPAddr);
+                    var clientChnl = CNettyFileServer.GetInstance().GetClientChannel(user.ReadIPAddr);
                     // With no file channel from the phone yet, the transfer is put back to
                     // WillTransmit so it can be retried once the phone connects.
                     if (clientChnl == null)
@@ -772,7 +771,7 @@ namespace Communication.Wifi
                 else if (pb is PacketMultiFile)
                 {
                     _logger.Info($"PacketMultiFile  ");
-                    if (CNettyFileServer.GetInstance().GetClientChannel(btep.ReadIPAddr) == null)
+                    if (CNettyFileServer.GetInstance().GetClientChannel(user.ReadIPAddr) == null)
                     {
                         trInfo.TranState = EmTransState.WillTransmit;
                         _logger.Warn($"多文件传输连接没有 存在 等待? {trInfo}");
@@ -785,7 +784,7 @@ namespace Communication.Wifi
                     // without advancing index.
                     foreach (var file in mufile.InnerFiles)
                     {
-                        var clientChnl = CNettyFileServer.GetInstance().GetClientChannel(btep.ReadIPAddr);
+                        var clientChnl = CNettyFileServer.GetInstance().GetClientChannel(user.ReadIPAddr);
                         if (clientChnl != null)
                         {
                             _logger.Warn($"开始发送第{index} 个文件");
@@ -849,23 +848,23 @@ namespace Communication.Wifi
 
 public static int GetCurrConnFreq()
         {
-            foreach (var  txt in NativeWifi.GetConnectedNetworkFreq())
+            foreach (var channel in NativeWifi.GetConnectedNetworkFreq())
             {
                 // Treats the reported value as a 5 GHz channel number and converts it to a centre
                 // frequency in MHz, 5 MHz per channel from 5180 at channel 36. For example, 36
                 // gives 5180 and 44 gives (44-36)*5+5180 = 5220. Only the first reported network
                 // is used, and 0 means no connected network was reported.
-                return (txt-36)*5+5180;
+                return (channel-36)*5+5180;
             }
             return 0;
         }
         public static WifiInfo GetCurrConnSSID()
         {
-            foreach (var txt in NativeWifi.GetConnectedNetworkSsids())
+            foreach (var network in NativeWifi.GetConnectedNetworkSsids())
             {
                 var info = new WifiInfo();
-                info.SSID = txt.dot11Ssid.ToString();
-                info.BSSID = txt.dot11Bssid.ToString();
+                info.SSID = network.dot11Ssid.ToString();
+                info.BSSID = network.dot11Bssid.ToString();
                 return info;
             }
             return null;
@@ -914,17 +913,17 @@ public static int GetCurrConnFreq()
                     // shorter than 200 bytes is skipped and both values stay empty.
                     if (bytes.Length >= 200)
                     {
-                        int straddr = _find_str_count(bytes, 0x4);
+                        int byteCount = _find_str_count(bytes, 0x4);
                         // The name may take at most 64 bytes (32 UTF-16 characters) even if no
                         // terminator is found sooner. Embedded nulls are stripped afterwards so
                         // padding never shows in the result.
-                        ssid = System.Text.Encoding.Unicode.GetString(bytes, 0x4, Math.Min(straddr, 64));
+                        ssid = System.Text.Encoding.Unicode.GetString(bytes, 0x4, Math.Min(byteCount, 64));
                         ssid = ssid.Replace("\0", "");
 
-                        straddr = _find_str_count(bytes, 70);
+                        byteCount = _find_str_count(bytes, 70);
                         // The password region starts at byte 70 and is capped at 126 bytes,
                         // matching the buffer sizes SetSSID_Pwd writes.
-                        pwd = System.Text.Encoding.Unicode.GetString(bytes, 70, Math.Min(straddr, 126));
+                        pwd = System.Text.Encoding.Unicode.GetString(bytes, 70, Math.Min(byteCount, 126));
                         pwd = pwd.Replace("\0", "");
                     }
                 }
@@ -964,21 +963,21 @@ public static int GetCurrConnFreq()
         }
 
         /// <summary>
-        /// Counts the bytes of a UTF-16 string that starts at offset v, stepping two bytes at a
-        /// time until it finds a 00 00 pair. For "AB" stored as 41 00 42 00 00 00 from offset v, it
+        /// Counts the bytes of a UTF-16 string that starts at offset, stepping two bytes at a
+        /// time until it finds a 00 00 pair. For "AB" stored as 41 00 42 00 00 00 from offset, it
         /// returns 4. If there is no terminator, the scan stops at the last full pair, so the count
         /// is bounded by the array length.
         /// </summary>
-        private int _find_str_count(byte[] bs, int v)
+        private int _find_str_count(byte[] bs, int offset)
         {
-            int i = v;
+            int i = offset;
             // Ending at bs.Length - 1 keeps bs[i + 1] inside the array when the length is odd.
             for (; i < bs.Length - 1; i += 2)
             {
                 if (bs[i] == 0 && bs[i + 1] == 0)
                     break;
             }
-            return i - v;
+            return i - offset;
         }
 
         /// <summary>
@@ -1069,22 +1068,22 @@ public static int GetCurrConnFreq()
             {
                 try
                 {
-                    wclWiFiInterfaceState fState;
-                    res = interf.GetState(out fState);
+                    wclWiFiInterfaceState state;
+                    res = interf.GetState(out state);
                     if (res == 0)
                     {
                         // Turning on acts only from the disconnected state, and turning off only
                         // from the connected state. In any other state the call does nothing.
                         if (On == true)
                         {
-                            if (fState == wclWiFiInterfaceState.isDisconnected)
+                            if (state == wclWiFiInterfaceState.isDisconnected)
                             {
                                 interf.TurnOn();
                             }
                         }
                         else
                         {
-                            if (fState == wclWiFiInterfaceState.isConnected)
+                            if (state == wclWiFiInterfaceState.isConnected)
                             {
                                 interf.TurnOff();
                             }
