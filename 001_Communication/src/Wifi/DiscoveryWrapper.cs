@@ -222,18 +222,18 @@ namespace Communication.Wifi
                 WiFiDirectDevice wfdDevice = await WiFiDirectDevice.FromIdAsync(deviceInfo.Id);
                 var endpointPairs = wfdDevice.GetConnectionEndpointPairs();
                 int i = 0;
-                foreach (EndpointPair epp in endpointPairs)
+                foreach (EndpointPair pair in endpointPairs)
                 {
-                    _logger.Info($"EndpointPair[{i}] = {epp.RemoteHostName} {endpointPairs[0].LocalHostName}");
+                    _logger.Info($"EndpointPair[{i}] = {pair.RemoteHostName} {endpointPairs[0].LocalHostName}");
                     ++i;
                 }
 
 
                 // Only the first endpoint pair is used. If the list is empty, indexing throws, the
                 // catch below logs it, and the code falls through to ConnectToNewDevice.
-                var ipv4Address = endpointPairs[0].RemoteHostName;
-                var local_ip_Addr = endpointPairs[0].LocalHostName;
-                _logger.Info($"NewDeviceFound connected on L2 layer name:{local_ip_Addr.DisplayName}, status:{wfdDevice.ConnectionStatus}");
+                var remoteIp = endpointPairs[0].RemoteHostName;
+                var localIp = endpointPairs[0].LocalHostName;
+                _logger.Info($"NewDeviceFound connected on L2 layer name:{localIp.DisplayName}, status:{wfdDevice.ConnectionStatus}");
                 // For a new target that is already linked, ConnectToNewDevice runs and the target
                 // is then recorded. ConnectToNewDevice is not awaited, so it runs alongside the
                 // lines below.
@@ -284,12 +284,12 @@ namespace Communication.Wifi
             _logger.Info($"===>>OnDeviceUpdated:{deviceInfoUpdate}{deviceInfoUpdate.Id}");
         }
 
-        private void OnEnumerationCompleted(DeviceWatcher deviceWatcher, object o)
+        private void OnEnumerationCompleted(DeviceWatcher deviceWatcher, object args)
         {
             _logger.Info($"===>>OnEnumerationCompleted======");
         }
 
-        private void OnWatcherStopped(DeviceWatcher deviceWatcher, object o)
+        private void OnWatcherStopped(DeviceWatcher deviceWatcher, object args)
         {
             _logger.Info($"==!!!!======>>OnWatcherStopped:{_discoveredDevice}{deviceWatcher.Status}");
         }
@@ -578,9 +578,9 @@ namespace Communication.Wifi
             _logger.Info($"Unpair result: {unpairStatus.Status}");
         }
 
-        public void ShowNotification(string s)
+        public void ShowNotification(string message)
         {
-            NotificationEvent?.Invoke(s);
+            NotificationEvent?.Invoke(message);
         }
     }
 }
