@@ -21,7 +21,7 @@ namespace Communication.Wifi
         static NLog.Logger _logger = LogManager.GetCurrentClassLogger();
         public bool bSoftClientCon = false;
 
-        private NetworkItem item;
+        private NetworkItem targetNetwork;
         string strSSID = "";
         string strPWD = "";
 
@@ -133,7 +133,7 @@ namespace Communication.Wifi
             this.ClientClearInterfaces();
 
             var res = Client.EnumInterfaces(out items);
-            if (!this.ShowResult(res))
+            if (!this.IsSuccess(res))
             {
                 return;
             }
@@ -171,17 +171,17 @@ namespace Communication.Wifi
       
         private bool EnumNetworks_ByInterfaces(System.Guid Id)
         {
-            bool bFind = false;
+            bool anyConnected = false;
             // The filter includes ad hoc profiles and hidden networks, so a hotspot that does not
             // broadcast its SSID can still be matched.
             wclWiFiAvailableNetworkFilter Filter = wclWiFiAvailableNetworkFilter.dfAllAvailableNetworks;
             Filter |= wclWiFiAvailableNetworkFilter.dfIncludeAllAdhocProfiles;
             Filter |= wclWiFiAvailableNetworkFilter.dfIncludeHiddenNetworks;
             wclWiFiAvailableNetwork[] items = null;
-            this.item = null;
+            this.targetNetwork = null;
 
             var res = Client.EnumAvailableNetworks(Id, Filter, out items);
-            if ( !this.ShowResult(res))
+            if ( !this.IsSuccess(res))
             {
                 return false;
             }
@@ -189,7 +189,7 @@ namespace Communication.Wifi
             if (items != null)
             {
                 //4 nfConnected 
-                string szcon = "nfConnected";
+                string connectedFlag = "nfConnected";
 
                 for (var i = 0; i < items.Length; ++i)
                 {
@@ -199,19 +199,19 @@ namespace Communication.Wifi
                     // Connection state is taken from the text of the Flags enum, compared
                     // case-insensitively against "nfConnected"; renaming that enum member would
                     // stop the match.
-                    string describe = items[i].Flags.ToString().ToLower();
-                    szcon = szcon.ToLower();
-                    if (describe.Contains(szcon))
+                    string flags = items[i].Flags.ToString().ToLower();
+                    connectedFlag = connectedFlag.ToLower();
+                    if (flags.Contains(connectedFlag))
                     {
-                        bFind = true;
+                        anyConnected = true;
                     }
 
                     // The first exact, case-sensitive SSID match stores the network for
                     // connecting. The loop goes on, so every network is checked for the connected
                     // flag.
-                    if (this.item == null && strSSID == items[i].Ssid)
+                    if (this.targetNetwork == null && strSSID == items[i].Ssid)
                     {
-                        this.item = new NetworkItem
+                        this.targetNetwork = new NetworkItem
                         {
                             ProfileName = items[i].ProfileName,
                             Ssid = items[i].Ssid,
@@ -231,7 +231,7 @@ namespace Communication.Wifi
                 }
             }
 
-            return bFind;
+            return anyConnected;
         }
 
         private void Connect_WifiSoftAp( System.Guid Id)
@@ -243,7 +243,7 @@ namespace Communication.Wifi
         private void ClientConenctUsingTemporaryProfile( System.Guid Id)
         {
             // Nothing is connected when the scan did not find the SSID.
-            if (null == item)
+            if (null == targetNetwork)
             {
                 bSoftClientCon = false;
                 return;
@@ -254,31 +254,31 @@ namespace Communication.Wifi
             string s_authentication;
             // Maps the library's auth names to WLAN profile values; any name not listed, including
             // unknown ones, falls back to WPA2PSK.
-            if (item.AuthAlg == "auOpen")
+            if (targetNetwork.AuthAlg == "auOpen")
             {
                 s_authentication = "open";
             }
             else
             {
-                if (item.AuthAlg == "auSharedKey")
+                if (targetNetwork.AuthAlg == "auSharedKey")
                 {
                     s_authentication = "shared";
                 }
                 else
                 {
-                    if (item.AuthAlg == "auWpa")
+                    if (targetNetwork.AuthAlg == "auWpa")
                     {
                         s_authentication = "WPA";
                     }
                     else
                     {
-                        if (item.AuthAlg == "auWpaPsk")
+                        if (targetNetwork.AuthAlg == "auWpaPsk")
                         {
                             s_authentication = "WPAPSK";
                         }
                         else
                         {
-                            if (item.AuthAlg == "auRsna")
+                            if (targetNetwork.AuthAlg == "auRsna")
                             {
                                 s_authentication = "WPA2";
                             }
@@ -293,19 +293,19 @@ namespace Communication.Wifi
             string s_encryption;
             // Cipher names are mapped the same way, with AES as the fallback; all three WEP
             // variants map to WEP.
-            if (item.CypherAlg == "caNone")
+            if (targetNetwork.CypherAlg == "caNone")
             {
                 s_encryption = "none";
             }
             else
             {
-                if (item.CypherAlg == "caTkip")
+                if (targetNetwork.CypherAlg == "caTkip")
                 {
                     s_encryption = "TKIP";
                 }
                 else
                 {
-                    if (item.CypherAlg == "caWep40" || item.CypherAlg == "caWep104" || item.CypherAlg == "caWep")
+                    if (targetNetwork.CypherAlg == "caWep40" || targetNetwork.CypherAlg == "caWep104" || targetNetwork.CypherAlg == "caWep")
                     {
                         s_encryption = "WEP";
                     }
@@ -317,14 +317,14 @@ namespace Communication.Wifi
             }
             // SSID and key are XML-escaped so that characters like & or < don't break the profile
             // XML.
-            string xmlSsid = SecurityElement.Escape(item.Ssid);
+            string xmlSsid = SecurityElement.Escape(targetNetwork.Ssid);
             // The profile uses manual connection mode with autoSwitch off, and the passphrase is
             // stored unprotected, in plain text, within the profile.
             string ProfileXml = "<?xml version='1.0' encoding='US-ASCII'?><WLANProfile xmlns='http://www.microsoft.com/networking/WLAN/profile/v1'><name>" + xmlSsid + "</name><SSIDConfig><SSID><name>" + xmlSsid + "</name></SSID></SSIDConfig><connectionType>ESS</connectionType><connectionMode>manual</connectionMode><autoSwitch>false</autoSwitch><MSM><security><authEncryption><authentication>" + s_authentication + "</authentication><encryption>" + s_encryption + "</encryption><useOneX>false</useOneX></authEncryption><sharedKey><keyType>passPhrase</keyType><protected>false</protected><keyMaterial>" + SecurityElement.Escape(strPWD) + "</keyMaterial></sharedKey></security></MSM></WLANProfile>";
 
             // An empty desired BSSID combined with the blAny BSS type lets any access point
             // advertising the SSID be used.
-            var result = Client.Connect(Id, wclWiFiConnectionMode.cmTemporaryProfile, ProfileXml, item.Ssid, this.ClientGetNetworkBss(), wclWiFiConnectFlag.None, DesiredBSSID);
+            var result = Client.Connect(Id, wclWiFiConnectionMode.cmTemporaryProfile, ProfileXml, targetNetwork.Ssid, this.ClientGetNetworkBss(), wclWiFiConnectFlag.None, DesiredBSSID);
             if (result == (int)wclResult.wclErrorSuccess)
             {
                 bSoftClientCon = true;
@@ -352,9 +352,9 @@ namespace Communication.Wifi
         }
 
 
-        private bool ShowResult(int Res)
+        private bool IsSuccess(int result)
         {
-            if (Res == (int)wclResult.wclErrorSuccess)
+            if (result == (int)wclResult.wclErrorSuccess)
             {
                 return true;
             }
