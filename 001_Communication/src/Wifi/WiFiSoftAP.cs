@@ -41,19 +41,19 @@ namespace Communication.Wifi
 
         private void wclSoftAP_OnStarted(object sender, EventArgs e)
         {
-            string ssid;
+            string value;
             // The SSID and passphrase are read back after start because the hotspot reports what
             // it actually uses.
-            Int32 iRetCode = wclSoftAP.GetSsid(out ssid);
+            Int32 iRetCode = wclSoftAP.GetSsid(out value);
 
             if (iRetCode != wclErrors.WCL_E_SUCCESS)
-                ssid = "Error 0x" + iRetCode.ToString("X8");
-            strSSID = ssid;
-            // The ssid variable is reused for the passphrase; strSSID already holds its copy.
-            iRetCode = wclSoftAP.GetPassphrase(out ssid);
+                value = "Error 0x" + iRetCode.ToString("X8");
+            strSSID = value;
+            // The same variable is reused for the passphrase; strSSID already holds its copy.
+            iRetCode = wclSoftAP.GetPassphrase(out value);
             if (iRetCode != wclErrors.WCL_E_SUCCESS)
-                ssid = "Error 0x" + iRetCode.ToString("X8");
-            strPWD = ssid;
+                value = "Error 0x" + iRetCode.ToString("X8");
+            strPWD = value;
             _logger.Info(string.Format("wclSoftAP_OnStarted {0}  {1}",strSSID, strPWD));
            
         }
