@@ -39,9 +39,9 @@ namespace Communication
             return endUser;
         }
 
-        public void setCurrentUser(ShareEndUser _endUser)
+        public void setCurrentUser(ShareEndUser user)
         {
-            endUser = _endUser;
+            endUser = user;
         }
         private static Logger _logger = LogManager.GetCurrentClassLogger();
 
