@@ -69,21 +69,21 @@ namespace PcToPhoneWindow
                     AppManager.Instance.MainViewModel.VMShowTrayMenu += MainViewModel_VMShowTrayMenu;
                 }
 
-                var p1 = "";
+                var argLine = "";
                 foreach (var item in args)
                 {
-                    p1 += " " + item.ToLower();
+                    argLine += " " + item.ToLower();
                 }
-                SetStartUp(p1);
-                if (p1.Contains("tray"))
+                SetStartUp(argLine);
+                if (argLine.Contains("tray"))
                 {
                     isShow = false;
                 }
-                if (p1.Contains("--uwp"))
+                if (argLine.Contains("--uwp"))
                 {
                     //UWP启动方式
                     AppManager.Instance.RunAsUWP = true;
-                    if (!p1.Contains("zalrefen:--tray"))
+                    if (!argLine.Contains("zalrefen:--tray"))
                     {
                         AppManager.Instance.MainViewModel.SettingVM.ShowAutoStartupSetting = false;
                     }
@@ -122,8 +122,8 @@ namespace PcToPhoneWindow
         {
 
             string subKey = @"Software\Evritra\PCManager\AToW";
-            int phonestatus = (int)RegeditReadHelper.GetCurrentUserRegValue(subKey, "AToWIsStartUp1", 0);
-            if (phonestatus == 0 || phonestatus == 1)
+            int startUpState = (int)RegeditReadHelper.GetCurrentUserRegValue(subKey, "AToWIsStartUp1", 0);
+            if (startUpState == 0 || startUpState == 1)
             {
                 if (arg.Contains("show"))
                 {
@@ -145,35 +145,33 @@ namespace PcToPhoneWindow
 
         internal bool IsFirstWindow()
         {
-            var newwindow = false;
+            var createdNew = false;
             if (mutex == null)
             {
-                var name = "ZalreFenMutex";
-                mutex = new Mutex(true, name, out newwindow);
+                mutex = new Mutex(true, "ZalreFenMutex", out createdNew);
             }
-            return newwindow;
+            return createdNew;
         }
 
         internal bool DisposeWindow()
         {
-            var newwindow = false;
+            var createdNew = false;
             if (mutex == null)
             {
-                var name = Assembly.GetExecutingAssembly().GetName().Name;
-                mutex = new Mutex(true, name, out newwindow);
+                mutex = new Mutex(true, Assembly.GetExecutingAssembly().GetName().Name, out createdNew);
             }
             mutex.Dispose();
-            return newwindow;
+            return createdNew;
         }
 
 
         private void AddHotKey()
         {
-            string _RegOpen = "0";
+            string hotKeyOpen = "0";
 
-            WndHelper.LocalConfigTryGet("hotkey", ref _RegOpen, @"C:\config.ini", "config");
+            WndHelper.LocalConfigTryGet("hotkey", ref hotKeyOpen, @"C:\config.ini", "config");
 
-            if (_RegOpen == "1")
+            if (hotKeyOpen == "1")
             {
                 try
                 {
@@ -305,7 +303,7 @@ namespace PcToPhoneWindow
                     throw new Exception("Could not find Main window!");
                 }
 
-                long result = WraperAPI.PostMessage(mainHWND, code, IntPtr.Zero, IntPtr.Zero).ToInt64();
+                WraperAPI.PostMessage(mainHWND, code, IntPtr.Zero, IntPtr.Zero);
             }
             catch (Exception e)
             {
@@ -343,17 +341,17 @@ namespace PcToPhoneWindow
             return AToW_SHOW_MESSAGE;
         }
 
-        static TrayMenu tm = new TrayMenu();
+        static TrayMenu trayMenu = new TrayMenu();
         private void MainViewModel_VMShowTrayMenu(System.Drawing.Point p)
         {
-            tm.Left = p.X - tm.Width / 2;
-            tm.Top = p.Y - tm.Height + 10;
-            tm.Topmost = true;
-            tm.btn_close.Click -= CloseWindow;
-            tm.btn_close.Click += CloseWindow;
-            tm.btn_breakList.Click -= BreakLinkClick;
-            tm.btn_breakList.Click += BreakLinkClick;
-            tm.Show();
+            trayMenu.Left = p.X - trayMenu.Width / 2;
+            trayMenu.Top = p.Y - trayMenu.Height + 10;
+            trayMenu.Topmost = true;
+            trayMenu.btn_close.Click -= CloseWindow;
+            trayMenu.btn_close.Click += CloseWindow;
+            trayMenu.btn_breakList.Click -= BreakLinkClick;
+            trayMenu.btn_breakList.Click += BreakLinkClick;
+            trayMenu.Show();
 
         }
         private void AddTrayIcon()
@@ -384,10 +382,10 @@ namespace PcToPhoneWindow
                     trayIcon.MouseClick -= TrayIcon_MouseClick;
                     trayIcon.MouseClick += TrayIcon_MouseClick;
                     System.Windows.Forms.ContextMenuStrip contextMenu = new System.Windows.Forms.ContextMenuStrip();
-                    System.Windows.Forms.ToolStripMenuItem ExItem = new System.Windows.Forms.ToolStripMenuItem();
-                    ExItem.Text = Multilanguage.GlobalClass.GetString("App.Exit");
-                    ExItem.Click += CloseWindow;
-                    contextMenu.Items.Add(ExItem);
+                    System.Windows.Forms.ToolStripMenuItem exitItem = new System.Windows.Forms.ToolStripMenuItem();
+                    exitItem.Text = Multilanguage.GlobalClass.GetString("App.Exit");
+                    exitItem.Click += CloseWindow;
+                    contextMenu.Items.Add(exitItem);
 
                     BreakLinkMenu = new System.Windows.Forms.ToolStripMenuItem();
                     BreakLinkMenu.Text = Multilanguage.GlobalClass.GetString("App.Disconnect");
@@ -416,13 +414,12 @@ namespace PcToPhoneWindow
 
         private void BreakLinkClick(object sender, EventArgs e)
         {
-            if (tm != null)
+            if (trayMenu != null)
             {
-                tm.Hide();
+                trayMenu.Hide();
             }
             BigDataMethod.clickEvent("AW6003");
-            var time = ConnectTimeHelper.Instance.GetControlTime();
-            BigDataMethod.reportEvent("AW7002", "time", time);
+            BigDataMethod.reportEvent("AW7002", "time", ConnectTimeHelper.Instance.GetControlTime());
             AppManager.Instance.MainViewModel.BreakLink(false);
         }
 
@@ -430,9 +427,9 @@ namespace PcToPhoneWindow
         {
             if (AppManager.Instance.MainViewModel.TestStatus.ShowEvritraTray)
             {
-                tm.Dispatcher.BeginInvoke(new Action(() =>
+                trayMenu.Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    tm.btn_breakList.Visibility = isConnect ? Visibility.Visible : Visibility.Collapsed;
+                    trayMenu.btn_breakList.Visibility = isConnect ? Visibility.Visible : Visibility.Collapsed;
                 }));
 
             }
@@ -499,24 +496,23 @@ namespace PcToPhoneWindow
                     {
                         _logger.Info($"APPShuwdown->RemoveTrayIcon");
                         AppManager.Instance.MainView?.Close();
-                        tm?.Close();
+                        trayMenu?.Close();
                         Process.Start(AppManager.Instance.MainViewModel.TestStatus.EvritraTrayPath, "---stoptray");
                     }
                 }
                 catch (Exception ex) { _logger.Error(ex); }
                 _logger.Info($"退出程序");
-                var ts = new ThreadStart(delegate
+                var killAfterDelay = new ThreadStart(delegate
                 {
                     Thread.Sleep(500);
                     _logger.Info($"start APPShuwdown->AppManager.Instance.AppExit");
                     KillProcess();
                     _logger.Info($"end APPShuwdown->AppManager.Instance.AppExit");
                 });
-                var thread = new Thread(ts);
+                var killThread = new Thread(killAfterDelay);
 
-                thread.Start();
-                var time = Common.ConnectTimeHelper.Instance.GetConnectTime();
-                BigDataMethod.reportEvent("AW7001", "time", time);
+                killThread.Start();
+                BigDataMethod.reportEvent("AW7001", "time", Common.ConnectTimeHelper.Instance.GetConnectTime());
                 BigDataMethod.clickEvent("AW6005");
                 AppManager.Instance.MainView?.Hide();
                 AppManager.Instance.MainViewModel.BreakLink(false);
@@ -530,12 +526,12 @@ namespace PcToPhoneWindow
                 _logger.Info($"APPShuwdown->close MainView");
                 DisposeWindow();
                 _logger.Info($"APPShuwdown->DisposeWindow");
-                Thread thread2 = new Thread(new ThreadStart(delegate
+                Thread exitThread = new Thread(new ThreadStart(delegate
                 {
                     AppManager.Instance.AppExit();
                     _logger.Info($"APPShuwdown->AppManager.Instance.AppExit");
                 }));
-                thread2.Start();
+                exitThread.Start();
             }
             catch (Exception ex)
             {
