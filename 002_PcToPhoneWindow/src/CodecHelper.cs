@@ -107,7 +107,7 @@ namespace PcToPhoneWindow
                     if (AddEnvironment(programdata))
                     {
                         //codec已经加载,但是system32依然不能访问
-                        var rr = Common.WraperAPI.LoadLibrary(filename);
+                        Common.WraperAPI.LoadLibrary(filename);
                         _logger.Info("codec has exist");
                         return true;
                     }
@@ -134,15 +134,15 @@ namespace PcToPhoneWindow
                     System.IO.File.Delete(filename);
 
                     System.IO.File.Move(tmpfile, filename);
-                    var rr = Common.WraperAPI.LoadLibrary(filename);
+                    Common.WraperAPI.LoadLibrary(filename);
 
                     Common.BigDataMethod.reportEvent("AW1016");
                 }
                 result = AddEnvironment(programdata);
-                IntPtr TrayHwnd = Common.WraperAPI.FindWindow("EvritraTray", "EvritraTray");
-                if (TrayHwnd != IntPtr.Zero)
+                IntPtr trayHwnd = Common.WraperAPI.FindWindow("EvritraTray", "EvritraTray");
+                if (trayHwnd != IntPtr.Zero)
                 {
-                    Common.WraperAPI.PostMessage(TrayHwnd, 3023, IntPtr.Zero, IntPtr.Zero);
+                    Common.WraperAPI.PostMessage(trayHwnd, 3023, IntPtr.Zero, IntPtr.Zero);
                 }
                 isReady = result;
 

@@ -54,9 +54,9 @@ namespace PcToPhoneWindow
         /// 注册快捷键
         /// </summary>
         /// <param name="messageID">消息id</param>
-        /// <param name="key1">快捷键</param>
         /// <param name="key">快捷键</param>
-        public void RegistShortCutKey(int messageID, Keys key1, KeyModifiers key = KeyModifiers.None)
+        /// <param name="modifiers">快捷键</param>
+        public void RegistShortCutKey(int messageID, Keys key, KeyModifiers modifiers = KeyModifiers.None)
         {
             if (handle == IntPtr.Zero)
             {
@@ -66,7 +66,7 @@ namespace PcToPhoneWindow
             // The parameter shadows the field. Registration uses the id passed in, but
             // RemoveShortCutKey always unregisters the field value 1005. A false return is logged
             // at Debug only, and the caller is not told.
-            if (!RegisterHotKey(handle, messageID, key, key1))
+            if (!RegisterHotKey(handle, messageID, modifiers, key))
             {
                 // 注册快捷键失败，表示这个快捷键已经被别的程序占用，
                 _logger.Debug("注册快捷键失败");
@@ -82,8 +82,8 @@ namespace PcToPhoneWindow
         {
             if (handle != IntPtr.Zero)
             {
-                bool b = UnregisterHotKey(handle, messageID);
-                if (!b)
+                bool isRemoved = UnregisterHotKey(handle, messageID);
+                if (!isRemoved)
                 {
                     _logger.Debug("快捷键移除失败。");
                 }
