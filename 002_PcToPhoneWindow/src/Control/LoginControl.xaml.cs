@@ -80,13 +80,12 @@ namespace PcToPhoneWindow.Control
                 // names must match this padding.
                 string sourceString = "pack://application:,,,/Images/AToW/AToW_" + string.Format("{0:00}", i) + ".png";
                 ObjectAnimationUsingKeyFrames objectAnimationAToW = new ObjectAnimationUsingKeyFrames();
-                ImageBrush solidColorBrush = new ImageBrush();
-                BitmapImage bi = new BitmapImage(new Uri(sourceString));
-                solidColorBrush.ImageSource = bi;
-                DiscreteObjectKeyFrame oKeyFrame = new DiscreteObjectKeyFrame();
-                oKeyFrame.KeyTime = KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(i * 40));
-                oKeyFrame.Value = solidColorBrush;
-                objectAnimationAToW.KeyFrames.Add(oKeyFrame);
+                ImageBrush imageBrush = new ImageBrush();
+                imageBrush.ImageSource = new BitmapImage(new Uri(sourceString));
+                DiscreteObjectKeyFrame keyFrame = new DiscreteObjectKeyFrame();
+                keyFrame.KeyTime = KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(i * 40));
+                keyFrame.Value = imageBrush;
+                objectAnimationAToW.KeyFrames.Add(keyFrame);
                 AToWAnimationSource[i] = objectAnimationAToW;
             }
         }

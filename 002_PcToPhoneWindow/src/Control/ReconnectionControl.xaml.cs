@@ -44,55 +44,54 @@ namespace PcToPhoneWindow.Control
         }
         public static ReconnectionControl Instance { get; set; }
         private System.Windows.Threading.DispatcherTimer timer;
-        private ObjectAnimationUsingKeyFrames[] SearchAnimationSource;
-        private System.Windows.Media.Animation.Storyboard animationTrans;
+        private ObjectAnimationUsingKeyFrames[] ReconnectionAnimationSource;
+        private System.Windows.Media.Animation.Storyboard storyboard;
         /// <summary>
         /// Builds 200 single-frame animations, each showing one image at i*40 ms, e.g. frame 25 at
         /// 1000 ms. Run together in one storyboard they play about 8 seconds of frames.
         /// </summary>
         private void GetAnimation()
         {
-            if (SearchAnimationSource == null)
+            if (ReconnectionAnimationSource == null)
             {
-                SearchAnimationSource = new ObjectAnimationUsingKeyFrames[200];
+                ReconnectionAnimationSource = new ObjectAnimationUsingKeyFrames[200];
             }
             for (int i = 0; i < 200; i++)
             {
                 // Frame numbers are zero-padded to three digits, so 7 becomes
                 // Reconnection_007.png, and the resource name must match.
                 string url = "pack://application:,,,/Images/Reconnection/Reconnection_" + string.Format("{0:000}", i) + ".png";
-                ObjectAnimationUsingKeyFrames keyframe = new ObjectAnimationUsingKeyFrames();
+                ObjectAnimationUsingKeyFrames frameAnimation = new ObjectAnimationUsingKeyFrames();
 
-                ImageBrush img = new ImageBrush();
-                BitmapImage bm = new BitmapImage(new Uri(url));
-                img.ImageSource = bm;
-                DiscreteObjectKeyFrame dk = new DiscreteObjectKeyFrame();
-                dk.KeyTime = KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds((int)(i * 40)));
-                dk.Value = img;
-                keyframe.KeyFrames.Add(dk);
+                ImageBrush imageBrush = new ImageBrush();
+                imageBrush.ImageSource = new BitmapImage(new Uri(url));
+                DiscreteObjectKeyFrame keyFrame = new DiscreteObjectKeyFrame();
+                keyFrame.KeyTime = KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(i * 40));
+                keyFrame.Value = imageBrush;
+                frameAnimation.KeyFrames.Add(keyFrame);
 
-                SearchAnimationSource[i] = keyframe;
+                ReconnectionAnimationSource[i] = frameAnimation;
             }
         }
         private void CreateLoadingAnimation(UIElement control)
         {
-            if (SearchAnimationSource == null)
+            if (ReconnectionAnimationSource == null)
             {
                 GetAnimation();
             }
-            if (animationTrans == null)
+            if (storyboard == null)
             {
-                animationTrans = new System.Windows.Media.Animation.Storyboard();
+                storyboard = new System.Windows.Media.Animation.Storyboard();
             }
             // Every frame targets the same Rectangle.Fill. The storyboard children play in
             // parallel, so the frame whose key time was reached last decides the brush shown.
-            foreach (ObjectAnimationUsingKeyFrames i in SearchAnimationSource)
+            foreach (ObjectAnimationUsingKeyFrames frameAnimation in ReconnectionAnimationSource)
             {
-                System.Windows.Media.Animation.Storyboard.SetTargetProperty(i, new PropertyPath("(Rectangle.Fill)"));
-                System.Windows.Media.Animation.Storyboard.SetTarget(i, control);
-                animationTrans.Children.Add(i);
+                System.Windows.Media.Animation.Storyboard.SetTargetProperty(frameAnimation, new PropertyPath("(Rectangle.Fill)"));
+                System.Windows.Media.Animation.Storyboard.SetTarget(frameAnimation, control);
+                storyboard.Children.Add(frameAnimation);
             }
-            animationTrans.RepeatBehavior = RepeatBehavior.Forever;
+            storyboard.RepeatBehavior = RepeatBehavior.Forever;
         }
 
         /// <summary>
@@ -120,13 +119,13 @@ namespace PcToPhoneWindow.Control
             {
                 // Resetting before the timer starts makes the first tick show 60.
                 Seconds = 61;
-                animationTrans?.Begin();
+                storyboard?.Begin();
                 timer.Start();
             }
             else//不可见
             {
                 timer.Stop();
-                animationTrans?.Stop();
+                storyboard?.Stop();
                 // The session id from the last successful reconnect is only kept while the control
                 // is visible.
                 NewTryConnId = string.Empty;
@@ -170,15 +169,15 @@ namespace PcToPhoneWindow.Control
             }
         }
         /// <summary>
-        /// IsStop is true only after a successful reconnect, which skips the
+        /// isReconnected is true only after a successful reconnect, which skips the
         /// ReconnectionClick(false) call. The timer stops, but the animation keeps running until
         /// the control is hidden.
         /// </summary>
-        private void StopReconnection(bool IsStop = false)
+        private void StopReconnection(bool isReconnected = false)
         {
             Seconds = 61;
             timer.Stop();
-            if (!IsStop)
+            if (!isReconnected)
             {
                 AppManager.Instance.MainViewModel.ReconnectionClick(false);
             }

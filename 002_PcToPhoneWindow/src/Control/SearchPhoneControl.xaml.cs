@@ -34,20 +34,19 @@ namespace PcToPhoneWindow.Control
             for (int i = 0; i < 50; i++)
             {
                 string url = "pack://application:,,,/Images/Search/search_" + string.Format("{0:00}", i) + ".png";
-                ObjectAnimationUsingKeyFrames keyframe = new ObjectAnimationUsingKeyFrames();
+                ObjectAnimationUsingKeyFrames frameAnimation = new ObjectAnimationUsingKeyFrames();
 
-                ImageBrush img = new ImageBrush();
-                BitmapImage bm = new BitmapImage(new Uri(url));
-                img.ImageSource = bm;
-                DiscreteObjectKeyFrame dk = new DiscreteObjectKeyFrame();
-                dk.KeyTime = KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds((int)(i * 40)));
-                dk.Value = img;
-                keyframe.KeyFrames.Add(dk);
+                ImageBrush imageBrush = new ImageBrush();
+                imageBrush.ImageSource = new BitmapImage(new Uri(url));
+                DiscreteObjectKeyFrame keyFrame = new DiscreteObjectKeyFrame();
+                keyFrame.KeyTime = KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(i * 40));
+                keyFrame.Value = imageBrush;
+                frameAnimation.KeyFrames.Add(keyFrame);
 
-                SearchAnimationSource[i] = keyframe;
+                SearchAnimationSource[i] = frameAnimation;
             }
         }
-        private System.Windows.Media.Animation.Storyboard animationTrans;
+        private System.Windows.Media.Animation.Storyboard storyboard;
         /// <summary>
         /// Returns without changes if any argument is null. The frames are always bound to the
         /// search rectangle, whatever is passed as control.
@@ -56,11 +55,11 @@ namespace PcToPhoneWindow.Control
         {
             if (storyboard == null || keyFramesArray == null || control == null)
                 return;
-            foreach (ObjectAnimationUsingKeyFrames i in keyFramesArray)
+            foreach (ObjectAnimationUsingKeyFrames frameAnimation in keyFramesArray)
             {
-                System.Windows.Media.Animation.Storyboard.SetTargetProperty(i, new PropertyPath("(Rectangle.Fill)"));
-                System.Windows.Media.Animation.Storyboard.SetTarget(i, search);
-                storyboard.Children.Add(i);
+                System.Windows.Media.Animation.Storyboard.SetTargetProperty(frameAnimation, new PropertyPath("(Rectangle.Fill)"));
+                System.Windows.Media.Animation.Storyboard.SetTarget(frameAnimation, search);
+                storyboard.Children.Add(frameAnimation);
             }
             storyboard.RepeatBehavior = RepeatBehavior.Forever;
         }
@@ -71,10 +70,10 @@ namespace PcToPhoneWindow.Control
             {
                 // The storyboard and timer are created lazily on the first show and reused on
                 // later shows.
-                if (animationTrans == null)
+                if (storyboard == null)
                 {
-                    animationTrans = new System.Windows.Media.Animation.Storyboard();
-                    CreateLoadingAnimation(SearchAnimationSource, search, animationTrans);
+                    storyboard = new System.Windows.Media.Animation.Storyboard();
+                    CreateLoadingAnimation(SearchAnimationSource, search, storyboard);
                 }
                 if (timer == null)
                 {
@@ -84,7 +83,7 @@ namespace PcToPhoneWindow.Control
                     // device list appears whether or not phones were found.
                     timer.Interval = TimeSpan.FromSeconds(20);
                 }
-                animationTrans.Begin();
+                storyboard.Begin();
                 timer.Start();
                 // The text says "visibaly" (sic).
                 _logger.Info("start search phone to monitor 20 seconds; show search window, to stop timeout and visibaly the bluetooth list");
@@ -100,7 +99,7 @@ namespace PcToPhoneWindow.Control
                 {
                     timer.Stop();
                     timer = null;
-                    animationTrans.Pause();
+                    storyboard.Pause();
                     _logger.Info("stop search phone to monitor 20 seconds");
                 }
             }

@@ -33,24 +33,24 @@ namespace PcToPhoneWindow.Control
 
         Storyboard storyboard;
         //do animation once
-        private bool doAnimation = false;
-        private ObjectAnimationUsingKeyFrames[] AToWAnimationSource;
+        private bool isAnimating = false;
+        private ObjectAnimationUsingKeyFrames[] FlashAnimationSource;
         public void MainViewModel_VMHotKeyClick()
         {
             // A second hotkey press while the splash is running is ignored until Completed clears
             // this flag.
-            if (doAnimation)
+            if (isAnimating)
             {
                 return;
             }
-            doAnimation = true;
+            isAnimating = true;
             // Frames are rebuilt on every hotkey, but only the first storyboard ever uses them.
             GetAnimation();
             SetFirstFrame();
             if (storyboard == null)
             {
                 storyboard = new Storyboard();
-                CreateLoadingAnimation(AToWAnimationSource, showAnimation, storyboard);
+                CreateLoadingAnimation(FlashAnimationSource, showAnimation, storyboard);
             }
             storyboard.Begin();
         }
@@ -61,38 +61,37 @@ namespace PcToPhoneWindow.Control
         /// </summary>
         private void GetAnimation()
         {
-            if (AToWAnimationSource == null)
+            if (FlashAnimationSource == null)
             {
-                AToWAnimationSource = new ObjectAnimationUsingKeyFrames[41];
+                FlashAnimationSource = new ObjectAnimationUsingKeyFrames[41];
             }
             for (int i = 0; i < 41; i++)
             {
                 // Three-digit padding, e.g. 5 becomes "minovex One_005.png".
                 string sourceString = "pack://application:,,,/Images/FlashScreen/minovex One_" + string.Format("{0:000}", i) + ".png";
-                ObjectAnimationUsingKeyFrames objectAnimationAToW = new ObjectAnimationUsingKeyFrames();
-                ImageBrush solidColorBrush = new ImageBrush();
-                BitmapImage bi = new BitmapImage(new Uri(sourceString));
-                solidColorBrush.ImageSource = bi;
-                DiscreteObjectKeyFrame oKeyFrame = new DiscreteObjectKeyFrame();
+                ObjectAnimationUsingKeyFrames frameAnimation = new ObjectAnimationUsingKeyFrames();
+                ImageBrush imageBrush = new ImageBrush();
+                imageBrush.ImageSource = new BitmapImage(new Uri(sourceString));
+                DiscreteObjectKeyFrame keyFrame = new DiscreteObjectKeyFrame();
 
-                var count = 0;
+                var startms = 0;
                 if (i == 0)
                 {
-                    count = 0;
+                    startms = 0;
                 }
                 else
                 {
-                    count = 500;
+                    startms = 500;
                 }
                 var endms = 0;
                 if (i == 40)
                 {
                     endms = 1000;
                 }
-                oKeyFrame.KeyTime = KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(count + i * 33 + endms));
-                oKeyFrame.Value = solidColorBrush;
-                objectAnimationAToW.KeyFrames.Add(oKeyFrame);
-                AToWAnimationSource[i] = objectAnimationAToW;
+                keyFrame.KeyTime = KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(startms + i * 33 + endms));
+                keyFrame.Value = imageBrush;
+                frameAnimation.KeyFrames.Add(keyFrame);
+                FlashAnimationSource[i] = frameAnimation;
             }
         }
         private void CreateLoadingAnimation(ObjectAnimationUsingKeyFrames[] keyFramesArray, UIElement control, Storyboard storyboard)
@@ -119,7 +118,7 @@ namespace PcToPhoneWindow.Control
         {
             _logger.Info("动画结束以后");
             // Clearing the flag lets the next hotkey press play the splash again.
-            doAnimation = false;
+            isAnimating = false;
             AppManager.Instance.MainViewModel.HideOrShowSDLWin(false);
             AppManager.Instance.MainViewModel.ClickHotKey = false;
             SetFirstFrame();
@@ -130,10 +129,9 @@ namespace PcToPhoneWindow.Control
             // without it the held last frame would stay on screen.
             showAnimation.BeginAnimation(Shape.FillProperty, null);
             string sourceString = "pack://application:,,,/Images/FlashScreen/minovex One_" + string.Format("{0:000}", 0) + ".png";
-            ImageBrush solidColorBrush = new ImageBrush();
-            BitmapImage bi = new BitmapImage(new Uri(sourceString));
-            solidColorBrush.ImageSource = bi;
-            showAnimation.Fill = solidColorBrush;
+            ImageBrush imageBrush = new ImageBrush();
+            imageBrush.ImageSource = new BitmapImage(new Uri(sourceString));
+            showAnimation.Fill = imageBrush;
         }
     }
 }
