@@ -7,10 +7,10 @@ namespace PcToPhoneWindow.Converter
     {
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            int pattern,type;
+            int valueNumber,parameterNumber;
             // Both sides are compared as integers from their text: value 2 with parameter "2" is
             // Visible; null or non-numeric input gives Collapsed.
-            if (int.TryParse(value+"",out pattern) && int.TryParse(parameter + "", out type) && pattern == type)
+            if (int.TryParse(value+"",out valueNumber) && int.TryParse(parameter + "", out parameterNumber) && valueNumber == parameterNumber)
             {
                 return Visibility.Visible ;
             }

@@ -10,9 +10,8 @@ namespace PcToPhoneWindow.Converter
     {
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            // Visible is 0, so Visible gives Collapsed, and both Hidden and Collapsed give
-            // Visible.
-            return (byte)(Visibility)value == 0x00 ? Visibility.Collapsed : Visibility.Visible;
+            // Visible gives Collapsed, and both Hidden and Collapsed give Visible.
+            return (Visibility)value == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
         }
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
