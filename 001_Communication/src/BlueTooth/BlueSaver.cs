@@ -22,18 +22,17 @@ namespace Communication.BlueTooth
             this.file = file;
             this.maxblock = maxblock;
         }
-        public void WriteBlock(byte[] bs)
+        public void WriteBlock(byte[] block)
         {
             if (fswriter == null)
             {
                 // Create empties an existing file, so no tail of an older, longer one is left.
                 fswriter = File.Open(file, FileMode.Create);
             }
-            fswriter.Write(bs, 0, bs.Length);
+            fswriter.Write(block, 0, block.Length);
             nblock += 1;
             // Example: block 3 of maxblock 8 reports 37.5.
-            var p = 100.0 * nblock / maxblock;
-            OnPercenChanged?.Invoke(p);
+            OnPercenChanged?.Invoke(100.0 * nblock / maxblock);
         }
 
         public void Close()

@@ -19,8 +19,7 @@ namespace Communication.BlueTooth
             var info = new FileInfo(filename);
             // Ceiling division; a 1025-byte file gives (1024/512)+1 = 3 blocks, a 512-byte file
             // gives 1.
-            var blocks = ((int)(info.Length - 1) / MAX) + 1;
-            return blocks;
+            return ((int)(info.Length - 1) / MAX) + 1;
         }
         int maxblock = 1;
         int nblock;
@@ -45,8 +44,7 @@ namespace Communication.BlueTooth
             }
             var readlength = fsreader.Read(buffer, 0, MAX);
             nblock += 1;
-            var p = 100.0 * nblock / maxblock;
-            OnPercenChanged?.Invoke(p);
+            OnPercenChanged?.Invoke(100.0 * nblock / maxblock);
             if (readlength == MAX)
             {
                 // A full block returns the shared buffer itself, so the caller must use it before
@@ -57,9 +55,9 @@ namespace Communication.BlueTooth
             {
                 // A short last block is copied out at its real length; at end of file this gives
                 // an empty array.
-                var bs = new byte[readlength];
-                Array.Copy(buffer, bs, readlength);
-                return bs;
+                var lastBlock = new byte[readlength];
+                Array.Copy(buffer, lastBlock, readlength);
+                return lastBlock;
             }
         }
         public void Close()
