@@ -27,7 +27,7 @@ namespace Communication.BlueTooth
         byte[] enddata2;
         byte[] enddata3;
 
-        int btype;
+        int partCount;
         int BTswitch;
 
         public static ushort COMPANY_ID = 709;
@@ -59,7 +59,7 @@ namespace Communication.BlueTooth
         public void StartBeacon(wclBluetoothRadio Radio)
         {
             this.Radio = Radio;
-            if (btype > 1)
+            if (partCount > 1)
             {
                 dispatcherTimer.Start();
                 _logger.Info("开始Beacon广播");
@@ -84,7 +84,7 @@ namespace Communication.BlueTooth
             string ssid = String.Empty;
             var wifissid = EvritraBusiness.GetSSID(ref ssid);
             //数据包从1开始
-            int btype = 0;
+            int partCount = 0;
             var wifissidbytes = System.Text.Encoding.UTF8.GetBytes(wifissid);
             //按42算
             int len_pack = 0;
@@ -102,11 +102,11 @@ namespace Communication.BlueTooth
             if (len_pack > 28)
             {
                 //贪婪获取
-                var trimlen3 = len_pack - 28;
-                byte[] trimbytes2 = new byte[trimlen3];
-                Buffer.BlockCopy(wifissidbytes, 28, trimbytes2, 0, trimlen3);
+                var part3Length = len_pack - 28;
+                byte[] part3Bytes = new byte[part3Length];
+                Buffer.BlockCopy(wifissidbytes, 28, part3Bytes, 0, part3Length);
 
-                enddata3 = new byte[9 + trimbytes2.Length];
+                enddata3 = new byte[9 + part3Bytes.Length];
                 // Copying all 8 address bytes writes into offsets 1..8; offsets 7 and 8 are then
                 // overwritten by the part number and count, so the order of these steps matters.
                 Buffer.BlockCopy(addr, 0, enddata3, 1, addr.Length);
@@ -114,13 +114,13 @@ namespace Communication.BlueTooth
                 enddata3[0] = 255;
                 enddata3[7] = 3;
                 enddata3[8] = 3;
-                Buffer.BlockCopy(trimbytes2, 0, enddata3, 9, trimbytes2.Length);
+                Buffer.BlockCopy(part3Bytes, 0, enddata3, 9, part3Bytes.Length);
                 wclBluetoothLeCustomBeacon3.Data = enddata3;
                 wclBluetoothLeCustomBeacon3.CompanyId = MultiBeacon.COMPANY_ID;
 
-                // btype keeps the highest part built, since the largest part is handled first.
-                if (btype == 0)
-                    btype = 3;
+                // partCount keeps the highest part built, since the largest part is handled first.
+                if (partCount == 0)
+                    partCount = 3;
                 ///保证后续包从第14个开始
                 len_pack -= (len_pack - 28);
             }
@@ -129,15 +129,15 @@ namespace Communication.BlueTooth
             if (len_pack > 14)
             {
                 //贪婪获取
-                var trimlen2 = len_pack - 14;
-                byte[] trimbytes1 = new byte[trimlen2];
-                Buffer.BlockCopy(wifissidbytes, 14, trimbytes1, 0, trimlen2);
+                var part2Length = len_pack - 14;
+                byte[] part2Bytes = new byte[part2Length];
+                Buffer.BlockCopy(wifissidbytes, 14, part2Bytes, 0, part2Length);
 
-                enddata2 = new byte[9 + trimbytes1.Length];
+                enddata2 = new byte[9 + part2Bytes.Length];
                 Buffer.BlockCopy(addr, 0, enddata2, 1, addr.Length);
 
                 enddata2[0] = 255;
-                Buffer.BlockCopy(trimbytes1, 0, enddata2, 9, trimbytes1.Length);
+                Buffer.BlockCopy(part2Bytes, 0, enddata2, 9, part2Bytes.Length);
                 enddata2[7] = 2;
                 if (wifissidbytes.Length > 28)
                 {
@@ -149,22 +149,22 @@ namespace Communication.BlueTooth
                 }
                 wclBluetoothLeCustomBeacon2.Data = enddata2;
                 wclBluetoothLeCustomBeacon2.CompanyId = MultiBeacon.COMPANY_ID;
-                if (btype == 0)
-                    btype = 2;
+                if (partCount == 0)
+                    partCount = 2;
                 len_pack -= (len_pack - 14);
             }
 
             //第1个包
             if (len_pack > 0)
             {
-                var trimlen0 = len_pack;
-                byte[] trimbytes = new byte[trimlen0];
-                Buffer.BlockCopy(wifissidbytes, 0, trimbytes, 0, trimlen0);
-                enddata1 = new byte[9 + trimbytes.Length];
+                var part1Length = len_pack;
+                byte[] part1Bytes = new byte[part1Length];
+                Buffer.BlockCopy(wifissidbytes, 0, part1Bytes, 0, part1Length);
+                enddata1 = new byte[9 + part1Bytes.Length];
                 Buffer.BlockCopy(addr, 0, enddata1, 1, addr.Length);
 
                 enddata1[0] = 255;
-                Buffer.BlockCopy(trimbytes, 0, enddata1, 9, trimbytes.Length);
+                Buffer.BlockCopy(part1Bytes, 0, enddata1, 9, part1Bytes.Length);
 
                 enddata1[7] = 1;
                 if (wifissidbytes.Length > 28)
@@ -181,11 +181,11 @@ namespace Communication.BlueTooth
                 }
                 wclBluetoothLeCustomBeacon.Data = enddata1;
                 wclBluetoothLeCustomBeacon.CompanyId = MultiBeacon.COMPANY_ID;
-                if (btype == 0)
-                    btype = 1;
+                if (partCount == 0)
+                    partCount = 1;
             }
-            this.btype = btype;
-            return btype;
+            this.partCount = partCount;
+            return partCount;
         }
 
 
@@ -199,7 +199,7 @@ namespace Communication.BlueTooth
             wclBluetoothLeCustomBeacon2.Stop();
             wclBluetoothLeCustomBeacon3.Stop();
 
-            if (btype == 3)
+            if (partCount == 3)
             {
                 // BTswitch cycles 0,1,2,0 here, so each part gets one turn per round.
                 switch (BTswitch % 3)
@@ -218,10 +218,9 @@ namespace Communication.BlueTooth
                 if (BTswitch > 2)
                     BTswitch = 0;
             }
-            else if (btype == 2)
+            else if (partCount == 2)
             {
-                var bs = BTswitch % 2;
-                if (bs == 1)
+                if (BTswitch % 2 == 1)
                 {
                     res = wclBluetoothLeCustomBeacon2.Start(Radio);
                 }
