@@ -65,17 +65,17 @@ namespace Communication.BlueTooth
                 }
             }
             public int count;
-            List<byte>[] seps;
+            List<byte>[] parts;
             private string remotename = string.Empty;
             public CollName(int count)
             {
                 this.count = count;
-                seps = new List<byte>[count];
+                parts = new List<byte>[count];
             }
             bool isfull()
             {
-                if (seps != null)
-                    return seps.All(t => t != null);
+                if (parts != null)
+                    return parts.All(t => t != null);
                 return false;
             }
             /// <summary>
@@ -83,31 +83,31 @@ namespace Communication.BlueTooth
             /// is rejected, and a repeat of an index already held is ignored and only reports
             /// whether the set is full.
             /// </summary>
-            public bool SetData(int INDEX, byte[] data, int offset,int length)
+            public bool SetData(int index, byte[] data, int offset,int length)
             {
-                if (INDEX < 1 || INDEX > count)
+                if (index < 1 || index > count)
                     return false;
-                INDEX-=1;
-                if (seps[INDEX] != null)
+                index-=1;
+                if (parts[index] != null)
                 {
                     return isfull();
                 }
-                List<byte> lt = new List<byte>();
-                seps[INDEX] = lt;
+                List<byte> part = new List<byte>();
+                parts[index] = part;
                 for (int i = offset; i < offset + length; i++)
                 {
                     // Copying stops at the first zero byte, so trailing padding in the packet
                     // never reaches the name.
                     if (data[i] == 0)
                         break;
-                    lt.Add(data[i]);
+                    part.Add(data[i]);
                 }
                 if (isfull())
                 {
                     List<byte> bytes = new List<byte>();
-                    for (int i = 0; i < seps.Length; i++)
+                    for (int i = 0; i < parts.Length; i++)
                     {
-                        bytes.AddRange(seps[i]);
+                        bytes.AddRange(parts[i]);
                     }
                     // Fragments are joined as bytes before decoding, so a multi-byte UTF-8
                     // character split across two packets still decodes correctly.
@@ -183,18 +183,17 @@ namespace Communication.BlueTooth
             get { return UIDeviceList.Count; }
         }
 
-        public ShareEndUser this[int x]
+        public ShareEndUser this[int index]
         {
             get
             {
-                return UIDeviceList[x];
+                return UIDeviceList[index];
             }
         }
 
         public ShareEndUser Find(ulong address)
         {
-            var user = UIDeviceList.FirstOrDefault(t => t.ReadIPAddr == address);
-            return user;
+            return UIDeviceList.FirstOrDefault(t => t.ReadIPAddr == address);
         }
 
 
@@ -205,8 +204,7 @@ namespace Communication.BlueTooth
        /// </summary>
        public void RegisterRemoteClient(wclBluetooth.wclRfCommServerClientConnection Client,string remoteName)
         {
-            ulong addr = (ulong)Client.Address;
-            var exuser = Find(addr);
+            var exuser = Find((ulong)Client.Address);
             if (exuser == null)
             {
                 exuser = new ShareEndUser();
@@ -237,8 +235,7 @@ namespace Communication.BlueTooth
         /// </summary>
         public void UnRegisterRemoteClient(wclBluetooth.wclRfCommServerClientConnection Client)
         {
-            ulong addr = (ulong)Client.Address;
-            var exuser = Find(addr);
+            var exuser = Find((ulong)Client.Address);
             if (exuser!=null)
             {
                 _logger.Info(string.Format("蓝牙移除对端.. {0}", exuser));
@@ -318,8 +315,7 @@ namespace Communication.BlueTooth
 
         public void UnRegisterLocateClient(wclBluetooth.wclRfCommClient Client)
         {
-            ulong addr = (ulong)Client.Address;
-            var exuser = Find(addr);
+            var exuser = Find((ulong)Client.Address);
             if (exuser != null)
             {
                 _logger.Info(string.Format("蓝牙断开本端.. {0}", exuser));
@@ -453,48 +449,47 @@ namespace Communication.BlueTooth
         }
         void List_Remove(int index)
         {
-            var user = UIDeviceList[index];
-            List_Remove(user);
+            List_Remove(UIDeviceList[index]);
         }
 
         /// <summary>
         /// true adds the user if no entry has the same Bluetooth address and raises the event;
         /// false only updates the connection state and never removes the entry.
         /// </summary>
-        void DealWithSearchedEndPoint(ShareEndUser bluetoothobj, bool addorremove)
+        void DealWithSearchedEndPoint(ShareEndUser user, bool add)
         {
-            if (addorremove)
+            if (add)
             {
-                OnSearchedEndPoint?.Invoke(bluetoothobj, true);
+                OnSearchedEndPoint?.Invoke(user, true);
 
-                var exuser = UIDeviceList.FirstOrDefault(t => t.ReadIPAddr == bluetoothobj.ReadIPAddr);
+                var exuser = UIDeviceList.FirstOrDefault(t => t.ReadIPAddr == user.ReadIPAddr);
                 if (exuser == null)
                 {
-                    exuser = bluetoothobj;
+                    exuser = user;
                     List_Add(exuser);
                 }
-                exuser.ReadIPAddr = bluetoothobj.ReadIPAddr;
+                exuser.ReadIPAddr = user.ReadIPAddr;
             }
             else
             {
                 // A deliberate disconnect in progress keeps its state untouched.
-                if (bluetoothobj.ConntionState == EmConnState.DisConnecting)
+                if (user.ConntionState == EmConnState.DisConnecting)
                 {
                     _logger.Info("蓝牙事先断开");
                     return;
                 }
                 //结束了
-                if (bluetoothobj.ConntionState != EmConnState.Wifi_Connected
-                    && bluetoothobj.ConntionState != EmConnState.Wifi_Connedted_With_BlueErr
+                if (user.ConntionState != EmConnState.Wifi_Connected
+                    && user.ConntionState != EmConnState.Wifi_Connedted_With_BlueErr
                     )
                 {
-                    _logger.Info(string.Format("如果wifi已经连接不进行断开 {0}.", bluetoothobj.ConntionState));
-                    bluetoothobj.ConntionState = EmConnState.BlueTooth_ConnectFailed;
+                    _logger.Info(string.Format("如果wifi已经连接不进行断开 {0}.", user.ConntionState));
+                    user.ConntionState = EmConnState.BlueTooth_ConnectFailed;
                 }
                 else
                 {
-                    _logger.Info(string.Format("wifi连接过程中蓝牙突然断开. {0}", bluetoothobj.ConntionState));
-                    bluetoothobj.ConntionState = EmConnState.Wifi_Connedted_With_BlueErr;
+                    _logger.Info(string.Format("wifi连接过程中蓝牙突然断开. {0}", user.ConntionState));
+                    user.ConntionState = EmConnState.Wifi_Connedted_With_BlueErr;
                 }
             }
         }
@@ -513,8 +508,7 @@ namespace Communication.BlueTooth
                     _distancedetect.LongTimeNoLowSingle += _distancedetect_LongTimeNoLowSingle;
                 }
                 curuser = user;
-                bool r = _distancedetect.Watch(user.Rssi);
-                if (r)
+                if (_distancedetect.Watch(user.Rssi))
                 {
                     _logger.Info("检测到距离超长...");
                     OnLongDistanced?.Invoke(user);
