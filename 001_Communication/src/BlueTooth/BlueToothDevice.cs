@@ -134,41 +134,40 @@ namespace Communication.BlueTooth
             // clients are buffered separately. A false result means more bytes are needed before a
             // message is complete.
             decoder = MessageDecoder.GetInstance(Client);
-            bool b = decoder.DecodeData(Data);
-            if (!b) {
+            if (!decoder.DecodeData(Data)) {
                 _logger.Info("解析不完整，等下一个包");
                 return;
             } else {
-                MessageData decode = decoder.PopData();
+                MessageData message = decoder.PopData();
                 // One chunk of data can hold several complete messages, so the queue is drained
                 // until PopData returns null.
-                while (decode != null) {
-                    if (decode.Type == EmNettyMsgType.File) {
+                while (message != null) {
+                    if (message.Type == EmNettyMsgType.File) {
                         // The path of the last thumbnail written is kept on the instance and
                         // overwritten by every file message, from any client.
-                        lastThumbfile = EvritraBusiness.WriteTempThumb(decode.Data);
+                        lastThumbfile = EvritraBusiness.WriteTempThumb(message.Data);
                         _logger.Info(string.Format("写入缩率图文件 {0}", lastThumbfile));
 
-                        ShareEndUser user1 = blueConns.Find((UInt64)Client.Address);
+                        ShareEndUser user = blueConns.Find((UInt64)Client.Address);
                         if (this.OnFileReviceData != null) {
-                            this.OnFileReviceData.Invoke(user1, this.lastThumbfile);
+                            this.OnFileReviceData.Invoke(user, this.lastThumbfile);
                         }
                         // After a file message, the decoder is reset. Any bytes it still held are
                         // discarded rather than decoded as part of this chunk.
                         decoder.Reset();
-                    } else if (decode.Type == EmNettyMsgType.Text) {
-                        string msg = decode.GetText();
+                    } else if (message.Type == EmNettyMsgType.Text) {
+                        string msg = message.GetText();
                         _logger.Debug(string.Format("Server_OnData c:[{0}] {1} ", Client.Address.ToString("X"), msg.Substring(0, Math.Min(200, msg.Length))));
                         try {
-                            ShareEndUser user2 = blueConns.Find((UInt64)Client.Address);
+                            ShareEndUser user = blueConns.Find((UInt64)Client.Address);
                             if (this.OnSeriveReviceData != null) {
-                                this.OnSeriveReviceData.Invoke(user2, msg);
+                                this.OnSeriveReviceData.Invoke(user, msg);
                             }
                         } catch (Exception e) {
                             _logger.Error(e);
                         }
                     }
-                    decode = decoder.PopData();
+                    message = decoder.PopData();
                 }
                 return;
             }
@@ -212,12 +211,12 @@ namespace Communication.BlueTooth
                 }
                 else
                 {
-                    var r = GetRadio();
-                    if (r != null)
+                    var radio = GetRadio();
+                    if (radio != null)
                     {
                         // After a successful open, a 10-unit classic discovery is started on the
                         // first available radio. If there is none, the open result is returned.
-                        rect = r.Discover(10, wclBluetoothDiscoverKind.dkClassic);
+                        rect = radio.Discover(10, wclBluetoothDiscoverKind.dkClassic);
                     }
                     return rect;
                 }
@@ -420,7 +419,7 @@ namespace Communication.BlueTooth
             _logger.Info("wclBluetoothManager_BeforeClose");
         }
         private void wclBluetoothManager_OnStatusChanged(object Sender, wclBluetoothRadio Radio) {
-            string s;
+            string status;
             if (Radio.Available) {
                 if (this.OnBlueDeviceStateChanged != null) {
                     this.OnBlueDeviceStateChanged.Invoke(true);
@@ -429,14 +428,14 @@ namespace Communication.BlueTooth
                 DelayWorker.DelayInvoke(1000, new Action(() => {
                     SearchStart();
                 }));
-                s = "AVAILABLE";
+                status = "AVAILABLE";
             } else {
-                s = "UNAVAILABLE";
+                status = "UNAVAILABLE";
                 if (this.OnBlueDeviceStateChanged != null) {
                     this.OnBlueDeviceStateChanged.Invoke(false);
                 }
             }
-            _logger.Info("wclBluetoothManager_OnStatusChanged " + s);
+            _logger.Info("wclBluetoothManager_OnStatusChanged " + status);
         }
 
         /// <summary>
@@ -511,13 +510,13 @@ namespace Communication.BlueTooth
                         
                         // The name runs up to the length GetZeroByteLength reports from byte 14,
                         // so trailing padding is not decoded into the string.
-                        int n1 = EvritraBusiness.GetZeroByteLength(Data, 14);
-                        remName = Encoding.UTF8.GetString(Data, 14, n1);
+                        int nameLength = EvritraBusiness.GetZeroByteLength(Data, 14);
+                        remName = Encoding.UTF8.GetString(Data, 14, nameLength);
                     }
                     else
                     {
-                        int n2 = EvritraBusiness.GetZeroByteLength(Data, 8);
-                        remName = Encoding.UTF8.GetString(Data, 8, n2);
+                        int nameLength = EvritraBusiness.GetZeroByteLength(Data, 8);
+                        remName = Encoding.UTF8.GetString(Data, 8, nameLength);
                     }
                     // In demo mode, phone frames are decoded and logged but never registered.
                     if (EvritraBusiness.IsBlueToothDemo)
@@ -552,16 +551,16 @@ namespace Communication.BlueTooth
                         }
                         Array.Clear(g_pcaddr, 0, 8);
                         Buffer.BlockCopy(Data, 1, g_pcaddr, 0, 6);
-                        UInt64 xr = BitConverter.ToUInt64(g_pcaddr, 0);
-                        reqID = xr;
-                        int n = EvritraBusiness.GetZeroByteLength(Data, 9);
-                        remName = Encoding.UTF8.GetString(Data, 9, n);
-                        // Only a zero result from CheckExistBeacon leads to name collection and
+                        UInt64 pcAddr = BitConverter.ToUInt64(g_pcaddr, 0);
+                        reqID = pcAddr;
+                        int nameLength = EvritraBusiness.GetZeroByteLength(Data, 9);
+                        remName = Encoding.UTF8.GetString(Data, 9, nameLength);
+                        // Only a None result from CheckExistBeacon leads to name collection and
                         // registration. For PC frames, blueaddr is still 0 here.
-                        int state = (int)blueConns.CheckExistBeacon(reqID, Address, blueaddr, Rssi);
-                        if (state == 0)
+                        var state = blueConns.CheckExistBeacon(reqID, Address, blueaddr, Rssi);
+                        if (state == EmBlueState.None)
                         {
-                            BlueToothQueue.CollName coll = blueConns.CollectionPartName(xr, reqID, nCollector, nSeq, Data, 9);
+                            BlueToothQueue.CollName coll = blueConns.CollectionPartName(pcAddr, reqID, nCollector, nSeq, Data, 9);
                             // CollectionPartName gives null until it can produce a name, so
                             // registration waits for that.
                             if (coll != null)
@@ -591,10 +590,10 @@ namespace Communication.BlueTooth
             
             ///过滤自己
             {
-                int state = (int)blueConns.CheckExistBeacon(reqID, Address, blueaddr, Rssi);
+                var state = blueConns.CheckExistBeacon(reqID, Address, blueaddr, Rssi);
                 // The 0xff test keeps PC frames out of phone registration. The name offset passed
                 // on must match the one used above: 14 for the first part, 8 for the rest.
-                if (state == 0 && Data[0] != 0xff)
+                if (state == EmBlueState.None && Data[0] != 0xff)
                 {
                     BlueToothQueue.CollName coll = blueConns.CollectionPartName(blueaddr, reqID, nCollector, nSeq, Data, (nSeq == 1 ? 14: 8));
                     if (coll != null)
@@ -654,8 +653,7 @@ namespace Communication.BlueTooth
                         //设备正忙，正在被另外一个进程使用着。
                     } else if(Error == 0x50034 || Error == 0x50029) {
                         _logger.Info(String.Format("蓝牙正在被使用 {0}", Error.ToString("X")));
-                        var addr = client.Address;
-                        var endp = blueConns.Find((UInt64)addr);
+                        var endp = blueConns.Find((UInt64)client.Address);
                         if (endp != null) {
                             // For the busy codes, the endpoint is disconnected through the same
                             // lookup by client address.
@@ -683,8 +681,7 @@ namespace Communication.BlueTooth
             // As on the server side, the decoder is per sender. This returns early until a full
             // message has arrived.
             decoder = MessageDecoder.GetInstance(Sender);
-            bool b = decoder.DecodeData(Data);
-            if (!b) {
+            if (!decoder.DecodeData(Data)) {
                 return;
             }
             var client = (wclRfCommClient)Sender;
@@ -696,8 +693,7 @@ namespace Communication.BlueTooth
                 }
                 try {
                     if (this.OnClientReviceData != null) {
-                        var r = client.Address;
-                        var endpoint = blueConns.Find((UInt64)r);
+                        var endpoint = blueConns.Find((UInt64)client.Address);
                         if (endpoint != null) {
                             this.OnClientReviceData.Invoke(endpoint, msg);
                         } else {
@@ -783,15 +779,12 @@ namespace Communication.BlueTooth
                     return;
                 }
 
-                foreach (var v in Services) {
-                    var Service = v;
+                foreach (var Service in Services) {
                     string uuid;
                     if (Service.Uuid.IsShortUuid) {
-                        var shortID = (UInt16)Service.Uuid.ShortUuid;
-                        uuid = shortID.ToString("X4");
+                        uuid = Service.Uuid.ShortUuid.ToString("X4");
                     } else {
-                        var loneId = Service.Uuid.LongUuid;
-                        uuid = loneId.ToString();
+                        uuid = Service.Uuid.LongUuid.ToString();
                     }
                     _logger.Info(String.Format("s2 {0} {1} {2}", uuid, Service.Uuid.IsShortUuid.ToString(), Service.Handle.ToString("X4")));
                 }
@@ -812,14 +805,11 @@ namespace Communication.BlueTooth
                 }
 
                 int i = 0;
-                foreach (var vv in Characteristics) {
-                    var Characteristic = vv;
+                foreach (var Characteristic in Characteristics) {
                     if (Characteristic.Uuid.IsShortUuid) {
-                        var shortID = (UInt16)Characteristic.Uuid.ShortUuid;
-                         shortID.ToString("X4");
+                        Characteristic.Uuid.ShortUuid.ToString("X4");
                     } else {
-                        var loneId = Characteristic.Uuid.LongUuid;
-                        loneId.ToString();
+                        Characteristic.Uuid.LongUuid.ToString();
                     }
                 }
 
@@ -879,8 +869,7 @@ namespace Communication.BlueTooth
         }
 
         internal int SendMessageFile(ShareEndUser bendpoint, string filename) {
-            var encoder = MessageEncoder.SerializeFileMessage(filename);
-            return SendMessage(bendpoint, encoder);
+            return SendMessage(bendpoint, MessageEncoder.SerializeFileMessage(filename));
         }
 
         internal int SendMessage(ShareEndUser bendpoint, string msg, int client1server2 = 0) {
@@ -888,9 +877,8 @@ namespace Communication.BlueTooth
             if (TransManager.IsLogDetail) {
                 _logger.Debug(string.Format("sendmessage {0}", msg));
             }
-            var encoder = MessageEncoder.SerializeText(msg);
             // client1server2 is passed through unchanged.
-            return SendMessage(bendpoint, encoder, client1server2);
+            return SendMessage(bendpoint, MessageEncoder.SerializeText(msg), client1server2);
         }
 
         /// <summary>
@@ -908,8 +896,7 @@ namespace Communication.BlueTooth
                 _logger.Info(bendpoint.BlueClient.DetailInfo());
                 return rect;
             }
-            rect = bendpoint.BlueClient.SendMessage(msg);
-            return rect;
+            return bendpoint.BlueClient.SendMessage(msg);
         }
         #endregion
         #endregion
