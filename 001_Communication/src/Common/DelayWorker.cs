@@ -50,22 +50,22 @@ namespace Communication.Common
 
             if (msecond > 0)
             {
-                var tm = GetOrCreatTimer(del, pars, msecond);
+                var timer = GetOrCreatTimer(del, pars, msecond);
                 // All five timers are running, so the call is dropped.
-                if (tm == null)
+                if (timer == null)
                 {
                     _logger.Debug("Error:Timer is full");
                     return;
                 }
                 // Restarting resets the countdown; the latest arguments are already stored.
-                if (tm.IsEnabled)//已调度未执行
+                if (timer.IsEnabled)//已调度未执行
                 {
-                    _logger.Info(string.Format("delay invoke stop [{0}] {1}", del.Method.Name, tm.Interval));
-                    tm.Stop();
+                    _logger.Info(string.Format("delay invoke stop [{0}] {1}", del.Method.Name, timer.Interval));
+                    timer.Stop();
                 }
-                tm.Interval = TimeSpan.FromMilliseconds(msecond);
+                timer.Interval = TimeSpan.FromMilliseconds(msecond);
                 _logger.Debug(string.Format("delay invoke start [{0}] {1}", del.Method.Name, msecond));
-                tm.Start();
+                timer.Start();
             }
             else if (msecond < 0)
             {
@@ -124,21 +124,21 @@ namespace Communication.Common
                 if (lsTimers[i] == null)
                 {
                     lsTimers[i] = new DispatcherTimer();
-                    var wok = new workdata { del = del, pars = pars, msecond = msecond };
-                    lsTimers[i].Tick += wok.TimerTask_Tick;
-                    lsTimers[i].Tag = wok;
+                    var work = new workdata { del = del, pars = pars, msecond = msecond };
+                    lsTimers[i].Tick += work.TimerTask_Tick;
+                    lsTimers[i].Tag = work;
                     timer = lsTimers[i];
 
                     _logger.Debug(string.Format("delay timer 创建新 index:{0} [{1}]", i, del.Method.Name));
                     break;
                 }
 
-                var workdata = lsTimers[i].Tag as Common.DelayWorker.workdata;
+                var existing = lsTimers[i].Tag as Common.DelayWorker.workdata;
                 // Same delegate: its arguments and delay are replaced so the latest request wins.
-                if (workdata.del == del)
+                if (existing.del == del)
                 {
-                    workdata.pars = pars;
-                    workdata.msecond = msecond;
+                    existing.pars = pars;
+                    existing.msecond = msecond;
                     timer = lsTimers[i];
                     _logger.Debug(string.Format("delay timer 发现现有 index:{0} [{1}]", i, del.Method.Name));
                     break;
@@ -148,20 +148,20 @@ namespace Communication.Common
             if (timer == null)
             {
                 //随机替换一个
-                var rd = new Random();
-                if (rd.NextDouble() < 0.2)
+                var random = new Random();
+                if (random.NextDouble() < 0.2)
                 {
-                    int rdRandow = rd.Next(NUM_COUNT);
-                    if (!lsTimers[rdRandow].IsEnabled)
+                    int randomIndex = random.Next(NUM_COUNT);
+                    if (!lsTimers[randomIndex].IsEnabled)
                     {
-                        var inner = lsTimers[rdRandow].Tag as workdata;
-                        _logger.Debug(string.Format("delay timer 已满随机替换当前无用 index:{4} [{0}] {1} -> {2} {3}", inner.del.Method.Name, inner.msecond, del.Method.Name, msecond, rdRandow));
+                        var inner = lsTimers[randomIndex].Tag as workdata;
+                        _logger.Debug(string.Format("delay timer 已满随机替换当前无用 index:{4} [{0}] {1} -> {2} {3}", inner.del.Method.Name, inner.msecond, del.Method.Name, msecond, randomIndex));
                         // Reuses an idle slot by rebinding its workdata. The Tick handler stays
                         // attached because it reads these fields when it fires.
                         inner.del = del;
                         inner.pars = pars;
                         inner.msecond = msecond;
-                        timer = lsTimers[rdRandow];
+                        timer = lsTimers[randomIndex];
                     }
                 }
                 if (timer == null)
@@ -185,9 +185,9 @@ namespace Communication.Common
 
         }
 
-        public static workdata CancelInvoke(Delegate animatHide)
+        public static workdata CancelInvoke(Delegate del)
         {
-            return DeleteTimer(animatHide);
+            return DeleteTimer(del);
         }
     }
 }
