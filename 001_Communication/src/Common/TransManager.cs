@@ -168,9 +168,9 @@ namespace Communication.Common
                 _queue.UnRegister(info.TransId);
             }
         }
-        internal bool HasTransfering(EmTransDir etd = EmTransDir.Send)
+        internal bool HasTransfering(EmTransDir dir = EmTransDir.Send)
         {
-            return this._queue.TransDirCount(etd) > 0;
+            return this._queue.TransDirCount(dir) > 0;
         }
 
         void TransManager_OnRevCommandData(ShareEndUser user, string data)

@@ -32,15 +32,13 @@ namespace Communication.Common
                 return dicNameTrans.Count;
             }
         }
-        public int TransDirCount(EmTransDir etd = EmTransDir.Send)
+        public int TransDirCount(EmTransDir dir = EmTransDir.Send)
         {
-            var transingCount = 0;
             if(dicNameTrans==null)
             {
-                 return transingCount;
+                 return 0;
             }
-            transingCount= dicNameTrans.Where((s) => s.Value.TransDir == etd).Count();
-            return transingCount;
+            return dicNameTrans.Where((s) => s.Value.TransDir == dir).Count();
         }
 
         private static NLog.Logger _logger = NLog.LogManager.GetCurrentClassLogger();
@@ -52,14 +50,14 @@ namespace Communication.Common
             // only falls back to an id match if neither exists.
             if (guid == "" || guid=="---")
             {
-                var f= dicNameTrans.Values.Where(t =>t.TranState == EmTransState.Transmitting).FirstOrDefault();
-                if(f==null)
+                var active= dicNameTrans.Values.Where(t =>t.TranState == EmTransState.Transmitting).FirstOrDefault();
+                if(active==null)
                 {
-                     f = dicNameTrans.Values.Where(t => t.TranState == EmTransState.WillTransmit).FirstOrDefault();
+                     active = dicNameTrans.Values.Where(t => t.TranState == EmTransState.WillTransmit).FirstOrDefault();
                     
                 }
-                if (f != null)
-                    return f;
+                if (active != null)
+                    return active;
 
             }
             return dicNameTrans.Values.Where(t => t.TransId == guid).FirstOrDefault();
@@ -126,8 +124,7 @@ namespace Communication.Common
 
         internal TransferInfo GetWillPostData()
         {
-            var item = dicNameTrans.Values.Where(t => ((t.TranState == EmTransState.WillTransmit)|| (t.TranState == EmTransState.Transmitting)) && t.TransDir == EmTransDir.Send).FirstOrDefault();
-            return item;
+            return dicNameTrans.Values.Where(t => ((t.TranState == EmTransState.WillTransmit)|| (t.TranState == EmTransState.Transmitting)) && t.TransDir == EmTransDir.Send).FirstOrDefault();
         }
         internal int TransingNum
         {
