@@ -36,8 +36,6 @@ namespace Communication.Common
             }
             else if (trInfo.Package is PacketMultiFile)
             {
-                PacketMultiFile mpf = trInfo.Package as PacketMultiFile;
-
                 job["type"] = (int)type;
                 job["status"] = (int)EmBlueStateType.REJECTED;
                 job["uuid"] = trInfo.TransId;
@@ -68,9 +66,9 @@ namespace Communication.Common
                 job["filesize"] = pf.FileSize;
 
                 // GetSSID takes a ref argument. Only its return value goes into the message, and
-                // whatever it writes back to ps is discarded.
-                string ps = string.Empty;
-                job["ssid"] = EvritraBusiness.GetSSID(ref ps);
+                // whatever it writes back to password is discarded.
+                string password = string.Empty;
+                job["ssid"] = EvritraBusiness.GetSSID(ref password);
 
                 job["count"] = 1;
             }
@@ -82,8 +80,8 @@ namespace Communication.Common
                 job["addr"] = EvritraBusiness.LocalWifiAddr;
                 job["ip"] = EvritraBusiness.LocalWifiIP;
                 job["uuid"] = trInfo.TransId;
-                string ps = string.Empty;
-                job["ssid"] = EvritraBusiness.GetSSID(ref ps);
+                string password = string.Empty;
+                job["ssid"] = EvritraBusiness.GetSSID(ref password);
                 job["filename"] = mpf.Name;
                 job["filesize"] = mpf.Size;
                 job["count"] = mpf.InnerFiles.Count;
@@ -100,7 +98,7 @@ namespace Communication.Common
         {
             var package = trans.Package;
 
-            ulong iprender = trans.EndUser.ReadIPAddr;
+            ulong peerAddr = trans.EndUser.ReadIPAddr;
 
             JObject job = new JObject();
             job["type"] = (int)EmBlueMsgType.Response;
@@ -108,19 +106,19 @@ namespace Communication.Common
             job["uuid"] = trans.TransId;
 
             job["filename"] = package.Name;
-            string ps = string.Empty;
-            job["ssid"] = EvritraBusiness.GetSSID(ref ps);
+            string password = string.Empty;
+            job["ssid"] = EvritraBusiness.GetSSID(ref password);
             job["wifiserver"] = EvritraBusiness.LocalWifiAddr;
 
             string msgjson = job.ToString(Newtonsoft.Json.Formatting.None);
             // X12 prints the 64-bit peer address as 12 hex digits, which is 48 bits and fits a
             // Bluetooth address.
-            _logger.Debug($"{iprender.ToString("X12")} {msgjson}");
+            _logger.Debug($"{peerAddr.ToString("X12")} {msgjson}");
             // The state is set before sending, so it stays WillTransmit even if the send itself
             // fails.
             trans.TranState = EmTransState.WillTransmit;
 
-            var target = BlueToothDevice.BlueConns.Find(iprender);
+            var target = BlueToothDevice.BlueConns.Find(peerAddr);
             BlueToothDevice.GetInstance().SendMessage(target, msgjson, (int)EmRetryType.None);
         }
         /// <summary>
@@ -131,7 +129,7 @@ namespace Communication.Common
         {
             var package = trans.Package;
 
-            ulong iprender = trans.EndUser.ReadIPAddr;
+            ulong peerAddr = trans.EndUser.ReadIPAddr;
 
             JObject job = new JObject();
             job["type"] = (int)EmBlueMsgType.Response;
@@ -141,9 +139,9 @@ namespace Communication.Common
             job["filename"] = package.Name;
             job["devicename"] = EvritraBusiness.GetDeviceName();
             string msgjson = job.ToString(Newtonsoft.Json.Formatting.None);
-            _logger.Debug($"{iprender.ToString("X12")} {msgjson}");
+            _logger.Debug($"{peerAddr.ToString("X12")} {msgjson}");
 
-            var target = BlueToothDevice.BlueConns.Find(iprender);
+            var target = BlueToothDevice.BlueConns.Find(peerAddr);
             BlueToothDevice.GetInstance().SendMessage(target, msgjson, (int)EmRetryType.None);
 
             TransManager.Queue.UnRegister(trans.TransId);
@@ -156,12 +154,12 @@ namespace Communication.Common
         public void SendCancelPackage(TransferInfo trans)
         {
             string jsonmsg = Build_Cancel_File_MSG(trans);
-            ulong iprender = trans.EndUser.ReadIPAddr;
-            _logger.Debug($"{iprender.ToString("X12")} {jsonmsg}");
+            ulong peerAddr = trans.EndUser.ReadIPAddr;
+            _logger.Debug($"{peerAddr.ToString("X12")} {jsonmsg}");
             trans.TranState = EmTransState.Cancel;
             TransManager.Queue.UnRegister(trans.TransId);
 
-            var target = BlueToothDevice.BlueConns.Find(iprender);
+            var target = BlueToothDevice.BlueConns.Find(peerAddr);
             BlueToothDevice.GetInstance().SendMessage(target, jsonmsg, (int)EmRetryType.None);
             WifiWraper.GetInstance().SendFileNettyCanel(trans);
         }
@@ -175,13 +173,12 @@ namespace Communication.Common
         {
             var msg = Build_Trans_File_MSG(trInfo);
             string name = trInfo.Package.Name;
-            ulong iprender = trInfo.EndUser.ReadIPAddr;
-            string endpointname = trInfo.EndUser.UserName;
+            ulong peerAddr = trInfo.EndUser.ReadIPAddr;
 
-            var target = BlueToothDevice.BlueConns.Find(iprender);
+            var target = BlueToothDevice.BlueConns.Find(peerAddr);
 
             if (TransManager.IsLogDetail)
-                _logger.Debug($"[{trInfo.TransDir}]StartTrans to ip:{iprender.ToString("X12")} {trInfo.TransDir} with {msg}");
+                _logger.Debug($"[{trInfo.TransDir}]StartTrans to ip:{peerAddr.ToString("X12")} {trInfo.TransDir} with {msg}");
 
             string ico = trInfo.Package.ICO;
             if (BlueToothDevice.GetInstance().SendMessage(
@@ -211,15 +208,14 @@ namespace Communication.Common
                 _logger.Error("找不到对应的发送/接受者" + trInfo.Package.Name);
                 return;
             }
-            ulong iprender = trInfo.EndUser.ReadIPAddr;
-            string endpointname = trInfo.EndUser.UserName;
+            ulong peerAddr = trInfo.EndUser.ReadIPAddr;
 
-            _logger.Info($"[{trInfo.TransDir}]StopTrans to ip:{iprender.ToString("X12")} " +
+            _logger.Info($"[{trInfo.TransDir}]StopTrans to ip:{peerAddr.ToString("X12")} " +
                 $"{trInfo.TransDir}");
             trInfo.TranState = EmTransState.Cancel;
             WifiWraper.GetInstance().SendFileNettyCanel(trInfo);
 
-            var target = BlueToothDevice.BlueConns.Find(iprender);
+            var target = BlueToothDevice.BlueConns.Find(peerAddr);
 
             BlueToothDevice.GetInstance().SendMessage(target, jsonmsg, (int)EmRetryType.None);
             TransManager.Queue.UnRegister(trInfo.TransId);
@@ -230,14 +226,14 @@ namespace Communication.Common
         /// answers with its own, and that answer lets a waiting transfer go on
         /// (TransManager.OnMessageGetInfoResponse).
         /// </summary>
-        public void SendHelloWhenConntected(ShareEndUser trans, bool isretry)
+        public void SendHelloWhenConntected(ShareEndUser user, bool isretry)
         {
             JObject job = new JObject();
             job["type"] = (int)HsProtoFileOp.sdl_getinfo_request;
             job["devicename"] = EvritraBusiness.GetDeviceName();
             job["ico"] = "1.jpg";
             job["wifiserver"] = EvritraBusiness.LocalWifiAddr;
-            BlueToothDevice.GetInstance().SendMessage(trans, job.ToString(Newtonsoft.Json.Formatting.None), (int)EmRetryType.None);
+            BlueToothDevice.GetInstance().SendMessage(user, job.ToString(Newtonsoft.Json.Formatting.None), (int)EmRetryType.None);
         }
 
         /// <summary>
