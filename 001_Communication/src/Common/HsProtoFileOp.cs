@@ -3,7 +3,7 @@ namespace Communication.Common
     /// <summary>
     /// Message "type" numbers read and written by TransManager (compared as (int)). Numbers follow
     /// the literals the code already sends and EmBlueMsgType: 2 hello (SDLConnectReq, the phone
-    /// answers with the same type and a status), 4 file offer (the literal 4 of
+    /// answers with the same type and a status), 4 file offer (sent by
     /// TransMngScreenCopy), 5 file answer (SDLRespPostFile, status 1/2/3), 6 settings, 999 ping;
     /// quick-post PC to PC uses EmBlueMsgType's numbers: 0 request, 1 response, 100 getinfo, 101
     /// getinfo answer (sent as sdl_getinfo_respone, read as s_get_info_response), 102 file data,

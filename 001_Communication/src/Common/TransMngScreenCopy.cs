@@ -26,7 +26,7 @@ namespace Communication.Common
             _logger.Info($"I am accept file {trans.Package.Name}");
             var package = trans.Package;
 
-            ulong iprender = trans.EndUser.ReadIPAddr;
+            ulong peerAddr = trans.EndUser.ReadIPAddr;
 
             JObject job = new JObject();
             // This uses the FILE net message type, not the Bluetooth Response type, so it matches
@@ -37,18 +37,17 @@ namespace Communication.Common
             job["filename"] = package.Name;
             string msgjson = job.ToString(Newtonsoft.Json.Formatting.None);
             if (TransManager.IsLogDetail)
-                _logger.Debug($"{iprender.ToString("X12")} {msgjson}");
+                _logger.Debug($"{peerAddr.ToString("X12")} {msgjson}");
 
             trans.TranState = EmTransState.WillTransmit;
-            var endUser = trans.EndUser;
-            WifiWraper.GetInstance().CommandChnlSendMsg(endUser, msgjson);
+            WifiWraper.GetInstance().CommandChnlSendMsg(trans.EndUser, msgjson);
         }
 
         public void SendRejectPackage(TransferInfo trans)
         {
             var package = trans.Package;
 
-            ulong iprender = trans.EndUser.ReadIPAddr;
+            ulong peerAddr = trans.EndUser.ReadIPAddr;
 
             JObject job = new JObject();
             job["type"] = (int)EmNetMsgType.FILE;
@@ -59,7 +58,7 @@ namespace Communication.Common
             string msgjson = job.ToString(Newtonsoft.Json.Formatting.None);
 
             if (TransManager.IsLogDetail)
-                _logger.Debug($"{iprender.ToString("X12")} {msgjson}");
+                _logger.Debug($"{peerAddr.ToString("X12")} {msgjson}");
 
             var endUser = trans.EndUser;
             // The queue entry is removed before the reject is sent, unlike the Bluetooth variant.
@@ -86,8 +85,6 @@ namespace Communication.Common
             }
             else if (trInfo.Package is PacketMultiFile)
             {
-                PacketMultiFile mpf = trInfo.Package as PacketMultiFile;
-
                 job["type"] = (int)EmNetMsgType.FILE;
                 job["status"] = (int)EmNetMsgState.CANCEL;
                 job["uuid"] = trInfo.TransId;
@@ -98,8 +95,9 @@ namespace Communication.Common
         }
 
         /// <summary>
-        /// Request type 4 is sent as a raw number. The MD5 covers one file, or all inner files for
-        /// a multi-file package, so hashing runs on the caller's thread before anything is sent.
+        /// The request is a file offer (sdl_fileop_request). The MD5 covers one file, or all inner
+        /// files for a multi-file package, so hashing runs on the caller's thread before anything
+        /// is sent.
         /// </summary>
         public static string Build_Trans_File_MSG(TransferInfo trInfo)
         {
@@ -109,7 +107,7 @@ namespace Communication.Common
             {
                 PacketFile pf = trInfo.Package as PacketFile;
 
-                job["type"] = 4;
+                job["type"] = (int)HsProtoFileOp.sdl_fileop_request;
                 job["name"] = EvritraBusiness.GetDeviceName();
                 job["uuid"] = trInfo.TransId;
                 job["filename"] = pf.Name;
@@ -122,7 +120,7 @@ namespace Communication.Common
             {
                 PacketMultiFile mpf = trInfo.Package as PacketMultiFile;
 
-                job["type"] = 4;
+                job["type"] = (int)HsProtoFileOp.sdl_fileop_request;
                 job["name"] = EvritraBusiness.GetDeviceName();
                 job["uuid"] = trInfo.TransId;
                 job["filename"] = mpf.Name;
@@ -180,10 +178,10 @@ namespace Communication.Common
         public async void SendCancelPackage(TransferInfo trans)
         {
             string jsonmsg = Build_Cancel_File_MSG(trans);
-            ulong iprender = trans.EndUser.ReadIPAddr;
+            ulong peerAddr = trans.EndUser.ReadIPAddr;
 
             if (TransManager.IsLogDetail)
-                _logger.Debug($"send cancel {iprender.ToString("X12")} + {jsonmsg}");
+                _logger.Debug($"send cancel {peerAddr.ToString("X12")} + {jsonmsg}");
 
             WifiWraper.GetInstance().CommandChnlSendMsg(trans.EndUser, jsonmsg);
             if (trans.TranState == EmTransState.Transmitting)
@@ -214,11 +212,10 @@ namespace Communication.Common
             var msg = Build_Trans_File_MSG(trInfo);
             string name = trInfo.Package.Name;
             ShareEndUser endPoint = trInfo.EndUser;
-            ulong iprender = trInfo.EndUser.ReadIPAddr;
-            string endpointname = trInfo.EndUser.UserName;
+            ulong peerAddr = trInfo.EndUser.ReadIPAddr;
 
             if (TransManager.IsLogDetail)
-                _logger.Debug($"[{trInfo.TransDir}]StartTrans to ip:{iprender.ToString("X12")} {trInfo.TransDir} with {msg}");
+                _logger.Debug($"[{trInfo.TransDir}]StartTrans to ip:{peerAddr.ToString("X12")} {trInfo.TransDir} with {msg}");
 
             WifiWraper.GetInstance().CommandChnlSendMsg(endPoint, msg);
         }
