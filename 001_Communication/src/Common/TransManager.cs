@@ -497,7 +497,7 @@ namespace Communication.Common
             if (user.BlueClient.IsConnected)
             {
                 _logger.Info("Conn request disconnect");
-                BlueToothDevice.GetInstance().SendMessage(user, this.BuildDisconnectMsg(), 0);
+                BlueToothDevice.GetInstance().SendMessage(user, this.BuildDisconnectMsg(), (int)EmRetryType.None);
                 System.Threading.Thread.Sleep(100);
                 _logger.Info("Conn do disconnect");
                 BlueToothDevice.GetInstance().DisConnect(user);
@@ -694,7 +694,7 @@ namespace Communication.Common
         {
             int status = job["status"].Value<int>();
             /// 服务器端拒绝
-            if (status == 2)
+            if (status == (int)EmNetMsgState.REJECT)
             {
                 _logger.Info("服务器端已拒绝2");
                 string guid = string.Empty;
@@ -705,7 +705,7 @@ namespace Communication.Common
                 OnMessageRejectResponse(guid);
             }
             /// 服务器端 结束
-            else if (status == 3)
+            else if (status == (int)EmNetMsgState.CANCEL)
             {
                 _logger.Info("tranfilecancel:对方已经中断传输");
                 string guid = string.Empty;
@@ -716,7 +716,7 @@ namespace Communication.Common
                 OnMessageCancel(guid);
             }
             /// 服务器端 允许
-            else if (status == 1)
+            else if (status == (int)EmNetMsgState.OK)
             {
                 _logger.Info("s_trans_accept:服务器端已允许2");
                 string guid = string.Empty;
@@ -799,7 +799,7 @@ namespace Communication.Common
                         if (_enduser.BlueClient.IsConnected)
                         {
                             _logger.Debug("网络异常, 同步断开蓝牙");
-                            BlueToothDevice.GetInstance().SendMessage(_enduser, this.BuildDisconnectMsg(), 0);
+                            BlueToothDevice.GetInstance().SendMessage(_enduser, this.BuildDisconnectMsg(), (int)EmRetryType.None);
                             System.Threading.Thread.Sleep(100);
                             BlueToothDevice.GetInstance().DisConnect(_enduser);
                             _logger.Debug("Net error break ");
@@ -860,7 +860,7 @@ namespace Communication.Common
                 || device.ConntionState == EmConnState.Wifi_PreConnect
                 || device.ConntionState == EmConnState.Wifi_Connecting)
             {
-                BlueToothDevice.GetInstance().SendMessage(device, msg, 0);
+                BlueToothDevice.GetInstance().SendMessage(device, msg, (int)EmRetryType.None);
             }
             WifiWraper.GetInstance().CommandChnlSendMsg(device, msg);
             device.ConntionState = EmConnState.DisConnecting;
@@ -875,7 +875,7 @@ namespace Communication.Common
             device.ConntionState = EmConnState.DisConnecting;
             device.UserState = EmUserUIState.ConnectCancelByMySelf;
             string msg = BuildDisconnectMsg();
-            BlueToothDevice.GetInstance().SendMessage(device, msg, 0);
+            BlueToothDevice.GetInstance().SendMessage(device, msg, (int)EmRetryType.None);
             await Task.Delay(600);
             //延时 保证sendmsg成功
             DisposeAllDevice(device);
@@ -934,7 +934,7 @@ namespace Communication.Common
 
 
                 string msg = jsonobj.ToString(Formatting.None);
-                BlueToothDevice.GetInstance().SendMessage(bendpoint, msg, 0);
+                BlueToothDevice.GetInstance().SendMessage(bendpoint, msg, (int)EmRetryType.None);
             }
         }
         /// <summary>
@@ -1028,7 +1028,7 @@ namespace Communication.Common
             _logger.Info("反馈getinfo的请求  " + logobj.ToString(Formatting.None));
             System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
-                BlueToothDevice.GetInstance().SendMessage(client, msg, 0);
+                BlueToothDevice.GetInstance().SendMessage(client, msg, (int)EmRetryType.None);
 
             }));
         }
@@ -1047,7 +1047,7 @@ namespace Communication.Common
                  {"filedata",EvritraBusiness.GetBase64FromBS(blueSender.ReadBlock(fileindex))}
              }.ToString(Formatting.None);
 
-            BlueToothDevice.GetInstance().SendMessage(client, jsonstr, 0);
+            BlueToothDevice.GetInstance().SendMessage(client, jsonstr, (int)EmRetryType.None);
 
             if (fileindex + 1 == blueSender.MaxBlockCount)
             {
