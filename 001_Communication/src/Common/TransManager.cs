@@ -451,7 +451,7 @@ namespace Communication.Common
                     string filename = "";
                     int fileindex = 0;
                     int filecount = 1;
-                    string _filedata = "";
+                    string filedata = "";
 
                     string guid = string.Empty;
                     if (job["uuid"] != null)
@@ -473,10 +473,10 @@ namespace Communication.Common
                     }
                     if (job["filedata"] != null)
                     {
-                        _filedata = job["filedata"].Value<string>();
+                        filedata = job["filedata"].Value<string>();
                     }
 
-                    OnMessageBDataResponse(bendpoint, guid, filename, fileindex, filecount, _filedata);
+                    OnMessageBDataResponse(bendpoint, guid, filename, fileindex, filecount, filedata);
                 }
                 else
                 {
@@ -753,7 +753,7 @@ namespace Communication.Common
         internal void OnWifiClientDisConnect(ulong blueaddr, int flag, string info)
         {
         }
-        internal void OnBlueToothError(string sessionid, ShareEndUser _enduser)
+        internal void OnBlueToothError(string sessionid, ShareEndUser enduser)
         {
         }
 
@@ -762,20 +762,20 @@ namespace Communication.Common
         /// 内部重连
         /// </summary>
         /// <param name="sessionid"></param>
-        /// <param name="_enduser"></param>
-        internal void OnWifiCmdChannelError_Only(string sessionid, ShareEndUser _enduser)
+        /// <param name="enduser"></param>
+        internal void OnWifiCmdChannelError_Only(string sessionid, ShareEndUser enduser)
         {
             System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
                 _logger.Info(string.Format("{0} 单独断开了协议通道, 尝试重连 ", sessionId));
                 DelayWorker.DelayInvoke(1800, new Action(() =>
                 {
-                    WifiWraper.GetInstance().ConnectAdapter_CmdServer(_enduser);
+                    WifiWraper.GetInstance().ConnectAdapter_CmdServer(enduser);
                 }));
             }));
         }
 
-        internal void OnWifiCmdChannelError(string sessionid, ShareEndUser _enduser)
+        internal void OnWifiCmdChannelError(string sessionid, ShareEndUser enduser)
         {
             string sessionId = this.sessionId;
             System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
@@ -783,25 +783,25 @@ namespace Communication.Common
                 _logger.Info(string.Format("{0} 网络已经断开 2.0 ", sessionId));
                 DelayWorker.DelayInvoke(1800, new Action(() =>
                 {
-                    _logger.Info(string.Format("{0} 网络已经断开 2.1 {1}", sessionId, _enduser.ConntionState));
+                    _logger.Info(string.Format("{0} 网络已经断开 2.1 {1}", sessionId, enduser.ConntionState));
                     if (Instance.SessionId != sessionId)
                     {
                         _logger.Info(string.Format("Session changed cancel event {0} {1}", sessionId, Instance.SessionId));
                         return;
                     }
-                    if (_enduser.ConntionState == EmConnState.None)//已经disconnect
+                    if (enduser.ConntionState == EmConnState.None)//已经disconnect
                     {
                         return;
                     }
-                    if (_enduser.ConntionState != EmConnState.DisConnecting)
+                    if (enduser.ConntionState != EmConnState.DisConnecting)
                     {
-                        _enduser.ConntionState = EmConnState.Wifi_ConnectError;
-                        if (_enduser.BlueClient.IsConnected)
+                        enduser.ConntionState = EmConnState.Wifi_ConnectError;
+                        if (enduser.BlueClient.IsConnected)
                         {
                             _logger.Debug("网络异常, 同步断开蓝牙");
-                            BlueToothDevice.GetInstance().SendMessage(_enduser, this.BuildDisconnectMsg(), (int)EmRetryType.None);
+                            BlueToothDevice.GetInstance().SendMessage(enduser, this.BuildDisconnectMsg(), (int)EmRetryType.None);
                             System.Threading.Thread.Sleep(100);
-                            BlueToothDevice.GetInstance().DisConnect(_enduser);
+                            BlueToothDevice.GetInstance().DisConnect(enduser);
                             _logger.Debug("Net error break ");
                             WifiWraper.GetInstance().StopFileTransServer();
                             Queue.ClearAll();
@@ -813,9 +813,9 @@ namespace Communication.Common
                         }
                     }
 
-                    _logger.Info(string.Format("网络已经断开 3(delay ){0} {1}", _enduser.ConntionState, _enduser.UserState));
+                    _logger.Info(string.Format("网络已经断开 3(delay ){0} {1}", enduser.ConntionState, enduser.UserState));
 
-                    CommunicationLayer.Instance.FireConnectStatusChanged(_enduser, _enduser.UserState);
+                    CommunicationLayer.Instance.FireConnectStatusChanged(enduser, enduser.UserState);
                 }));
             }));
         }
@@ -1418,16 +1418,16 @@ namespace Communication.Common
         /// <param name="id"></param>
         /// <param name="filename"></param>
         /// <param name="fileallbyte"></param>
-        /// <param name="cnd"></param>
+        /// <param name="fileBytesDone"></param>
         /// <param name="index"></param>
         /// <param name="total"></param>
         public void NotifyReviceFileDataChanged(string id, string filename, long fileallbyte,
-            long cnd, int index, int total)
+            long fileBytesDone, int index, int total)
         {
             TransferInfo trans = _queue.Find(id);
             if (trans != null)
             {
-                trans._SocketSendClient_OnProcessChange(fileallbyte, cnd, index, total);
+                trans._SocketSendClient_OnProcessChange(fileallbyte, fileBytesDone, index, total);
             }
         }
         /// <summary>
