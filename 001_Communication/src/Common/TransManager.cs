@@ -168,9 +168,9 @@ namespace Communication.Common
                 _queue.UnRegister(info.TransId);
             }
         }
-        internal bool HasTransfering(EmTransDir etd = EmTransDir.Send)
+        internal bool HasTransfering(EmTransDir dir = EmTransDir.Send)
         {
-            return this._queue.TransDirCount(etd) > 0;
+            return this._queue.TransDirCount(dir) > 0;
         }
 
         void TransManager_OnRevCommandData(ShareEndUser user, string data)
@@ -451,7 +451,7 @@ namespace Communication.Common
                     string filename = "";
                     int fileindex = 0;
                     int filecount = 1;
-                    string _filedata = "";
+                    string filedata = "";
 
                     string guid = string.Empty;
                     if (job["uuid"] != null)
@@ -473,10 +473,10 @@ namespace Communication.Common
                     }
                     if (job["filedata"] != null)
                     {
-                        _filedata = job["filedata"].Value<string>();
+                        filedata = job["filedata"].Value<string>();
                     }
 
-                    OnMessageBDataResponse(bendpoint, guid, filename, fileindex, filecount, _filedata);
+                    OnMessageBDataResponse(bendpoint, guid, filename, fileindex, filecount, filedata);
                 }
                 else
                 {
@@ -497,7 +497,7 @@ namespace Communication.Common
             if (user.BlueClient.IsConnected)
             {
                 _logger.Info("Conn request disconnect");
-                BlueToothDevice.GetInstance().SendMessage(user, this.BuildDisconnectMsg(), 0);
+                BlueToothDevice.GetInstance().SendMessage(user, this.BuildDisconnectMsg(), (int)EmRetryType.None);
                 System.Threading.Thread.Sleep(100);
                 _logger.Info("Conn do disconnect");
                 BlueToothDevice.GetInstance().DisConnect(user);
@@ -694,7 +694,7 @@ namespace Communication.Common
         {
             int status = job["status"].Value<int>();
             /// 服务器端拒绝
-            if (status == 2)
+            if (status == (int)EmNetMsgState.REJECT)
             {
                 _logger.Info("服务器端已拒绝2");
                 string guid = string.Empty;
@@ -705,7 +705,7 @@ namespace Communication.Common
                 OnMessageRejectResponse(guid);
             }
             /// 服务器端 结束
-            else if (status == 3)
+            else if (status == (int)EmNetMsgState.CANCEL)
             {
                 _logger.Info("tranfilecancel:对方已经中断传输");
                 string guid = string.Empty;
@@ -716,7 +716,7 @@ namespace Communication.Common
                 OnMessageCancel(guid);
             }
             /// 服务器端 允许
-            else if (status == 1)
+            else if (status == (int)EmNetMsgState.OK)
             {
                 _logger.Info("s_trans_accept:服务器端已允许2");
                 string guid = string.Empty;
@@ -753,7 +753,7 @@ namespace Communication.Common
         internal void OnWifiClientDisConnect(ulong blueaddr, int flag, string info)
         {
         }
-        internal void OnBlueToothError(string sessionid, ShareEndUser _enduser)
+        internal void OnBlueToothError(string sessionid, ShareEndUser enduser)
         {
         }
 
@@ -762,20 +762,20 @@ namespace Communication.Common
         /// 内部重连
         /// </summary>
         /// <param name="sessionid"></param>
-        /// <param name="_enduser"></param>
-        internal void OnWifiCmdChannelError_Only(string sessionid, ShareEndUser _enduser)
+        /// <param name="enduser"></param>
+        internal void OnWifiCmdChannelError_Only(string sessionid, ShareEndUser enduser)
         {
             System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
                 _logger.Info(string.Format("{0} 单独断开了协议通道, 尝试重连 ", sessionId));
                 DelayWorker.DelayInvoke(1800, new Action(() =>
                 {
-                    WifiWraper.GetInstance().ConnectAdapter_CmdServer(_enduser);
+                    WifiWraper.GetInstance().ConnectAdapter_CmdServer(enduser);
                 }));
             }));
         }
 
-        internal void OnWifiCmdChannelError(string sessionid, ShareEndUser _enduser)
+        internal void OnWifiCmdChannelError(string sessionid, ShareEndUser enduser)
         {
             string sessionId = this.sessionId;
             System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
@@ -783,25 +783,25 @@ namespace Communication.Common
                 _logger.Info(string.Format("{0} 网络已经断开 2.0 ", sessionId));
                 DelayWorker.DelayInvoke(1800, new Action(() =>
                 {
-                    _logger.Info(string.Format("{0} 网络已经断开 2.1 {1}", sessionId, _enduser.ConntionState));
+                    _logger.Info(string.Format("{0} 网络已经断开 2.1 {1}", sessionId, enduser.ConntionState));
                     if (Instance.SessionId != sessionId)
                     {
                         _logger.Info(string.Format("Session changed cancel event {0} {1}", sessionId, Instance.SessionId));
                         return;
                     }
-                    if (_enduser.ConntionState == EmConnState.None)//已经disconnect
+                    if (enduser.ConntionState == EmConnState.None)//已经disconnect
                     {
                         return;
                     }
-                    if (_enduser.ConntionState != EmConnState.DisConnecting)
+                    if (enduser.ConntionState != EmConnState.DisConnecting)
                     {
-                        _enduser.ConntionState = EmConnState.Wifi_ConnectError;
-                        if (_enduser.BlueClient.IsConnected)
+                        enduser.ConntionState = EmConnState.Wifi_ConnectError;
+                        if (enduser.BlueClient.IsConnected)
                         {
                             _logger.Debug("网络异常, 同步断开蓝牙");
-                            BlueToothDevice.GetInstance().SendMessage(_enduser, this.BuildDisconnectMsg(), 0);
+                            BlueToothDevice.GetInstance().SendMessage(enduser, this.BuildDisconnectMsg(), (int)EmRetryType.None);
                             System.Threading.Thread.Sleep(100);
-                            BlueToothDevice.GetInstance().DisConnect(_enduser);
+                            BlueToothDevice.GetInstance().DisConnect(enduser);
                             _logger.Debug("Net error break ");
                             WifiWraper.GetInstance().StopFileTransServer();
                             Queue.ClearAll();
@@ -813,9 +813,9 @@ namespace Communication.Common
                         }
                     }
 
-                    _logger.Info(string.Format("网络已经断开 3(delay ){0} {1}", _enduser.ConntionState, _enduser.UserState));
+                    _logger.Info(string.Format("网络已经断开 3(delay ){0} {1}", enduser.ConntionState, enduser.UserState));
 
-                    CommunicationLayer.Instance.FireConnectStatusChanged(_enduser, _enduser.UserState);
+                    CommunicationLayer.Instance.FireConnectStatusChanged(enduser, enduser.UserState);
                 }));
             }));
         }
@@ -860,7 +860,7 @@ namespace Communication.Common
                 || device.ConntionState == EmConnState.Wifi_PreConnect
                 || device.ConntionState == EmConnState.Wifi_Connecting)
             {
-                BlueToothDevice.GetInstance().SendMessage(device, msg, 0);
+                BlueToothDevice.GetInstance().SendMessage(device, msg, (int)EmRetryType.None);
             }
             WifiWraper.GetInstance().CommandChnlSendMsg(device, msg);
             device.ConntionState = EmConnState.DisConnecting;
@@ -875,7 +875,7 @@ namespace Communication.Common
             device.ConntionState = EmConnState.DisConnecting;
             device.UserState = EmUserUIState.ConnectCancelByMySelf;
             string msg = BuildDisconnectMsg();
-            BlueToothDevice.GetInstance().SendMessage(device, msg, 0);
+            BlueToothDevice.GetInstance().SendMessage(device, msg, (int)EmRetryType.None);
             await Task.Delay(600);
             //延时 保证sendmsg成功
             DisposeAllDevice(device);
@@ -934,7 +934,7 @@ namespace Communication.Common
 
 
                 string msg = jsonobj.ToString(Formatting.None);
-                BlueToothDevice.GetInstance().SendMessage(bendpoint, msg, 0);
+                BlueToothDevice.GetInstance().SendMessage(bendpoint, msg, (int)EmRetryType.None);
             }
         }
         /// <summary>
@@ -1028,7 +1028,7 @@ namespace Communication.Common
             _logger.Info("反馈getinfo的请求  " + logobj.ToString(Formatting.None));
             System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
-                BlueToothDevice.GetInstance().SendMessage(client, msg, 0);
+                BlueToothDevice.GetInstance().SendMessage(client, msg, (int)EmRetryType.None);
 
             }));
         }
@@ -1047,7 +1047,7 @@ namespace Communication.Common
                  {"filedata",EvritraBusiness.GetBase64FromBS(blueSender.ReadBlock(fileindex))}
              }.ToString(Formatting.None);
 
-            BlueToothDevice.GetInstance().SendMessage(client, jsonstr, 0);
+            BlueToothDevice.GetInstance().SendMessage(client, jsonstr, (int)EmRetryType.None);
 
             if (fileindex + 1 == blueSender.MaxBlockCount)
             {
@@ -1418,16 +1418,16 @@ namespace Communication.Common
         /// <param name="id"></param>
         /// <param name="filename"></param>
         /// <param name="fileallbyte"></param>
-        /// <param name="cnd"></param>
+        /// <param name="fileBytesDone"></param>
         /// <param name="index"></param>
         /// <param name="total"></param>
         public void NotifyReviceFileDataChanged(string id, string filename, long fileallbyte,
-            long cnd, int index, int total)
+            long fileBytesDone, int index, int total)
         {
             TransferInfo trans = _queue.Find(id);
             if (trans != null)
             {
-                trans._SocketSendClient_OnProcessChange(fileallbyte, cnd, index, total);
+                trans._SocketSendClient_OnProcessChange(fileallbyte, fileBytesDone, index, total);
             }
         }
         /// <summary>
