@@ -87,18 +87,18 @@ namespace Communication
             if (OnDeviceStateChanged != null) OnDeviceStateChanged(deviceState);
         }
 
-        internal void FireWIFIStatusChanged(EmDeviceState STATE)
+        internal void FireWIFIStatusChanged(EmDeviceState state)
         {
-            _logger.Debug($"FireWIFIStatusChanged {STATE} ");
+            _logger.Debug($"FireWIFIStatusChanged {state} ");
             // Handlers run on the WPF dispatcher thread. When called off that thread, the call is
             // re-posted asynchronously and returns before handlers run. Application.Current must
             // exist.
             if (!Application.Current.Dispatcher.CheckAccess())
             {
-                Application.Current.Dispatcher.BeginInvoke(new Action<EmDeviceState>(FireWIFIStatusChanged), STATE);
+                Application.Current.Dispatcher.BeginInvoke(new Action<EmDeviceState>(FireWIFIStatusChanged), state);
                 return;
             }
-            if (OnWifiDeviceOpend != null) OnWifiDeviceOpend(STATE);
+            if (OnWifiDeviceOpend != null) OnWifiDeviceOpend(state);
         }
 
         private void CommunicationLayer_OnLongDistanced(ShareEndUser usr)
@@ -373,29 +373,29 @@ namespace Communication
             WifiWraper.GetInstance().CommandChnlSendMsg(device, msg);
         }
 
-        internal void FireConnectStatusChanged(ShareEndUser user, EmUserUIState conn)
+        internal void FireConnectStatusChanged(ShareEndUser user, EmUserUIState state)
         {
-            _logger.Debug($"FireConnectStatusChanged {conn} {user}");
+            _logger.Debug($"FireConnectStatusChanged {state} {user}");
             if (!Application.Current.Dispatcher.CheckAccess())
             {
                 // SessionId is read now, on the calling thread, so the UI gets the session current
                 // at the time of the call, not when the dispatcher runs it.
-                Application.Current.Dispatcher.BeginInvoke(new Action<string, ShareEndUser, EmUserUIState>(FireConnectStatusChanged), SessionId, user, conn);
+                Application.Current.Dispatcher.BeginInvoke(new Action<string, ShareEndUser, EmUserUIState>(FireConnectStatusChanged), SessionId, user, state);
                 return;
             }
-            if (OnDeviceConnectStatusChanged != null) OnDeviceConnectStatusChanged(SessionId, user, conn);
+            if (OnDeviceConnectStatusChanged != null) OnDeviceConnectStatusChanged(SessionId, user, state);
         }
 
-        internal void FireConnectStatusChanged(string sessionid, ShareEndUser user, EmUserUIState conn)
+        internal void FireConnectStatusChanged(string sessionid, ShareEndUser user, EmUserUIState state)
         {
-            _logger.Debug($"FireConnectStatusChanged {conn} {user}");
+            _logger.Debug($"FireConnectStatusChanged {state} {user}");
             if (!Application.Current.Dispatcher.CheckAccess())
             {
-                Application.Current.Dispatcher.BeginInvoke(new Action<string, ShareEndUser, EmUserUIState>(FireConnectStatusChanged),sessionid, user, conn);
+                Application.Current.Dispatcher.BeginInvoke(new Action<string, ShareEndUser, EmUserUIState>(FireConnectStatusChanged),sessionid, user, state);
                 return;
             }
 
-            if (OnDeviceConnectStatusChanged != null) OnDeviceConnectStatusChanged(sessionid, user, conn);
+            if (OnDeviceConnectStatusChanged != null) OnDeviceConnectStatusChanged(sessionid, user, state);
         }
 
         private void CommunicationLayer_OnSearchedEndPoint(ShareEndUser user, bool conn)
@@ -445,9 +445,9 @@ namespace Communication
             }
         }
 
-        internal void FireOnSettingConfigChanged(Dictionary<string, string> kvalue)
+        internal void FireOnSettingConfigChanged(Dictionary<string, string> settings)
         {
-            if (OnSettingConfigChanged != null) OnSettingConfigChanged(kvalue);
+            if (OnSettingConfigChanged != null) OnSettingConfigChanged(settings);
         }
 
         #endregion 内部回调函数
@@ -472,32 +472,32 @@ namespace Communication
         /// <param name="keyvalues">协议key-UI设置名字，协议value值-设置的实际值</param>
         public void SendSettings(ShareEndUser device, Dictionary<string, string> keyvalues)
         {
-            Newtonsoft.Json.Linq.JObject o = new Newtonsoft.Json.Linq.JObject();
+            Newtonsoft.Json.Linq.JObject json = new Newtonsoft.Json.Linq.JObject();
             // A key named "type" in keyvalues would replace the 6.
-            o["type"] = 6;
-            foreach (var key in keyvalues)
+            json["type"] = (int)HsProtoFileOp.sdl_setting;
+            foreach (var setting in keyvalues)
             {
-                if (key.Value != null)
+                if (setting.Value != null)
                 {
-                    if (key.Key == "lockscreen")
+                    if (setting.Key == "lockscreen")
                     {
-                        int v = -1;
-                        // TryParse writes 0 to v when parsing fails, so a non-numeric lockscreen
+                        int lockscreen = -1;
+                        // TryParse writes 0 to lockscreen when parsing fails, so a non-numeric lockscreen
                         // value is sent as 0. Other keys are sent as strings, and a null value
                         // leaves its key out. For example, {"lockscreen":"1"} is sent as
                         // {"type":6,"lockscreen":1}.
-                        int.TryParse(key.Value, out v);
-                        o["lockscreen"] = v;
+                        int.TryParse(setting.Value, out lockscreen);
+                        json["lockscreen"] = lockscreen;
                     }
                     else
                     {
-                        o[key.Key] = key.Value;
+                        json[setting.Key] = setting.Value;
                     }
                 }
             }
-            var pjson = o.ToString(Newtonsoft.Json.Formatting.None);
+            var msg = json.ToString(Newtonsoft.Json.Formatting.None);
             //发送到用户的体验频道
-            WifiWraper.GetInstance().CommandChnlSendMsg(device, pjson);
+            WifiWraper.GetInstance().CommandChnlSendMsg(device, msg);
         }
 
         public int OpenBlueTooth(bool op)
@@ -526,9 +526,9 @@ namespace Communication
             try
             {
                 // A null trinfo or Package ends up in the catch and is only logged.
-                var o = new Newtonsoft.Json.Linq.JObject { ["type"] = 10, ["uuid"] = trinfo.TransId, ["filename"] = trinfo.Package.Name };
-                var ostr = o.ToString(Newtonsoft.Json.Formatting.None);
-                WifiWraper.GetInstance().CommandChnlSendMsg(trinfo.EndUser, ostr);
+                var json = new Newtonsoft.Json.Linq.JObject { ["type"] = (int)EmBlueMsgType.SDLNavPhoneFile, ["uuid"] = trinfo.TransId, ["filename"] = trinfo.Package.Name };
+                var msg = json.ToString(Newtonsoft.Json.Formatting.None);
+                WifiWraper.GetInstance().CommandChnlSendMsg(trinfo.EndUser, msg);
             }
             catch (Exception e) { _logger.Error(e, "定位手机文件异常"); }
         }
@@ -546,29 +546,29 @@ namespace Communication
             if (user == null) return;
             try
             {
-                EmPCSessionMode mmm = EmPCSessionMode.UnLockAndUnTie;
+                EmPCSessionMode mode = EmPCSessionMode.UnLockAndUnTie;
                 // Bit 1 carries the lock flag and bit 0 the hidden flag, so status runs from 0 to
                 // 3. Locked but not hidden sends 2.
-                mmm = (EmPCSessionMode)(((islock ? 2 : 0)) | (hided ? 1 : 0));
-                _logger.Info($"SetVideoStreamMode {islock} {hided} {mmm}");
+                mode = (EmPCSessionMode)(((islock ? 2 : 0)) | (hided ? 1 : 0));
+                _logger.Info($"SetVideoStreamMode {islock} {hided} {mode}");
 
-                var o = new Newtonsoft.Json.Linq.JObject { ["type"] = 8, ["status"] = (int)mmm };
-                var ostr = o.ToString(Newtonsoft.Json.Formatting.None);
-                WifiWraper.GetInstance().CommandChnlSendMsg(user, ostr);
+                var json = new Newtonsoft.Json.Linq.JObject { ["type"] = (int)EmBlueMsgType.SDLPCSessionState, ["status"] = (int)mode };
+                var msg = json.ToString(Newtonsoft.Json.Formatting.None);
+                WifiWraper.GetInstance().CommandChnlSendMsg(user, msg);
             }
             catch (Exception e) { _logger.Error(e, "发送手机状态"); }
         }
 
-        public void PhoneOpenAsyncScreen(ShareEndUser user, bool operat)
+        public void PhoneOpenAsyncScreen(ShareEndUser user, bool open)
         {
             if (user == null) return;
             try
             {
                 // Sends status 1 to open and 0 otherwise.
-                var o = new Newtonsoft.Json.Linq.JObject { ["type"] = 9, ["status"] = ((operat ? 1 : 0)) };
-                var ostr = o.ToString(Newtonsoft.Json.Formatting.None);
-                WifiWraper.GetInstance().CommandChnlSendMsg(user, ostr);
-                _logger.Info($"手机异步投屏 {ostr}");
+                var json = new Newtonsoft.Json.Linq.JObject { ["type"] = (int)EmBlueMsgType.SDLPhoneAsyncScreen, ["status"] = ((open ? 1 : 0)) };
+                var msg = json.ToString(Newtonsoft.Json.Formatting.None);
+                WifiWraper.GetInstance().CommandChnlSendMsg(user, msg);
+                _logger.Info($"手机异步投屏 {msg}");
             }
             catch (Exception e) { _logger.Error(e, "发送异步投屏状态"); }
         }
@@ -578,24 +578,24 @@ namespace Communication
         /// <returns></returns>
         public List<string> GetSupportPhoneList()
         {
-            List<string> list = new List<string>();
+            List<string> phones = new List<string>();
             try
             {
                 // Blank or whitespace-only entries are skipped, but kept entries are not trimmed.
                 // "A; ;B" gives [A, B], while "A; B" keeps " B". On any exception, whatever was
                 // collected so far is returned.
-                var llist = EvritraBusiness.GetConfigByKey("EvritraOne", "supportlist").Split(';');
-                for (int i = 0; i < llist.Length; i++)
+                var entries = EvritraBusiness.GetConfigByKey("EvritraOne", "supportlist").Split(';');
+                for (int i = 0; i < entries.Length; i++)
                 {
-                    if (string.IsNullOrEmpty(llist[i]) || string.IsNullOrWhiteSpace(llist[i])) continue;
-                    list.Add(llist[i]);
+                    if (string.IsNullOrEmpty(entries[i]) || string.IsNullOrWhiteSpace(entries[i])) continue;
+                    phones.Add(entries[i]);
                 }
             }
             catch (Exception e)
             {
                 _logger.Error(e);
             }
-            return list;
+            return phones;
         }
 
         //for test only , break user conenction

@@ -61,7 +61,7 @@ namespace Communication
         PackageBase CreatePackageFrom(string file);
         PackageBase CreatePackageFrom(string[] files);
         void SendKeyChar(ShareEndUser device, char c);
-        void PhoneOpenAsyncScreen(ShareEndUser device, bool operat);
+        void PhoneOpenAsyncScreen(ShareEndUser device, bool open);
         List<string> GetSupportPhoneList();
         //是否支持5G连接
         bool IsSupport5G();
