@@ -59,7 +59,7 @@ namespace Communication.Message
         /// <summary>
         /// Returns true when this call completes a frame; the frames are then fetched with PopData.
         /// </summary>
-        public bool DecodeData(byte[] bs, int start,int nhasRead)
+        public bool DecodeData(byte[] bs, int start,int count)
         {
             // A gap of more than 5 seconds since the last chunk drops any partial frame and starts
             // over.
@@ -74,17 +74,17 @@ namespace Communication.Message
                 // chunk.
                 if (ms.Length > 0)
                 {
-                    byte[] joined = new byte[ms.Length + nhasRead];
+                    byte[] joined = new byte[ms.Length + count];
                     ms.ToArray().CopyTo(joined, 0);
-                    Array.Copy(bs, start, joined, ms.Length, nhasRead);
+                    Array.Copy(bs, start, joined, ms.Length, count);
                     bs = joined;
                     start = 0;
-                    nhasRead = joined.Length;
+                    count = joined.Length;
                 }
                 ms.SetLength(0);
-                if (nhasRead < 9)
+                if (count < 9)
                 {
-                    ms.Write(bs, start, nhasRead);
+                    ms.Write(bs, start, count);
                     _logger.Warn("异常消息 ..");
                     return false;
                 }
@@ -98,7 +98,7 @@ namespace Communication.Message
                 totalSize = (int)len;
                 this.CurrType = (EmNettyMsgType)bs[start + 8];
                 // The whole frame is inside this chunk.
-                if (9 + len <= nhasRead)
+                if (9 + len <= count)
                 {
                     ms.Write(bs, start + 9, (int)len);
                     var msdata = new MessageData
@@ -110,12 +110,12 @@ namespace Communication.Message
                     lsData.Add(msdata);
                     // Leftover bytes start the next frame and go through a recursive call, so one
                     // chunk can queue several messages.
-                    if (len + 9 < nhasRead)
+                    if (len + 9 < count)
                     {
-                        int reamidx = (int)(nhasRead - (len + 9));
-                        byte[] reamhead = new byte[reamidx];
-                        Array.Copy(bs, start + len + 9, reamhead, 0, reamidx);
-                        DecodeData(reamhead);
+                        int remainCount = (int)(count - (len + 9));
+                        byte[] remain = new byte[remainCount];
+                        Array.Copy(bs, start + len + 9, remain, 0, remainCount);
+                        DecodeData(remain);
                     }
                     return true;
                 }
@@ -124,10 +124,10 @@ namespace Communication.Message
                     LastState = 1;
                     // Example: a 100-byte payload with 40 body bytes in this chunk (49 read)
                     // leaves 60 for later chunks.
-                    this.LeftLength = (int)len - (nhasRead - 9);
+                    this.LeftLength = (int)len - (count - 9);
 
                     if (this.LeftLength < 0) return false;
-                    ms.Write(bs, start + 9, nhasRead - 9);
+                    ms.Write(bs, start + 9, count - 9);
                 }
             }
             else if (LastState == 1)
@@ -139,7 +139,7 @@ namespace Communication.Message
                 }
                 // This chunk completes the frame. Any extra bytes are decoded again as the start
                 // of a new frame.
-                if (LeftLength <= nhasRead)//结束
+                if (LeftLength <= count)//结束
                 {
                     ms.Write(bs, start, LeftLength);
                     LastState = 0;
@@ -151,11 +151,11 @@ namespace Communication.Message
                     ms.SetLength(0);
 
                     lsData.Add(msdata);
-                    if (nhasRead > LeftLength)
+                    if (count > LeftLength)
                     {
-                        byte[] bsremain = new byte[nhasRead - LeftLength];
-                        Array.Copy(bs, start + LeftLength, bsremain, 0, bsremain.Length);
-                        DecodeData(bsremain);
+                        byte[] remain = new byte[count - LeftLength];
+                        Array.Copy(bs, start + LeftLength, remain, 0, remain.Length);
+                        DecodeData(remain);
                     }
                     return true;
                 }
@@ -163,12 +163,12 @@ namespace Communication.Message
                 {
                     // Only part of the body has arrived: it is buffered and false is returned
                     // until the frame completes.
-                    LeftLength = LeftLength - nhasRead;
+                    LeftLength = LeftLength - count;
                     if(LeftLength<0)
                     {
                         return false;
                     }
-                    ms.Write(bs, start, nhasRead);
+                    ms.Write(bs, start, count);
                     return false;
                 }
             }
@@ -209,9 +209,9 @@ namespace Communication.Message
             {
                 return mapDecoder[client];
             }
-            var inner = new MessageDecoder();
-            mapDecoder.Add(client, inner);
-            return inner;
+            var decoder = new MessageDecoder();
+            mapDecoder.Add(client, decoder);
+            return decoder;
         }
     }
 
@@ -230,8 +230,7 @@ namespace Communication.Message
                 var writer = new BinaryWriter(ms, Encoding.UTF8);
                 writer.Write(IPAddress.HostToNetworkOrder(len));
                 writer.Write((byte)EmNettyMsgType.Text);
-                byte[] textBuff = Encoding.UTF8.GetBytes(textInfo);
-                writer.Write(textBuff);
+                writer.Write(Encoding.UTF8.GetBytes(textInfo));
                 writer.Close();
                 return ms.ToArray();
             }
@@ -244,7 +243,7 @@ namespace Communication.Message
         {
             _logger.Info(string.Format("读取文件所有字节 {0}", filename));
             var filebytes = System.IO.File.ReadAllBytes(filename);
-            using (MemoryStream ms = new MemoryStream((int)(9 + filebytes.Length)))
+            using (MemoryStream ms = new MemoryStream(9 + filebytes.Length))
             {
                 var writer = new BinaryWriter(ms, Encoding.UTF8);
                 writer.Write(IPAddress.HostToNetworkOrder((long)filebytes.Length));
