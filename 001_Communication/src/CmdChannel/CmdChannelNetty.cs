@@ -36,7 +36,7 @@ namespace Communication.CmdChannel
         /// </summary>
         private ManualResetEvent ClosingArrivedEvent = new ManualResetEvent(false);
         private byte[] buffer = new byte[4096];
-        private MessageDecoder messageD;
+        private MessageDecoder messageDecoder;
         private string sessionId;
         private Timer keeptimer;
         /// <summary>
@@ -54,14 +54,14 @@ namespace Communication.CmdChannel
         public CmdChannelNetty(ShareEndUser enduser)
         {
             _enduser = enduser;
-            messageD = new MessageDecoder();
+            messageDecoder = new MessageDecoder();
         }
 
-        public Task<bool> ConnectAsync(string strIP, int strServerPort)
+        public Task<bool> ConnectAsync(string serverIp, int serverPort)
         {
             return Task.Run(() =>
             {
-                return ConnectFileServer(strIP, strServerPort);
+                return ConnectFileServer(serverIp, serverPort);
             });
         }
         public async void Stop()
@@ -214,13 +214,13 @@ namespace Communication.CmdChannel
                 int byteRead = Math.Min(bufferIn.ReadableBytes, buffer.Length);
                 bufferIn.ReadBytes(buffer, 0, byteRead);
 
-                if (messageD.DecodeData(buffer, 0, byteRead))
+                if (messageDecoder.DecodeData(buffer, 0, byteRead))
                 {
                     // One chunk can finish several messages, so all complete ones are popped
                     // before the next read.
-                    while (messageD.CanPop)
+                    while (messageDecoder.CanPop)
                     {
-                        String data = messageD.PopData().GetText();
+                        String data = messageDecoder.PopData().GetText();
                         try
                         {
                             // Each handler exception is caught on its own so one bad message does
@@ -311,8 +311,8 @@ namespace Communication.CmdChannel
                 {
                     _logger.Debug(string.Format("cmd channel send txt {0}", txt));
                 }
-                var buffer1 = Communication.Message.MessageEncoder.SerializeText(txt);
-                var buffer = Unpooled.WrappedBuffer(buffer1);
+                var frame = Communication.Message.MessageEncoder.SerializeText(txt);
+                var buffer = Unpooled.WrappedBuffer(frame);
                 await clientChannel.WriteAndFlushAsync(buffer);
                 _logger.Debug("cmd channel send txt  over");
             }
