@@ -126,7 +126,7 @@ namespace Communication.Model
             {
                 if (conntionState != value)
                 {
-                    if (value == 0)
+                    if (value == EmConnState.None)
                     {
                         _logger.Debug(string.Format("conntionstate {0} -> {1}", conntionState, value));
                     }
@@ -241,7 +241,7 @@ namespace Communication.Model
         /// Returns None when the list is empty. Returns Error if any transfer is in disk full,
         /// network error or refused state. Otherwise returns Ready.
         /// </summary>
-        private EmTransIconState SetIconState()
+        private EmTransIconState ComputeIconState()
         {
             if (TransmissionList.Count == 0)
                 return EmTransIconState.None;
@@ -258,24 +258,24 @@ namespace Communication.Model
         /// Average of item progress in percent. Example: 3 items at 100, 50 and 0 give 150 / 300 *
         /// 100 = 50.
         /// </summary>
-        private double SetTotalProcess()
+        private double ComputeTotalProcess()
         {
             if (TransmissionList.Count == 0)
                 return 0;
-            double totalCount = 0;
-            double totalPos = 0;
+            double progressSum = 0;
+            double fullProgress = 0;
             double rate = 0;
             // A single item returns its progress directly, which equals the average.
             if (TransmissionList.Count == 1)
             {
                 return TransmissionList[0].Progress;
             }
-            foreach (TransferInfo iterm in TransmissionList)
+            foreach (TransferInfo item in TransmissionList)
             {
-                totalCount += iterm.Progress;
+                progressSum += item.Progress;
             }
-            totalPos = 100 * TransmissionList.Count;
-            rate = totalCount / totalPos;
+            fullProgress = 100 * TransmissionList.Count;
+            rate = progressSum / fullProgress;
             rate = rate * 100;
             return rate;
         }
@@ -338,11 +338,11 @@ namespace Communication.Model
         /// </summary>
         public void UpdateTotalProcess()
         {
-            TotalProcess = SetTotalProcess();
+            TotalProcess = ComputeTotalProcess();
         }
         public void UpdateIconState()
         {
-            IconState = SetIconState();
+            IconState = ComputeIconState();
             _logger.Info("IconState  " + IconState.ToString());
         }
 
