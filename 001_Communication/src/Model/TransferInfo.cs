@@ -63,7 +63,7 @@ namespace Communication.Model
 
         private double _nProgress;
         /// <summary>
-        /// Percent from 0 to 100. SetTotalProcess averages it against 100 per item.
+        /// Percent from 0 to 100. ComputeTotalProcess averages it against 100 per item.
         /// </summary>
         public double Progress
         {
@@ -143,21 +143,21 @@ namespace Communication.Model
             }
         }
 
-        private BlueSender gBluesender;
+        private BlueSender blueSender;
         /// <summary>
         /// Created once per transfer. Later calls return the first sender and ignore filepath.
         /// </summary>
         internal BlueSender TempCreateBlueSender(string filepath)
         {
-            if (gBluesender == null)
+            if (blueSender == null)
             {
-                gBluesender = new BlueSender(filepath);
-                gBluesender.OnPercenChanged += GBluesender_OnPercenChanged;
+                blueSender = new BlueSender(filepath);
+                blueSender.OnPercenChanged += BlueSender_OnPercenChanged;
             }
-            return gBluesender;
+            return blueSender;
         }
 
-        private void GBluesender_OnPercenChanged(double process)
+        private void BlueSender_OnPercenChanged(double process)
         {
             // The first progress report moves the state from WillTransmit to Transmitting.
             if (TranState == EmTransState.WillTransmit)
@@ -168,21 +168,21 @@ namespace Communication.Model
             this.Progress = process;
         }
 
-        private BlueSaver gBlueSaver;
+        private BlueSaver blueSaver;
         /// <summary>
         /// Created once per transfer. Later calls return the first saver and ignore both arguments.
         /// </summary>
         internal BlueSaver TempCreateBlueSaver(string download, int filecount)
         {
-            if (gBlueSaver == null)
+            if (blueSaver == null)
             {
-                gBlueSaver = new BlueSaver(download, filecount);
-                gBlueSaver.OnPercenChanged += GBlueSaver_OnPercenChanged;
+                blueSaver = new BlueSaver(download, filecount);
+                blueSaver.OnPercenChanged += BlueSaver_OnPercenChanged;
             }
-            return gBlueSaver;
+            return blueSaver;
         }
 
-        private void GBlueSaver_OnPercenChanged(double process)
+        private void BlueSaver_OnPercenChanged(double process)
         {
             _logger.Debug("debug revice percent ${0}", process);
             if (TranState == EmTransState.WillTransmit)
@@ -204,9 +204,9 @@ namespace Communication.Model
         /// Values are copied only when processreader.Update returns true. EndUser must be set,
         /// because its total is recomputed on each such update.
         /// </summary>
-        public void _SocketSendClient_OnProcessChange(long all, long hascnt, int index, int total)
+        public void _SocketSendClient_OnProcessChange(long fileTotalBytes, long fileBytesDone, int index, int total)
         {
-            if (processreader.Update(Package.Size, all, index, hascnt))
+            if (processreader.Update(Package.Size, fileTotalBytes, index, fileBytesDone))
             {
                 this.Speed = processreader.Speed;
                 this.Progress = processreader.Progress;
