@@ -52,8 +52,7 @@ namespace Communication.Model
                 }
                 else
                 {
-                    string fileStr = " 等" + InnerFiles.Count.ToString() + "个文件";
-                    innerValue = innerName + fileStr;
+                    innerValue = innerName + " 等" + InnerFiles.Count.ToString() + "个文件";
                 }
 
                 return innerValue;
@@ -70,13 +69,13 @@ namespace Communication.Model
         {
             var index = str.Length;
             int count = 0;
-            var ascii = str.ToCharArray();
+            var chars = str.ToCharArray();
 
-            foreach (var i in ascii)
+            foreach (var ch in chars)
             {
-                if (i >= 0 && i <= 127)
+                if (ch >= 0 && ch <= 127)
                     count++;
-                else if (i >= 0X4e00 && i <= 0X9fa5)
+                else if (ch >= 0X4e00 && ch <= 0X9fa5)
                     count += 2;
 
             }
