@@ -30,7 +30,7 @@ namespace Communication.Wifi
         public ulong BlueAddr { get; set; }
         private string BlueAddrStr { get { return this.BlueAddr.ToString("X12"); } }
 
-        private string strGUID = "---";
+        private string transUuid = "---";
         public CClientDevice(IChannel channel)
         {
             this.clientChannel = channel;
@@ -65,14 +65,14 @@ namespace Communication.Wifi
         }
 
         [Obsolete]
-        public async void SendText(String szText)
+        public async void SendText(String text)
         {
             if (clientChannel == null)
             {
                 _logger.Info($"SendText clientChannel is null");
                 return;
             }
-            byte[] buf = Encoding.UTF8.GetBytes(szText);
+            byte[] buf = Encoding.UTF8.GetBytes(text);
             byte[] type = new byte[1] {1};
             byte[] size = BitConverter.GetBytes((Int64)buf.Length);
             if (BitConverter.IsLittleEndian) Array.Reverse(size);
@@ -92,7 +92,7 @@ namespace Communication.Wifi
             }
         }
 
-        public async Task<int> SendFile(string uuid, String path, int index, int total, int flag = 0)
+        public async Task<int> SendFile(string uuid, String path, int index, int total, int sendMode = 0)
         {
             _logger.Info($"..send..file {path} [{index}/{total}]");
 
@@ -102,31 +102,31 @@ namespace Communication.Wifi
                 return -1;
             }
 
-            string id = Path.GetFileName(path);
-            this.strGUID = uuid;
+            string fileName = Path.GetFileName(path);
+            this.transUuid = uuid;
 
-            string title = id;
-            Int64 Size = EvritraBusiness.GetFileSize(path);
-            title = EvritraBusiness.GetPhoneSpaceName(uuid, title, Size, index, total);
+            string title = fileName;
+            Int64 fileSize = EvritraBusiness.GetFileSize(path);
+            title = EvritraBusiness.GetPhoneSpaceName(uuid, title, fileSize, index, total);
 
             byte[] buf = Encoding.UTF8.GetBytes(title);
             
-            byte[] buf2 = BitConverter.GetBytes((Int64)buf.Length);
+            byte[] lengthBytes = BitConverter.GetBytes((Int64)buf.Length);
          
             if (BitConverter.IsLittleEndian)
-                Array.Reverse(buf2);
+                Array.Reverse(lengthBytes);
 
-            byte[] byTpe = new byte[1] {1};
+            byte[] typeBytes = new byte[1] {1};
             
             byte[] dataAll = new byte[9 + buf.Length];
-            buf2.CopyTo(dataAll, 0);
+            lengthBytes.CopyTo(dataAll, 0);
 
-            byTpe.CopyTo(dataAll, buf2.Length);
+            typeBytes.CopyTo(dataAll, lengthBytes.Length);
 
-            buf.CopyTo(dataAll, byTpe.Length + buf2.Length);
+            buf.CopyTo(dataAll, typeBytes.Length + lengthBytes.Length);
 
 
-            if (flag == 0 || flag == 1)
+            if (sendMode == 0 || sendMode == 1)
             {
                 var buffer = Unpooled.WrappedBuffer(dataAll);
 
@@ -140,7 +140,7 @@ namespace Communication.Wifi
                 _logger.Info("发送文件头Over");
             }
 
-            if (flag == 1)
+            if (sendMode == 1)
             {
                 _logger.Info("不发送文件");
                 return -2;
@@ -152,31 +152,30 @@ namespace Communication.Wifi
             {
                 filestr = new FileStream(path, FileMode.Open, FileAccess.Read);
 
-                Int64 nSize = 0;
-                nSize = filestr.Length;
+                Int64 remaining = 0;
+                remaining = filestr.Length;
 
                 byte[] fileContent = new byte[BUFFER_SIZE];
                 int readsize = 0;
 
-                byTpe[0] = 2;
+                typeBytes[0] = 2;
 
                 byte[] sendDataFileContent = new byte[9];
-                byte[] size = BitConverter.GetBytes((Int64) filestr.Length);
+                byte[] size = BitConverter.GetBytes(filestr.Length);
                 if (BitConverter.IsLittleEndian)
                     Array.Reverse(size);
                 size.CopyTo(sendDataFileContent, 0);
 
-                byTpe.CopyTo(sendDataFileContent, size.Length);
+                typeBytes.CopyTo(sendDataFileContent, size.Length);
 
                 var bufferBody = Unpooled.WrappedBuffer(sendDataFileContent);
               
                 await this.clientChannel.WriteAndFlushAsync(bufferBody);
 
-                String pp= BitConverter.ToString(sendDataFileContent);
-                _logger.Info($"发送文件body:{pp} ");
+                _logger.Info($"发送文件body:{BitConverter.ToString(sendDataFileContent)} ");
 
-                long nCountSize = 0;
-                while (nSize > 0)                    
+                long sentSize = 0;
+                while (remaining > 0)                    
                 {
                     readsize = filestr.Read(fileContent, 0, BUFFER_SIZE);
                     if (readsize <= 0)
@@ -186,16 +185,16 @@ namespace Communication.Wifi
                     
                     await this.clientChannel.WriteAndFlushAsync(buffer);
                   
-                    nSize -= readsize;
-                    nCountSize += readsize;
+                    remaining -= readsize;
+                    sentSize += readsize;
 
                     if (this.OnProcessChange != null)
-                        this.OnProcessChange(filestr.Length, nCountSize);
-                    CNettyFileServer.GetInstance()._OnClientSendProcessChange(BlueAddr, this.strGUID, filestr.Length, nCountSize, index, total);
+                        this.OnProcessChange(filestr.Length, sentSize);
+                    CNettyFileServer.GetInstance()._OnClientSendProcessChange(BlueAddr, this.transUuid, filestr.Length, sentSize, index, total);
                 }                   
                 if (this.OnResult != null)
                     this.OnResult(0);
-                CNettyFileServer.GetInstance()._OnClientSendProcessResult(BlueAddr, this.strGUID, index, total, 0);
+                CNettyFileServer.GetInstance()._OnClientSendProcessResult(BlueAddr, this.transUuid, index, total, 0);
                 _logger.Info("发送文件体 - 完成");
                                       
             }
@@ -206,7 +205,7 @@ namespace Communication.Wifi
                
                 if (this.OnResult != null)
                     this.OnResult(2);
-                CNettyFileServer.GetInstance()._OnClientSendProcessResult(BlueAddr, this.strGUID, index, total, 2);
+                CNettyFileServer.GetInstance()._OnClientSendProcessResult(BlueAddr, this.transUuid, index, total, 2);
 
             }
             catch (Exception ex)//手机掉线
@@ -216,7 +215,7 @@ namespace Communication.Wifi
                
                 if (this.OnResult != null)
                     this.OnResult(1);
-                CNettyFileServer.GetInstance()._OnClientSendProcessResult(BlueAddr, this.strGUID, index, total, 1);
+                CNettyFileServer.GetInstance()._OnClientSendProcessResult(BlueAddr, this.transUuid, index, total, 1);
             }
             finally
             {
