@@ -62,24 +62,24 @@ namespace Communication.Wifi
         public event Action<int> OnPort;
 
         /* 外部 API */
-        public void AddChannelListObject(IChannelHandlerContext channel)
+        public void AddChannelListObject(IChannelHandlerContext context)
         {
             // Registers a handler keyed by channel id; TryAdd leaves an existing entry for the
             // same id in place, so a repeated call never replaces its handler.
-            this.serverChannelsHandler.TryAdd(channel.Channel.Id,new S_ChannelHandler(channel.Channel));
+            this.serverChannelsHandler.TryAdd(context.Channel.Id,new S_ChannelHandler(context.Channel));
             if (TransManager.IsLogDetail)
-                _logger.Debug($"welcome {channel.Channel.Id} LocalAddress={channel.Channel.LocalAddress},RemoteAddress={channel.Channel.RemoteAddress}");
+                _logger.Debug($"welcome {context.Channel.Id} LocalAddress={context.Channel.LocalAddress},RemoteAddress={context.Channel.RemoteAddress}");
         }
 
-        public void DelFromChannelListObject(IChannelHandlerContext channel)
+        public void DelFromChannelListObject(IChannelHandlerContext context)
         {
             S_ChannelHandler handler;
             // TryRemove yields null when the channel was never registered or was already removed,
             // which is why the dispose below uses the null-conditional call.
-            this.serverChannelsHandler.TryRemove(channel.Channel.Id,out handler);
+            this.serverChannelsHandler.TryRemove(context.Channel.Id,out handler);
             
             handler?.Disposed();
-            _logger.Info("welcome_un  LocalAddress={0},RemoteAddress={1}", channel.Channel.LocalAddress.ToString(), channel.Channel.RemoteAddress.ToString());
+            _logger.Info("welcome_un  LocalAddress={0},RemoteAddress={1}", context.Channel.LocalAddress.ToString(), context.Channel.RemoteAddress.ToString());
         }
 
 
@@ -120,13 +120,13 @@ namespace Communication.Wifi
             {
                 foreach (var id in removeIds)
                 {
-                    S_ChannelHandler tmp;
+                    S_ChannelHandler removed;
                     // The replaced handlers are taken out of the map, disposed and their channel
                     // closed, as StopServer does.
-                    serverChannelsHandler.TryRemove(id, out tmp);
-                    tmp?.GetChannel().CloseAsync();
-                    tmp?.Disposed();
-                    _logger.Info($"替换移除nettyclient {tmp}");
+                    serverChannelsHandler.TryRemove(id, out removed);
+                    removed?.GetChannel().CloseAsync();
+                    removed?.Disposed();
+                    _logger.Info($"替换移除nettyclient {removed}");
                 }
             }
 
@@ -150,8 +150,8 @@ namespace Communication.Wifi
 
         public void _OnProcessChange(ulong blueID, string guid, string filename, long fileTotalsize, long receviesize, int index, int total)
             => OnProcessChange?.Invoke(blueID, guid, filename, fileTotalsize, receviesize, index, total);
-        public void _OnResult(ulong blueID, int flag, string guid, int index, int total)
-        => OnResult?.Invoke(blueID, flag,guid,  index,  total);
+        public void _OnResult(ulong blueID, int result, string guid, int index, int total)
+        => OnResult?.Invoke(blueID, result,guid,  index,  total);
 
 
         public void _OnTransRequest(ulong blueID, string guid, string filename) 
@@ -160,8 +160,8 @@ namespace Communication.Wifi
         public void _OnClientSendProcessChange(ulong blueID, string guid, long fileTotalsize, long sendsize, int index, int total) 
             => OnClientSendProcessChange?.Invoke(blueID,guid, fileTotalsize,sendsize, index,total);
 
-        public void _OnClientSendProcessResult(ulong blueID, string guid, int index, int total,int fileTotalsize)
-            => OnClientSendProcessResult?.Invoke(blueID, guid, index, total, fileTotalsize);
+        public void _OnClientSendProcessResult(ulong blueID, string guid, int index, int total,int result)
+            => OnClientSendProcessResult?.Invoke(blueID, guid, index, total, result);
 
         public void _OnRevComfirmed(ulong blueID, string guid, string filename)
             => OnRevComfirmed?.Invoke(blueID, guid, filename);
@@ -170,16 +170,16 @@ namespace Communication.Wifi
         /// Returns the first device whose BlueAddr matches, or null. With the default of 0 it
         /// matches a device that has not yet been given an id by SetDeviceId.
         /// </summary>
-        public CClientDevice GetClientChannel(ulong szDeviceID = 0)
+        public CClientDevice GetClientChannel(ulong deviceId = 0)
         {
             CClientDevice clientDevice = null;
-            foreach (var t in serverChannelsHandler.Values)
+            foreach (var handler in serverChannelsHandler.Values)
             {
-                CClientDevice temp = t.GetCClientDevicel();
+                CClientDevice device = handler.GetCClientDevicel();
                 // Assumes every handler returns a non-null device; a null here throws.
-                if (temp.BlueAddr == szDeviceID)
+                if (device.BlueAddr == deviceId)
                 {
-                    clientDevice = temp;
+                    clientDevice = device;
                     break;
                 }
             }
