@@ -75,7 +75,7 @@ namespace Communication.Wifi
         private int nIndex;
         private int nTotal;
 
-        private FileStream bw;
+        private FileStream fileStream;
         private ulong blueID = 0;
         private static NLog.Logger _logger = NLog.LogManager.GetCurrentClassLogger();
         private static int HEADER_LENGTH = 1 + 8;
@@ -106,13 +106,13 @@ namespace Communication.Wifi
 
         public void Disposed()
         {
-            if (bw != null)
+            if (fileStream != null)
             {
-                _logger.Info($"释放传输文件 {bw.ToString()} {_szFileName} {szFilePath}");
+                _logger.Info($"释放传输文件 {fileStream.ToString()} {_szFileName} {szFilePath}");
                 try
                 {
-                    bw.Close();
-                    bw = null;
+                    fileStream.Close();
+                    fileStream = null;
                     _logger.Debug($"delete untrans file {szFilePath}");
                     File.Delete(szFilePath);
                 }
@@ -248,7 +248,7 @@ namespace Communication.Wifi
             }
         }
 
-        internal static void TryParserPhoneName(String titlex, out String uuid, out String filename,
+        internal static void TryParserPhoneName(String title, out String uuid, out String filename,
             out String mechinename, out int index, out int total)
         {
             uuid = string.Empty;
@@ -259,7 +259,7 @@ namespace Communication.Wifi
 
             try
             {
-                var obj = JObject.Parse(titlex);
+                var obj = JObject.Parse(title);
                 uuid = obj["uuid"].Value<string>();
                 filename = obj["filename"].Value<string>();
                 mechinename = obj["name"].Value<string>();
@@ -268,7 +268,7 @@ namespace Communication.Wifi
             }
             catch (Exception ex)
             {
-                _logger.Error(ex, titlex);
+                _logger.Error(ex, title);
             }
         }
 
@@ -325,11 +325,11 @@ namespace Communication.Wifi
             }
             else if (head.type == (int) DataType.T_FILE_DATA)
             {
-                if (bw == null)
+                if (fileStream == null)
                 {
                     try
                     {
-                        bw = File.Open(szFilePath, FileMode.OpenOrCreate, FileAccess.Write);
+                        fileStream = File.Open(szFilePath, FileMode.OpenOrCreate, FileAccess.Write);
                     }
                     catch (UnauthorizedAccessException ex)
                     {
@@ -347,7 +347,7 @@ namespace Communication.Wifi
                     return false;
                 }
 
-                bufferIn.ReadBytes(bw, (int) need);
+                bufferIn.ReadBytes(fileStream, (int) need);
                 head.size -= need;
                 
 
@@ -356,9 +356,9 @@ namespace Communication.Wifi
 
                 if (head.size == 0)
                 {
-                    bw.Flush();
-                    bw.Close();
-                    bw = null;
+                    fileStream.Flush();
+                    fileStream.Close();
+                    fileStream = null;
 
                     this.ChangeStatus(StatusByteStream.S_BODY);
                     CNettyFileServer.GetInstance()._OnResult(blueID, 0, szGUID, nIndex, nTotal);
@@ -383,18 +383,18 @@ namespace Communication.Wifi
                     byte[] buf = textContent.ToList().ToArray();
                     String szData = Encoding.UTF8.GetString(buf);
                     
-                    var jsonArr = JObject.Parse(szData);
-                    String uname = jsonArr.Value<string>("name");
+                    var json = JObject.Parse(szData);
+                    String uname = json.Value<string>("name");
                     String uMac;
-                    if (jsonArr["addr"] != null)
+                    if (json["addr"] != null)
                     {
-                        uMac = jsonArr.Value<string>("addr");
+                        uMac = json.Value<string>("addr");
                         blueID = ulong.Parse(uMac.Replace(":", ""), System.Globalization.NumberStyles.HexNumber);
                     }
 
-                    if (jsonArr["uid"] != null)
+                    if (json["uid"] != null)
                     {
-                        Int64 luid = jsonArr.Value<Int64>("uid");
+                        Int64 luid = json.Value<Int64>("uid");
                         blueID = (ulong) luid;
                     }
 
@@ -490,11 +490,11 @@ namespace Communication.Wifi
                 string filename = Path.GetFileNameWithoutExtension(fullfilename);
                 string ext = Path.GetExtension(fullfilename);
 
-                string filename2 = Path.GetFileNameWithoutExtension(filename);
-                string ext2 = Path.GetExtension(filename);
+                string baseName = Path.GetFileNameWithoutExtension(filename);
+                string innerExt = Path.GetExtension(filename);
 
                 int randi = new Random().Next(100);
-                string newfilename = filename2 + "_" + randi + ext2 + ext;
+                string newfilename = baseName + "_" + randi + innerExt + ext;
                 return Path.Combine(dir, newfilename);
             }
             catch (Exception ex)
