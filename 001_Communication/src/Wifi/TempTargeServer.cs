@@ -66,7 +66,7 @@ namespace Communication.Wifi
                 // to do.
                 innerIsWorking = true;
                 _logger.Info($"startListen {port}");
-                var task = await Task.Run(() =>
+                var lastClient = await Task.Run(() =>
                 {
                     // Cancellation is seen only between accepts; each accepted client replaces the
                     // previous one in tcpclient, and the previous one is closed.
