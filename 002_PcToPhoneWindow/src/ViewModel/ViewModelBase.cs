@@ -10,18 +10,17 @@ namespace PcToPhoneWindow.ViewModel
         /// Takes the name from a lambda such as () =&gt; ShareEndUsers, which raises
         /// "ShareEndUsers".
         /// </summary>
-        protected void RaisePropertyChanged<T>(Expression<Func<T>> action)
+        protected void RaisePropertyChanged<T>(Expression<Func<T>> propertyExpression)
         {
-            var propertyName = GetPropertyName(action);
+            var propertyName = GetPropertyName(propertyExpression);
             RaisePropertyChanged(propertyName);
         }
-        private static string GetPropertyName<T>(Expression<Func<T>> action)
+        private static string GetPropertyName<T>(Expression<Func<T>> propertyExpression)
         {
             // The body must be a plain member access; any other expression throws
             // InvalidCastException here.
-            var expression = (MemberExpression)action.Body;
-            var p = expression.Member.Name;
-            return p;
+            var expression = (MemberExpression)propertyExpression.Body;
+            return expression.Member.Name;
         }
 
         /// <summary>
