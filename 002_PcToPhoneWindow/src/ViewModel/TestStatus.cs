@@ -99,21 +99,21 @@ namespace PcToPhoneWindow.ViewModel
                 return;
             }
             
-            string str = "";            
+            string blueList = "";            
             //蓝牙设备
-            WndHelper.LocalConfigTryGet("bluelist", ref str, @"C:\config.ini", "config");
-            if (!string.IsNullOrEmpty(str))
+            WndHelper.LocalConfigTryGet("bluelist", ref blueList, @"C:\config.ini", "config");
+            if (!string.IsNullOrEmpty(blueList))
             {
                 _ShowTestBlueList = true;
                 // Split keeps empty entries: "a;b;" gives three items, the last one empty.
-                _TestBlue = str.Split(';');
+                _TestBlue = blueList.Split(';');
             }
 
             //托盘助手
-            string hotkey = "";
-            WndHelper.LocalConfigTryGet("lenovotray", ref hotkey, @"C:\config.ini", "config");
+            string trayHelper = "";
+            WndHelper.LocalConfigTryGet("lenovotray", ref trayHelper, @"C:\config.ini", "config");
             // Only the exact value "1" turns a switch on; any other text leaves it off.
-            if (!string.IsNullOrEmpty(hotkey) && hotkey == "1")
+            if (!string.IsNullOrEmpty(trayHelper) && trayHelper == "1")
             {
                 var workPath = AppDomain.CurrentDomain.BaseDirectory;
                 _ShowEvritraTray = true;
@@ -122,9 +122,9 @@ namespace PcToPhoneWindow.ViewModel
                 _EvritraTrayPath = Path.Combine(workPath, Environment.Is64BitOperatingSystem ? "ZalreFenHelper64.exe" : "ZalreFenHelper86.exe");
             }
             #region hotkey
-            string hotkey2 = "";
-            WndHelper.LocalConfigTryGet("hotkey", ref hotkey2, @"C:\config.ini", "config");
-            if (!string.IsNullOrEmpty(hotkey2) && hotkey2 == "1")
+            string hotkey = "";
+            WndHelper.LocalConfigTryGet("hotkey", ref hotkey, @"C:\config.ini", "config");
+            if (!string.IsNullOrEmpty(hotkey) && hotkey == "1")
             {
                 _ShowHotKey = true;
             }
