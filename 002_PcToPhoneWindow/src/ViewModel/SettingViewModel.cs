@@ -306,22 +306,19 @@ namespace PcToPhoneWindow.ViewModel
         {
             // These handlers save whatever the property holds when the command runs, so the bound
             // control must have updated it first.
-            string pc = AToWIsShowTips ? "on" : "off";
-            BigDataMethod.clickEvent("AW2003", "select", pc);
+            BigDataMethod.clickEvent("AW2003", "select", AToWIsShowTips ? "on" : "off");
             SaveToRegedit("AToWIsShowTips", AToWIsShowTips, RegistryValueKind.DWord);
         }
 
         private void StartUpClick()
         {
-            string pc = AToWIsStartUp ? "on" : "off";
-            BigDataMethod.clickEvent("AW2004", "select", pc);
+            BigDataMethod.clickEvent("AW2004", "select", AToWIsStartUp ? "on" : "off");
             SaveToRegedit("AToWIsStartUp", AToWIsStartUp, RegistryValueKind.DWord);
         }
 
         private void ShowInTaskbarClick()
         {
-            string pc = AToWIsShowInTaskbar ? "on" : "off";
-            BigDataMethod.clickEvent("AW2004", "select", pc);
+            BigDataMethod.clickEvent("AW2004", "select", AToWIsShowInTaskbar ? "on" : "off");
             SaveToRegedit("AToWIsShowInTaskbar", AToWIsShowInTaskbar, RegistryValueKind.DWord);
         }
 
@@ -381,17 +378,17 @@ namespace PcToPhoneWindow.ViewModel
                 return;
             }
             // Any type outside 0 to 3 keeps these defaults, saves nothing and still sends.
-            string str = "phone";
+            string selection = "phone";
             string activity = "AW2005";
             if (type == 1)
             {
-                str = AToWMultiMediaShowPC == 0 ? "phone" : "pc";
+                selection = AToWMultiMediaShowPC == 0 ? "phone" : "pc";
                 activity = "AW2005";
                 SaveAToWMultiMediaShowPC();
             }
             else if (type == 2)
             {
-                str = AToWOfficeShowPC == 0 ? "phone" : "pc";
+                selection = AToWOfficeShowPC == 0 ? "phone" : "pc";
                 activity = "AW2006";
                 SaveAToWOfficeShowPC();
             }
@@ -399,24 +396,24 @@ namespace PcToPhoneWindow.ViewModel
             {
                 // Only types 0 and 3 refresh the lock value; types 1 and 2 send the last one
                 // computed.
-                str = LockScreenToString(AToWAutoLockScreen);
+                selection = LockScreenToString(AToWAutoLockScreen);
                 // Example: index 1 gives "20分钟", sent as "20"; index 3 gives "永不", sent as "-1".
-                _AToWAutoLockString = str == "永不" ? "-1" : str.Replace("分钟", "");
+                _AToWAutoLockString = selection == "永不" ? "-1" : selection.Replace("分钟", "");
                 activity = "AW2006";
                 SaveAToWAutoLockScreen();
             }
 
-            BigDataMethod.clickEvent(activity, "select", str);
+            BigDataMethod.clickEvent(activity, "select", selection);
             // Without a selected device the change is saved and recorded but not sent.
             if (AppManager.Instance.MainViewModel.SelectEndUser == null) return;
 
-            Dictionary<string, string> dic = new Dictionary<string, string>();
+            Dictionary<string, string> settings = new Dictionary<string, string>();
             // Every send carries all three values, whichever one changed.
-            dic.Add("showmedia", AToWMultiMediaShowPC.ToString());
-            dic.Add("showoffice", AToWOfficeShowPC.ToString());
-            dic.Add("lockscreen", _AToWAutoLockString);
+            settings.Add("showmedia", AToWMultiMediaShowPC.ToString());
+            settings.Add("showoffice", AToWOfficeShowPC.ToString());
+            settings.Add("lockscreen", _AToWAutoLockString);
             _logger.Info($"SendSetting to phone; showmedia={AToWMultiMediaShowPC}; showoffice={AToWOfficeShowPC}; lockscreen={_AToWAutoLockString}");
-            AppManager.Instance.SendSettings(dic);
+            AppManager.Instance.SendSettings(settings);
         }
 
         /// <summary>
@@ -451,7 +448,7 @@ namespace PcToPhoneWindow.ViewModel
         /// </summary>
         public void SaveAToWSaveWindowPath()
         {
-            SaveToRegedit2("AToWSaveWindowPath", AToWSaveWindowPath, RegistryValueKind.String);
+            SaveToRegedit("AToWSaveWindowPath", AToWSaveWindowPath, RegistryValueKind.String);
         }
 
         /// <summary>
@@ -476,9 +473,9 @@ namespace PcToPhoneWindow.ViewModel
         private void SaveToRegedit(string keyName, bool value, RegistryValueKind kind = RegistryValueKind.DWord)
         {
             // true is stored as "1" and false as "0", matching the "== 1" test in the constructor.
-            string pc = value ? "1" : "0";
+            string valueText = value ? "1" : "0";
             _logger.Info("change keyName=" + keyName + ";_KeyPath=" + _KeyPath + ",value=" + value);
-            RegeditReadHelper.SetOrCreateCurrentUser(_KeyPath, keyName, pc, kind);
+            RegeditReadHelper.SetOrCreateCurrentUser(_KeyPath, keyName, valueText, kind);
         }
         /// <summary>
         /// 存储字符串类型的设置到注册表中
@@ -486,7 +483,7 @@ namespace PcToPhoneWindow.ViewModel
         /// <param name="keyName"></param>
         /// <param name="value"></param>
         /// <param name="kind"></param>
-        private void SaveToRegedit2(string keyName, string value, RegistryValueKind kind = RegistryValueKind.String)
+        private void SaveToRegedit(string keyName, string value, RegistryValueKind kind = RegistryValueKind.String)
         {
             _logger.Info("change keyName=" + keyName + ";_KeyPath=" + _KeyPath + ",value=" + value);
             RegeditReadHelper.SetOrCreateCurrentUser(_KeyPath, keyName, value, kind);
