@@ -496,7 +496,7 @@ namespace PcToPhoneWindow.ViewModel
                     //注册输入窗口的句柄
                     var winHandle = hwnd.Handle;
                     string ret = "";
-                    WraperAPI.scr_do_action(winHandle, 103, "init_input_wnd", ref ret);
+                    WraperAPI.scr_do_action(winHandle, (int)ScrAcitonType.SCR_ACTION_INIT_INPUT_WND, "init_input_wnd", ref ret);
 
                     _logger.Info($"register input wnd");
                 }
@@ -758,7 +758,7 @@ namespace PcToPhoneWindow.ViewModel
         {
             ResetControl();
             BigDataMethod.clickEvent("AW1011", "key", "back");
-            WraperAPI.scr_do_action(_PhoneHandle, 52, null, ref ret);
+            WraperAPI.scr_do_action(_PhoneHandle, (int)ScrAcitonType.SCR_ACTION_GOBACK_KEYDOWN, null, ref ret);
         }
         /// <summary>
         /// 主页
@@ -767,7 +767,7 @@ namespace PcToPhoneWindow.ViewModel
         {
             ResetControl();
             BigDataMethod.clickEvent("AW1011", "key", "home");
-            WraperAPI.scr_do_action(_PhoneHandle, 53, null, ref ret);
+            WraperAPI.scr_do_action(_PhoneHandle, (int)ScrAcitonType.SCR_ACTION_HOME_KEYDOWN, null, ref ret);
         }
 
         /// <summary>
@@ -788,7 +788,7 @@ namespace PcToPhoneWindow.ViewModel
         {
             ResetControl();
             BigDataMethod.clickEvent("AW1011", "key", "menu");
-            WraperAPI.scr_do_action(_PhoneHandle, 54, null, ref ret);
+            WraperAPI.scr_do_action(_PhoneHandle, (int)ScrAcitonType.SCR_ACTION_MENU_KEY_DONW, null, ref ret);
         }
         /// <summary>
         /// 传输文件功能
@@ -838,12 +838,12 @@ namespace PcToPhoneWindow.ViewModel
             BigDataMethod.clickEvent("AW5001");
             if (!_ShowMessage)
             {
-                WraperAPI.scr_do_action(_PhoneHandle, 55, null, ref ret);
+                WraperAPI.scr_do_action(_PhoneHandle, (int)ScrAcitonType.SCR_ACTION_NOTIFY_PANEL_DOWN, null, ref ret);
                 _ShowMessage = true;
             }
             else
             {
-                WraperAPI.scr_do_action(_PhoneHandle, 56, null, ref ret);
+                WraperAPI.scr_do_action(_PhoneHandle, (int)ScrAcitonType.SCR_ACTION_NOTIFY_PANEL_COLLAPSE, null, ref ret);
                 _ShowMessage = false;
             }
             BigDataMethod.clickEvent("AW5002");
@@ -871,7 +871,7 @@ namespace PcToPhoneWindow.ViewModel
             }
 
             string ret = "";
-            WraperAPI.scr_do_action(AppManager.Instance.MainViewHandle, 103, inputWitnFocus, ref ret);
+            WraperAPI.scr_do_action(AppManager.Instance.MainViewHandle, (int)ScrAcitonType.SCR_ACTION_INIT_INPUT_WND, inputWitnFocus, ref ret);
             _logger.Info($"set inputwin focus value = {inputWitnFocus}");
         }
 
@@ -1136,7 +1136,7 @@ namespace PcToPhoneWindow.ViewModel
                 WndHelper.SetParent_GWL(AppManager.Instance.MainViewModel.PhoneHandle, IntPtr.Zero);
             }
 
-            WraperAPI.scr_do_action(_PhoneHandle, 50, null, ref ret);
+            WraperAPI.scr_do_action(_PhoneHandle, (int)ScrAcitonType.SCR_ACTION_FULL_SCREEN, null, ref ret);
         }
 
         //蓝牙异常,模式切换报错
@@ -1187,7 +1187,7 @@ namespace PcToPhoneWindow.ViewModel
                 }
                 else
                 {
-                    WraperAPI.scr_do_action(_PhoneHandle, 100, null, ref ret);
+                    WraperAPI.scr_do_action(_PhoneHandle, (int)ScrAcitonType.SCR_ACTION_QUIT, null, ref ret);
 
                     AppManager.Instance.SDLConnState = EmSDLConnState.Disconnecting;
                 }
