@@ -489,12 +489,12 @@ namespace PcToPhoneWindow.ViewModel
 
                     _logger.Info($"register call back..");
 
-                    // MainView must already be shown and have an HWND here. If it does not, hwnd
+                    // MainView must already be shown and have an HWND here. If it does not, hwndSource
                     // is null, the Handle access throws, and the catch below only logs the error,
                     // while fp_callback stays set so no retry happens.
-                    var hwnd = PresentationSource.FromVisual(AppManager.Instance.MainView as System.Windows.Media.Visual) as HwndSource;
+                    var hwndSource = PresentationSource.FromVisual(AppManager.Instance.MainView as System.Windows.Media.Visual) as HwndSource;
                     //注册输入窗口的句柄
-                    var winHandle = hwnd.Handle;
+                    var winHandle = hwndSource.Handle;
                     string ret = "";
                     WraperAPI.scr_do_action(winHandle, (int)ScrAcitonType.SCR_ACTION_INIT_INPUT_WND, "init_input_wnd", ref ret);
 
@@ -521,7 +521,7 @@ namespace PcToPhoneWindow.ViewModel
                 _logger.Info($"重置状态");
 
                 //所有手机重置状态
-                int idex = 0;
+                int lastBlueIndex = 0;
                 foreach (var item in LoginVM.ShareEndUsers)
                 {
                     if (item.UserName == _AToWLastBlue)//匹配到上次蓝牙列表
@@ -530,7 +530,7 @@ namespace PcToPhoneWindow.ViewModel
                         {
                             item.UserState = EmUserUIState.LastBlueConnect;
                         }
-                        idex = LoginVM.ShareEndUsers.IndexOf(item);
+                        lastBlueIndex = LoginVM.ShareEndUsers.IndexOf(item);
 
                     }
                     else
@@ -544,9 +544,9 @@ namespace PcToPhoneWindow.ViewModel
 
                 // Index 0 is already first, so it is not moved. If several entries share the last
                 // name, the last match wins.
-                if (idex > 0)//清除旧状态列表置顶
+                if (lastBlueIndex > 0)//清除旧状态列表置顶
                 {
-                    LoginVM.ShareEndUsers.Move(idex, 0);
+                    LoginVM.ShareEndUsers.Move(lastBlueIndex, 0);
                 }
             }
         }
@@ -565,17 +565,17 @@ namespace PcToPhoneWindow.ViewModel
 
 
 
-        private int timer = 0;
+        private int connectSeconds = 0;
         /// <summary>
         /// 蓝牙连接超时
         /// </summary>
         private void Timer_out_Tick(object sender, EventArgs e)
         {   
-            timer++;
-            if (timer >= 60)//连接超时 
+            connectSeconds++;
+            if (connectSeconds >= 60)//连接超时 
             {
                 // BreakLink is marshalled through BeginInvoke, so a tick that arrives before it
-                // runs still sees timer at 60 or more and queues another BreakLink.
+                // runs still sees connectSeconds at 60 or more and queues another BreakLink.
                 AppManager.Instance.MainView.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     _logger.Info("连接超过60s，超时");
@@ -585,9 +585,9 @@ namespace PcToPhoneWindow.ViewModel
             }
             else
             {
-                if (timer % 15 == 0)//每15秒重新再执行一次连接
+                if (connectSeconds % 15 == 0)//每15秒重新再执行一次连接
                 {
-                    _logger.Info($"connect {timer} s , do animation again");
+                    _logger.Info($"connect {connectSeconds} s , do animation again");
                    LoginVM.DoAnimationAgain(true);                   
                 }
             }
@@ -793,7 +793,7 @@ namespace PcToPhoneWindow.ViewModel
         /// <summary>
         /// 传输文件功能
         /// </summary>
-        public void TransFileClick(object obj = null)
+        public void TransFileClick(object parameter = null)
         {
             if (ShowSetting && ShowTransFile)
             {
@@ -808,7 +808,7 @@ namespace PcToPhoneWindow.ViewModel
             // A non-null argument marks a click from the UI. In that case, landscape phones, where
             // width is greater than height, are resized again because the panel changes the
             // layout.
-            if (obj != null && PhoneWidth > PhoneHeight)
+            if (parameter != null && PhoneWidth > PhoneHeight)
             {
                 _logger.Debug("VMSizeChangeWindow invoken TransFileClick");
                 VMSizeChangeWindow?.Invoke(true, "");
@@ -878,30 +878,30 @@ namespace PcToPhoneWindow.ViewModel
         /// <summary>
         /// 隐藏或显示主窗口
         /// </summary>
-        /// <param name="inpt">手机窗口句柄</param>
+        /// <param name="windowHandle">手机窗口句柄</param>
         /// <param name="isHide">如果真，则隐藏窗口，否则显示窗口。</param>
         [Obsolete]
-        private void HideOrShowWindow(IntPtr inpt, bool isHide)
+        private void HideOrShowWindow(IntPtr windowHandle, bool isHide)
         {
-            int loc = isHide ? 0 : 5;
-            WraperAPI.ShowWindow(inpt, loc);
+            int showCommand = isHide ? 0 : 5;
+            WraperAPI.ShowWindow(windowHandle, showCommand);
 
             if (PhoneHandle == IntPtr.Zero)
             {
                 return;
             }
 
-            WraperAPI.ShowWindow(PhoneHandle, loc);
+            WraperAPI.ShowWindow(PhoneHandle, showCommand);
         }
 
         private void ShowOrHideMainWin(bool isHide)
         {
-            int loc = isHide ? 0 : 5;
+            int showCommand = isHide ? 0 : 5;
 
             //显示或隐藏投屏界面
             var hwnd = PresentationSource.FromVisual(AppManager.Instance.MainView as System.Windows.Media.Visual) as HwndSource;
             var winHandle = hwnd.Handle;
-            WraperAPI.ShowWindow(winHandle, loc);
+            WraperAPI.ShowWindow(winHandle, showCommand);
         }
 
         public void HideOrShowSDLWin(bool isHide)
@@ -922,14 +922,14 @@ namespace PcToPhoneWindow.ViewModel
             {
                 return;
             }
-            int loc = 0;
+            int showCommand = 0;
          
             if(getBackground)
                 GetPhoneBackground();
 
             SetInputWinFocus(3);
            
-            WraperAPI.ShowWindow(PhoneHandle, loc);
+            WraperAPI.ShowWindow(PhoneHandle, showCommand);
         }
 
         private void ShowSDLWin()
@@ -939,10 +939,10 @@ namespace PcToPhoneWindow.ViewModel
                 return;
             }
 
-            int loc = 5;
+            int showCommand = 5;
             SetInputWinFocus(2);
 
-            WraperAPI.ShowWindow(PhoneHandle, loc);
+            WraperAPI.ShowWindow(PhoneHandle, showCommand);
 
             if(!string.IsNullOrWhiteSpace(_SizeChangeContent))
             {
@@ -963,7 +963,7 @@ namespace PcToPhoneWindow.ViewModel
             {
                 return;
             }
-            int loc = 0;
+            int showCommand = 0;
             if (isHide)
             {
                 SetInputWinFocus(3);
@@ -972,11 +972,11 @@ namespace PcToPhoneWindow.ViewModel
             }
             else
             {
-                loc = 5;
+                showCommand = 5;
                 SetInputWinFocus(2);
             }
 
-            WraperAPI.ShowWindow(PhoneHandle, loc);
+            WraperAPI.ShowWindow(PhoneHandle, showCommand);
 
             if (!isHide)
             {
@@ -989,14 +989,14 @@ namespace PcToPhoneWindow.ViewModel
         private void GetPhoneBackground()
         {
             _logger.Info($"GetPhoneBackground, to set SetBackground");
-            var bit = WndHelper.GetWindowCapture(PhoneHandle);//实时抓图
+            var capture = WndHelper.GetWindowCapture(PhoneHandle);//实时抓图
 
-            if (bit == null)
+            if (capture == null)
             {
                 return;
             }
 
-            PhoneBackground = WndHelper.GetMapSource(bit);
+            PhoneBackground = WndHelper.GetMapSource(capture);
         }
 
         /// <summary>
@@ -1032,18 +1032,18 @@ namespace PcToPhoneWindow.ViewModel
         /// 收起
         /// </summary>
         [Obsolete]
-        public void PutAwayClick(object obj = null)
+        public void PutAwayClick(object parameter = null)
         {
             // A null argument means the hotkey path, and a non-null argument means the small
             // collapse button, which toggles the collapsed state.
-            if (obj == null)//热键收起
+            if (parameter == null)//热键收起
             {
                 //当热键或者收起状态时，就需要显示界面取切换
                 if (ClickHotKey || HideWindow || (!ShowSetting && !ShowTransFile))
                 {
-                    var winHandle = PresentationSource.FromVisual(AppManager.Instance.MainView as System.Windows.Media.Visual) as HwndSource;
+                    var hwndSource = PresentationSource.FromVisual(AppManager.Instance.MainView as System.Windows.Media.Visual) as HwndSource;
                     //显示或隐藏主窗口
-                    HideOrShowWindow(winHandle.Handle, false);
+                    HideOrShowWindow(hwndSource.Handle, false);
 
                     //如果是在全屏状态,则隐藏-显示
                     if (IsCreate)
@@ -1104,7 +1104,7 @@ namespace PcToPhoneWindow.ViewModel
         /// <summary>
         /// 收起
         /// </summary>
-        public void PackupAnimation(object obj)
+        public void PackupAnimation(object parameter)
         {
             _HideWindow = true;//开始收起动画
 
@@ -1232,11 +1232,11 @@ namespace PcToPhoneWindow.ViewModel
         /// </summary>
         private void ConnectClick()
         {
-            Thread rete = new Thread(() =>
+            Thread connectThread = new Thread(() =>
             {
                 PhoneHelper.CreatePhoneConectByADB(PhoneHelper.GetDeviceName());
             });
-            rete.Start();
+            connectThread.Start();
         }
 
         public void ToShowTrayMenu(System.Drawing.Point p)
@@ -1298,8 +1298,8 @@ namespace PcToPhoneWindow.ViewModel
             // While collapsed, the main window is hidden along with the phone window.
             if (_HideWindow)//收起状态
             {
-                var winHandle = PresentationSource.FromVisual(AppManager.Instance.MainView as System.Windows.Media.Visual) as HwndSource;
-                HideOrShowWindow(winHandle.Handle, _HideWindow);
+                var hwndSource = PresentationSource.FromVisual(AppManager.Instance.MainView as System.Windows.Media.Visual) as HwndSource;
+                HideOrShowWindow(hwndSource.Handle, _HideWindow);
             }
 
             AppManager.Instance.ChangeVideoState(_HideWindow);
@@ -1355,12 +1355,12 @@ namespace PcToPhoneWindow.ViewModel
         public void HAndVConvert()
         {
             IsHorizontalScreen = !IsHorizontalScreen;
-            double temp = AppManager.Instance.MainView.Height;
+            double oldHeight = AppManager.Instance.MainView.Height;
             AppManager.Instance.MainView.Height = AppManager.Instance.MainView.Width;
-            AppManager.Instance.MainView.Width = temp;
+            AppManager.Instance.MainView.Width = oldHeight;
             //尺寸变更后,显示垂直位置居中,水平占据一半屏幕
             AppManager.Instance.MainView.Top = 0;
-            AppManager.Instance.MainView.Left = SystemParameters.WorkArea.Width - temp;
+            AppManager.Instance.MainView.Left = SystemParameters.WorkArea.Width - oldHeight;
         }
 
         /// <summary>
@@ -1423,7 +1423,7 @@ namespace PcToPhoneWindow.ViewModel
 
             // This resets the 60 second counter for the new attempt. The count restarts from 0
             // even on a retry.
-            timer = 0;
+            connectSeconds = 0;
             timer_out.Start();
 
             SelectEndUser = shareEndUser;
@@ -1467,8 +1467,8 @@ namespace PcToPhoneWindow.ViewModel
         /// </summary>
         private void DiffNetTimer_Tick(object sender, EventArgs e)
         {
-            bool hadLan = this.SelectEndUser.WifiWay == EmWifiWay.LocalNetWork;
-            StopDiffNetTimer(!hadLan);
+            bool isOnLan = this.SelectEndUser.WifiWay == EmWifiWay.LocalNetWork;
+            StopDiffNetTimer(!isOnLan);
         }
 
         /// <summary>
@@ -1604,27 +1604,27 @@ namespace PcToPhoneWindow.ViewModel
 
             timer_out.Stop();               //重载计时
             timer_out.Start();
-            timer = 0;
+            connectSeconds = 0;
         }
 
         private void OnSDLConnectOk()
         {
             _logger.Info($"phone sdl conntectok");
             int index = -1;
-            int idex = 0;
+            int position = 0;
             foreach (var item in LoginVM.ShareEndUsers)
             {
                 if (item.UserName == _AToWLastBlue)//匹配到上次蓝牙列表
                 {
                     //设置状态
                     item.UserState = EmUserUIState.Connected;
-                    index = idex;
+                    index = position;
                 }
                 else//设置后续状态
                 {
                     item.UserState = EmUserUIState.None;
                 }
-                idex++;
+                position++;
             }
 
             // Unlike MoveFirstOrder, this moves the item even when index is 0, which does nothing.
@@ -1888,8 +1888,8 @@ namespace PcToPhoneWindow.ViewModel
             // gives two files.
             if (content.EndsWith("_TrFile_.dat"))
             {
-                string t = File.ReadAllText(content);
-                files = t.Split("|".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                string listText = File.ReadAllText(content);
+                files = listText.Split("|".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
             }
             else
             {
@@ -1918,8 +1918,8 @@ namespace PcToPhoneWindow.ViewModel
             // directories here.
             if (content.EndsWith("_TrFile_.dat"))
             {
-                string t = File.ReadAllText(content);
-                files = t.Split("|".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                string listText = File.ReadAllText(content);
+                files = listText.Split("|".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
             }
             else
             {
