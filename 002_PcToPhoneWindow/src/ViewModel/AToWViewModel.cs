@@ -775,10 +775,8 @@ namespace PcToPhoneWindow.ViewModel
         /// </summary>
         internal int RefreshTransFileCount()
         {
-            int ret = AppManager.Instance.MainViewModel.TransferInfoList
+            return AppManager.Instance.MainViewModel.TransferInfoList
                 .Count(s => s.TranState == EmTransState.WillTransmit || s.TranState == EmTransState.Transmitting);
-
-            return ret;
         }
 
         /// <summary>
@@ -899,9 +897,8 @@ namespace PcToPhoneWindow.ViewModel
             int showCommand = isHide ? 0 : 5;
 
             //显示或隐藏投屏界面
-            var hwnd = PresentationSource.FromVisual(AppManager.Instance.MainView as System.Windows.Media.Visual) as HwndSource;
-            var winHandle = hwnd.Handle;
-            WraperAPI.ShowWindow(winHandle, showCommand);
+            var hwndSource = PresentationSource.FromVisual(AppManager.Instance.MainView as System.Windows.Media.Visual) as HwndSource;
+            WraperAPI.ShowWindow(hwndSource.Handle, showCommand);
         }
 
         public void HideOrShowSDLWin(bool isHide)
