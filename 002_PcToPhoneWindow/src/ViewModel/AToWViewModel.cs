@@ -1403,7 +1403,7 @@ namespace PcToPhoneWindow.ViewModel
                     System.Windows.Application.Current.Dispatcher.BeginInvoke((Action)(() =>
                     {
                         AppManager.Instance.MainViewModel.RegistCallback();
-                        ConnectingClick_old(shareEndUser, isRetry);
+                        StartConnecting(shareEndUser, isRetry);
 
                     }));
 
@@ -1411,9 +1411,9 @@ namespace PcToPhoneWindow.ViewModel
                 return;
             }
             AppManager.Instance.MainViewModel.RegistCallback();
-            ConnectingClick_old( shareEndUser, isRetry);
+            StartConnecting( shareEndUser, isRetry);
         }
-        private void ConnectingClick_old(ShareEndUser shareEndUser, bool isRetry)
+        private void StartConnecting(ShareEndUser shareEndUser, bool isRetry)
         {
             if (shareEndUser == null) return;
 
@@ -1442,7 +1442,7 @@ namespace PcToPhoneWindow.ViewModel
 
         /// <summary>
         /// The 15 second check is armed only when the selected user is not on the LAN.
-        /// SelectEndUser must not be null here, and ConnectingClick_old sets it just before calling
+        /// SelectEndUser must not be null here, and StartConnecting sets it just before calling
         /// this.
         /// </summary>
         private void CreateDiffNetTimer()
