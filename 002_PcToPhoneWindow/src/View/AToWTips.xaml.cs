@@ -93,7 +93,7 @@ namespace PcToPhoneWindow.View
             BigDataMethod.clickEvent("AW1015");
             // The message id and tag are passed through as they are; their meaning lies in the
             // main form's handler.
-            App.SendMsgToMainForm(1257, "AToWWindow47");
+            App.SendMsgToMainForm(App.AToW_SHOW_MESSAGE, "AToWWindow47");
             SetRegeditData();
             this.Close();
         }

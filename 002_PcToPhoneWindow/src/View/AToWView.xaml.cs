@@ -83,7 +83,7 @@ namespace PcToPhoneWindow.View
             timeScreen.Stop();
             if (aToWVM.TestStatus.CanDragWin)
             {
-                App.SendMsgToMainForm(1259, "AToWWindow47");
+                App.SendMsgToMainForm(App.AToW_SHUT_DOWN, "AToWWindow47");
             }
         }
 
@@ -879,9 +879,9 @@ namespace PcToPhoneWindow.View
 
             string param = size.ToString(Newtonsoft.Json.Formatting.None);
             string rsp = "";
-            // Action code 60 takes a compact JSON object holding the x, y, width and height values
-            // in screen pixels.
-            WraperAPI.scr_do_action(this.aToWVM.PhoneHandle, 60, param, ref rsp);
+            // The set-window-size action takes a compact JSON object holding the x, y, width and
+            // height values in screen pixels.
+            WraperAPI.scr_do_action(this.aToWVM.PhoneHandle, (int)ScrAcitonType.SCR_ACTION_SET_WINDOW_SIZE, param, ref rsp);
         }
 
         #endregion

@@ -117,8 +117,8 @@ namespace PcToPhoneWindow.View
             if (AppManager.Instance.IsFullScreenHidden)
                 return;
 
-            // Posts message 1257 to the main form to show the main window from the edge strip.
-            App.SendMsgToMainForm(1257, "AToWWindow47");
+            // Posts the show message to the main form to show the main window from the edge strip.
+            App.SendMsgToMainForm(App.AToW_SHOW_MESSAGE, "AToWWindow47");
         }
 
 
