@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using i = PcToPhoneWindow.Common.AppManager;
 
 namespace PcToPhoneWindow.View
 {
@@ -17,14 +16,14 @@ namespace PcToPhoneWindow.View
     {
         private static Logger _logger = LogManager.GetCurrentClassLogger();
         private DispatcherTimer timer;
-        System.Text.StringBuilder text = new System.Text.StringBuilder(1024);
-        System.Text.StringBuilder text1 = new System.Text.StringBuilder(1024);
+        System.Text.StringBuilder windowTextBuffer = new System.Text.StringBuilder(1024);
+        System.Text.StringBuilder classNameBuffer = new System.Text.StringBuilder(1024);
         public WaitView()
         {
             InitializeComponent();
             // With the hotkey on, the strip fills the lower half of the work area less 50; on a
             // 1040-high area Top is 520 and Height 470.
-            if (i.Instance.MainViewModel.TestStatus.ShowHotKey)
+            if (AppManager.Instance.MainViewModel.TestStatus.ShowHotKey)
             {
                 var half = System.Windows.SystemParameters.WorkArea.Height / 2;
                 this.Height = half;
@@ -64,32 +63,32 @@ namespace PcToPhoneWindow.View
         /// </summary>
         private bool IsFullScreen()
         {
-            RECT rect, hotAreaRect;
-            WindowsHelper.GetWindowRect(WindowsHelper.GetDesktopWindow(), out hotAreaRect);
+            RECT rect, desktopRect;
+            WindowsHelper.GetWindowRect(WindowsHelper.GetDesktopWindow(), out desktopRect);
 
             IntPtr hWnd = WindowsHelper.GetForegroundWindow();
             WindowsHelper.GetWindowRect(hWnd, out rect);
 
 
-            if (rect.Top <= hotAreaRect.Top && rect.Left <= hotAreaRect.Left && rect.Right >= hotAreaRect.Right && rect.Bottom >= hotAreaRect.Bottom)
+            if (rect.Top <= desktopRect.Top && rect.Left <= desktopRect.Left && rect.Right >= desktopRect.Right && rect.Bottom >= desktopRect.Bottom)
             {
                 // Both buffers are reused fields of capacity 1024, and that size is passed as the
                 // limit.
-                WindowsHelper.GetWindowText(hWnd, text, 1024);
-                WindowsHelper.GetClassName(hWnd, text1, 1024);
+                WindowsHelper.GetWindowText(hWnd, windowTextBuffer, 1024);
+                WindowsHelper.GetClassName(hWnd, classNameBuffer, 1024);
 
-                var windowText = text.ToString();
-                var windowClass = text1.ToString();
-                var isFScreen = false;
+                var windowText = windowTextBuffer.ToString();
+                var windowClass = classNameBuffer.ToString();
+                var isDesktop = false;
                 // These window text and class pairs mark the desktop or the given window, which
                 // fill the screen but do not count as full screen.
                 if ((windowText == "" && windowClass == "WorkerW")
                     || (windowText == "Program Manager" && windowClass == "Progman")
                      || (windowText == "LVA"))
                 {
-                    isFScreen = true;
+                    isDesktop = true;
                 }
-                if (isFScreen)
+                if (isDesktop)
                 {
                     return false;
                 }
