@@ -42,10 +42,10 @@ namespace PcToPhoneWindow.View
 
         private static Logger _logger = LogManager.GetCurrentClassLogger();
         private DispatcherTimer timer;
-        private string computer = GlobalClass.GetString("电脑");
-        private string phone = GlobalClass.GetString("手机");
-        private string send = GlobalClass.GetString("MessageWindow.Sending");
-        private string file = GlobalClass.GetString("MessageWindow.FileTo");
+        private string computerText = GlobalClass.GetString("电脑");
+        private string phoneText = GlobalClass.GetString("手机");
+        private string sendingText = GlobalClass.GetString("MessageWindow.Sending");
+        private string fileToText = GlobalClass.GetString("MessageWindow.FileTo");
         /// <summary>
         /// Only one transfer is watched at a time; replacing it unhooks the previous one so its
         /// events stop reaching this window.
@@ -66,7 +66,7 @@ namespace PcToPhoneWindow.View
             FileNum = FileNum < 1 ? 1 : FileNum;
             // The first text always says 1 file; the first timer tick replaces it with the real
             // count.
-            tbx_message.Text = string.Format("{0} 1 {1}{2}...", send, file, GlobalClass.GetString(target));
+            tbx_message.Text = string.Format("{0} 1 {1}{2}...", sendingText, fileToText, GlobalClass.GetString(target));
             SetLocation();
         }
 
@@ -228,15 +228,15 @@ namespace PcToPhoneWindow.View
             // direction names its target.
             if (phoneCount != 0 && pcCount != 0)
             {
-                message = string.Format("{0} {1} {2}...", send, sum, file);
+                message = string.Format("{0} {1} {2}...", sendingText, sum, fileToText);
             }
             else if (phoneCount != 0)
             {
-                message = string.Format("{0} {1} {2}{3}...", send, phoneCount, file, phone);
+                message = string.Format("{0} {1} {2}{3}...", sendingText, phoneCount, fileToText, phoneText);
             }
             else
             {
-                message = string.Format("{0} {1} {2}{3}...", send, pcCount, file, computer);
+                message = string.Format("{0} {1} {2}{3}...", sendingText, pcCount, fileToText, computerText);
             }
 
             tbx_message.Text = message;
@@ -244,7 +244,7 @@ namespace PcToPhoneWindow.View
             return sum;
         }
 
-        private int index = 0;
+        private int idleTicks = 0;
 
         private void Timer_Tick(object sender, EventArgs e)
         {
@@ -252,26 +252,26 @@ namespace PcToPhoneWindow.View
             // area.
             SetLocation();
 
-            var num = GetTransCountSingleDirection();
-            AppManager.Instance.MainViewModel.TransFileCount = num;
+            var fileCount = GetTransCountSingleDirection();
+            AppManager.Instance.MainViewModel.TransFileCount = fileCount;
 
             // Can be set to 0 here, going below the floor the constructor sets.
-            FileNum = num;
+            FileNum = fileCount;
 
-            if (num > 0)
+            if (fileCount > 0)
             {
                 AppManager.Instance.MainViewModel.ShowRedDot = true;
                 // Any active file resets the idle counter, so the ten-second countdown restarts
                 // from zero.
-                index = 0;
+                idleTicks = 0;
             }
-            else if (num == 0)
+            else if (fileCount == 0)
             {
                 AppManager.Instance.MainViewModel.ShowRedDot = false;
                 // Counts idle ticks; on the tenth tick in a row with no files (about 10 s) the
                 // window closes.
-                index += 1;//再等10次（即10s）**左右就关闭。
-                if (index > 9)
+                idleTicks += 1;//再等10次（即10s）**左右就关闭。
+                if (idleTicks > 9)
                 {
                     _logger.Info($"弹窗搜索不到文件发送中和未发送的文件，直接关闭窗口和timer");
                     timer?.Stop();
