@@ -33,11 +33,11 @@ namespace PcToPhoneWindow.View
             CommunicationLayer.Instance.OnReceiveTransInfo -= Instance_OnReceiveTransInfo;
         }
 
-        private void Instance_OnReceiveTransInfo(TransferInfo obj)
+        private void Instance_OnReceiveTransInfo(TransferInfo transferInfo)
         {
             // Only the latest request is kept, so a newer one replaces an earlier one that was
             // never accepted.
-            lastInfo = obj;
+            lastInfo = transferInfo;
             MessageBox.Show("收到文件请求");
         }
 
@@ -63,14 +63,14 @@ namespace PcToPhoneWindow.View
             {
                 CommunicationLayer.Instance.GetDeviceList();
 
-                var det = this.lsDevices.SelectEndUser;
-                if (det == null)
+                var endUser = this.lsDevices.SelectEndUser;
+                if (endUser == null)
                     return;
                 // Only a device that is currently disconnected is connected; any other state
                 // leaves it alone.
-                if (det.UserState != EmUserUIState.None)
+                if (endUser.UserState != EmUserUIState.None)
                     return;
-                CommunicationLayer.Instance.Connect(det, false);
+                CommunicationLayer.Instance.Connect(endUser, false);
             }
             else if ((sender as Button).Name == "btnTestTrans")
             {
@@ -80,14 +80,12 @@ namespace PcToPhoneWindow.View
                 {
                     return;
                 }
-                var fn = openFileDialog.FileName;
+                var package = CommunicationLayer.Instance.CreatePackageFrom(openFileDialog.FileName);
 
-                var pkg = CommunicationLayer.Instance.CreatePackageFrom(fn);
-
-                var det = this.lsDevices.SelectEndUser;
+                var endUser = this.lsDevices.SelectEndUser;
 
 
-                CommunicationLayer.Instance.SendFile(det, pkg);
+                CommunicationLayer.Instance.SendFile(endUser, package);
 
 
             }
