@@ -26,9 +26,9 @@ namespace PcToPhoneWindow.View
 
 
         DispatcherTimer _timer;
-        AToWView mw;
+        AToWView mainView;
 
-        public TransFileIcon(string _direction)
+        public TransFileIcon(string directionKey)
         {
             InitializeComponent();
             // InitializeComponent 之后调用，不然加载的时候会获取到窗体的LEFT设置
@@ -44,16 +44,15 @@ namespace PcToPhoneWindow.View
             _timer.Tick += _timer_Tick;
             _timer.Start();
 
-            mw = AppManager.Instance.MainView;
+            mainView = AppManager.Instance.MainView;
 
             // Places the icon under the cursor straight away instead of waiting for the first
             // tick.
             SetCurrentWindow();
 
-            if (!string.IsNullOrEmpty(_direction))
+            if (!string.IsNullOrEmpty(directionKey))
             {
-                var dir = Multilanguage.GlobalClass.GetString(_direction);
-                Direction = dir;
+                Direction = Multilanguage.GlobalClass.GetString(directionKey);
             }
         }
 
@@ -65,17 +64,17 @@ namespace PcToPhoneWindow.View
 
         private void SetCurrentWindow()
         {
-            if (mw == null) return;
+            if (mainView == null) return;
 
             System.Drawing.Point point;
             WndHelper.GetCursorPos(out point);
 
           // Turns the screen cursor position into coordinates relative to the main window, then
           // adds the window's Left and Top back.
-          Point pos = mw.PointFromScreen(new Point(point.X, point.Y));
+          Point pos = mainView.PointFromScreen(new Point(point.X, point.Y));
  
-            var px = pos.X + mw.Left;
-            var py = pos.Y + mw.Top;
+            var px = pos.X + mainView.Left;
+            var py = pos.Y + mainView.Top;
 
             // Compares with the unshifted point although the window is stored centred, so in
             // practice this early return seldom matches.
