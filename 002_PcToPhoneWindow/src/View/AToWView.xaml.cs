@@ -38,7 +38,7 @@ namespace PcToPhoneWindow.View
         private TransFileIcon tfi_phone = null;
         private bool mousedrag = false;
         private FilletView filletWin;
-        private bool ret111 = false;
+        private bool isEnglish = false;
         private DoubleAnimationUsingKeyFrames doubleAnimation = null;
         private KeySpline keyspineQ = new KeySpline(0.52, 0.95, 0.86, 1);
 
@@ -225,29 +225,29 @@ namespace PcToPhoneWindow.View
         //Drag and drop internal file temporary files
         private bool IsDragDropFile(string[] files)
         {
-            int i = files.Length;
-            for (int f = 0; f < i; f++)
+            int fileCount = files.Length;
+            for (int i = 0; i < fileCount; i++)
             {
-                string path = files[f];
+                string path = files[i];
 
-                Guid g;
-                var n = path.LastIndexOf(".");
-                var t = path.LastIndexOf("_");
+                Guid guid;
+                var dotIndex = path.LastIndexOf(".");
+                var underscoreIndex = path.LastIndexOf("_");
                 // A path with no "." or no "_", or with the last "_" after the last ".", ends the
                 // whole scan with false. Any later files are not checked.
-                if (n == -1 || t == -1 || t > n)
+                if (dotIndex == -1 || underscoreIndex == -1 || underscoreIndex > dotIndex)
                 {
                     return false;
                 }
-                t++;
-                int l = n - t;
+                underscoreIndex++;
+                int guidLength = dotIndex - underscoreIndex;
                 
                 // This matches only paths shaped like "name_<32 hex digits>.download…". The text
                 // between the last "_" and the last "." must parse as a GUID in "N" format, and
                 // the nine characters from the last "." must equal ".download". The length check
                 // stops Substring from throwing on a shorter extension. One matching file makes
                 // the whole drop count as internal, so nothing is sent.
-                if (Guid.TryParseExact(path.Substring(t,l), "N", out g) && path.Length - n >= 9 && path.Substring(n, 9) == ".download")
+                if (Guid.TryParseExact(path.Substring(underscoreIndex,guidLength), "N", out guid) && path.Length - dotIndex >= 9 && path.Substring(dotIndex, 9) == ".download")
                 {
                     _logger.Info("临时文件拖动到窗体，不发送");
                     return true;
@@ -330,15 +330,15 @@ namespace PcToPhoneWindow.View
 
             System.Drawing.Point pos;
             WndHelper.GetCursorPos(out pos);
-            var p1 = this.PointToScreen(new Point(0, 0));
-            var p2 = this.PointToScreen(new Point(this.Width, this.Height));
+            var topLeft = this.PointToScreen(new Point(0, 0));
+            var bottomRight = this.PointToScreen(new Point(this.Width, this.Height));
 
 
             // The cursor position is in physical pixels, and PointToScreen also returns device
             // pixels, so the two can be compared directly.
-            if (pos.X >= p1.X && pos.X <= p2.X && pos.Y >= p1.Y && pos.Y <= p2.Y)
+            if (pos.X >= topLeft.X && pos.X <= bottomRight.X && pos.Y >= topLeft.Y && pos.Y <= bottomRight.Y)
                 return true;
-            _logger.Info($"窗体之外 {pos} p1: {p1} p2 {p2}");
+            _logger.Info($"窗体之外 {pos} p1: {topLeft} p2 {bottomRight}");
             return false;
         }
 
@@ -594,9 +594,9 @@ namespace PcToPhoneWindow.View
 
         #endregion
 
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void SwitchLanguage_Click(object sender, RoutedEventArgs e)
         {
-            if (ret111)
+            if (isEnglish)
             {
                 GlobalClass.ChangeLanguage("zh-cn");
             }
@@ -604,7 +604,7 @@ namespace PcToPhoneWindow.View
             {
                 GlobalClass.ChangeLanguage("en-us");
             }
-            ret111 = !ret111;
+            isEnglish = !isEnglish;
         }
 
         //Free mouse to drag the floating window to the top level (disabled)
@@ -741,8 +741,8 @@ namespace PcToPhoneWindow.View
                     isHorizontalScreen = false;
                     screenPh = SystemParameters.WorkArea.Height - marginTop * 2 - (aToWVM.ViewSettings.TopFrame + (aToWVM.ShowTouchButton ? aToWVM.ViewSettings.BottomFrame : 0));
 
-                    var screenPoint2 = this.PointToScreen(new Point(0, screenPh));
-                    var wpfPhoneH = screenPoint2.Y - mainWindowpos.Y;
+                    var phoneBottomPoint = this.PointToScreen(new Point(0, screenPh));
+                    var wpfPhoneH = phoneBottomPoint.Y - mainWindowpos.Y;
 
                     //Vertical screen at PW and PH are all based on the height
                     aToWVM.PhoneHeight = (int)wpfPhoneH;
@@ -757,8 +757,8 @@ namespace PcToPhoneWindow.View
                     isHorizontalScreen = true;
                     screenPh = SystemParameters.WorkArea.Height - marginTop * 2 - aToWVM.ViewSettings.HorizontalMargin;
 
-                    var screenPoint1 = this.PointToScreen(new Point(screenPh, 0));
-                    var wpfPhoneW = screenPoint1.X - mainWindowpos.X;
+                    var phoneRightPoint = this.PointToScreen(new Point(screenPh, 0));
+                    var wpfPhoneW = phoneRightPoint.X - mainWindowpos.X;
 
                     //The landscape screen is based on the width, PW and PH
                     aToWVM.PhoneHeight = (int)((double)pH / pW * wpfPhoneW);
@@ -771,10 +771,10 @@ namespace PcToPhoneWindow.View
 
                 //Set the window width and height
                 //This reference is the DPI standard of the window application (DPI=96)
-                var p2 = this.PointFromScreen(new Point(aToWVM.PhoneWidth, aToWVM.PhoneHeight));
-                var p1 = this.PointFromScreen(new Point(0, 0));
-                var pWidth = p2.X - p1.X + aToWVM.ViewSettings.HorizontalMargin + (isHorizontalScreen ? 0 : aToWVM.ViewSettings.RightFrame);
-                var pHeight = isHorizontalScreen ? p2.Y - p1.Y + aToWVM.ViewSettings.TopFrame + aToWVM.ViewSettings.BottomFrame : SystemParameters.WorkArea.Height - marginTop * 2;
+                var phoneSizePoint = this.PointFromScreen(new Point(aToWVM.PhoneWidth, aToWVM.PhoneHeight));
+                var originPoint = this.PointFromScreen(new Point(0, 0));
+                var pWidth = phoneSizePoint.X - originPoint.X + aToWVM.ViewSettings.HorizontalMargin + (isHorizontalScreen ? 0 : aToWVM.ViewSettings.RightFrame);
+                var pHeight = isHorizontalScreen ? phoneSizePoint.Y - originPoint.Y + aToWVM.ViewSettings.TopFrame + aToWVM.ViewSettings.BottomFrame : SystemParameters.WorkArea.Height - marginTop * 2;
 
                 this.Width = pWidth;
                 this.Height = pHeight;
@@ -1073,7 +1073,7 @@ namespace PcToPhoneWindow.View
                 // The foreground window counts as full screen only when its rectangle covers the
                 // whole desktop rectangle on every side. A window that is larger than the desktop,
                 // such as a maximized window with off-screen borders, also counts.
-                bool show = ((winrect.Top <= deskrect.Top) && (winrect.Left <= deskrect.Left)
+                bool isFullScreen = ((winrect.Top <= deskrect.Top) && (winrect.Left <= deskrect.Left)
                      && (winrect.Right >= deskrect.Right) && (winrect.Bottom >= deskrect.Bottom));
 
                 StringBuilder titlebuilder = new StringBuilder(1024);
@@ -1101,12 +1101,12 @@ namespace PcToPhoneWindow.View
                 // further work.
                 if (this.Visibility == Visibility.Visible)
                 {
-                    if (!show)
+                    if (!isFullScreen)
                         return;
                 }
                 else
                 {
-                    if (show && !isdesktop)
+                    if (isFullScreen && !isdesktop)
                         return;
                 }
 
