@@ -132,8 +132,7 @@ namespace PcToPhoneWindow.View
 
             // The desktop capture is started from a worker thread, but SetBackground hands the
             // capture and cropping to the dispatcher.
-            Thread t = new Thread(SetBackground);
-            t.Start();
+            new Thread(SetBackground).Start();
 
             if (aToWVM.TestStatus.CanDragWin)
             {
@@ -782,8 +781,7 @@ namespace PcToPhoneWindow.View
                 {
                     // When hidden, the window is parked just past the right edge of the work area.
                     // Otherwise its right edge lines up with the work area.
-                    var tempLeft = aToWVM.HideWindow ? SystemParameters.WorkArea.Width : SystemParameters.WorkArea.Width - pWidth;
-                    this.Left = tempLeft;
+                    this.Left = aToWVM.HideWindow ? SystemParameters.WorkArea.Width : SystemParameters.WorkArea.Width - pWidth;
                 }
 
                 _logger.Info($"wpf_width={pWidth}, wpf_height={pHeight}; aToWVM.HideWindow ={aToWVM.HideWindow}");
@@ -967,8 +965,7 @@ namespace PcToPhoneWindow.View
 
                 _logger.Info($"Screen Width = {screenWidth}; WindowWidth = {windowWidth}; WindowLeft = {windowLeft}; doAnimation");
 
-                var workRect = SystemParameters.WorkArea.Width;
-                toValue = workRect - this.Width;
+                toValue = SystemParameters.WorkArea.Width - this.Width;
 
             }
             
